@@ -1,0 +1,3 @@
+namespace NorvoVan.Core;
+
+public sealed record AddonNavigationEntry(string Id, string Label, string Description);

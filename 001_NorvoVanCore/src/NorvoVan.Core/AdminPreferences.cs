@@ -1,0 +1,3 @@
+namespace NorvoVan.Core;
+
+public enum AdminAutomationMode { PrepareOnly, AskMe, AutomaticAdmin }

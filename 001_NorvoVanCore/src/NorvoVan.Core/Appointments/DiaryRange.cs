@@ -1,0 +1,3 @@
+namespace NorvoVan.Core;
+
+public sealed record DiaryRange(DateTimeOffset StartUtc, DateTimeOffset EndUtc);

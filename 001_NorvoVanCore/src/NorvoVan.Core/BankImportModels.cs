@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+namespace NorvoVan.Core
+{
+    public sealed record BankImportPreview(string SourcePath,string FileName,string AccountIdentity,int HeaderRow,IReadOnlyList<BankMapping> Mappings,SignedAmountConvention Convention,IReadOnlyList<BankPreviewRow> Rows,int RowsRead,int Ready,int Invalid,int PossibleDuplicates);
+    public sealed record BankImportResult(Guid BatchId,int RowsRead,int Imported,int Duplicates,int Invalid);
+    public sealed record BankMatchSuggestion(Guid BankRowId,Guid MoneyRecordId,int Score,string Confidence,IReadOnlyList<string> ReasonCodes,string CandidateLabel,DateOnly Date,decimal Amount)
+    {
+        public IReadOnlyList<string> HumanReasons => ReasonCodes.Select(x=>x switch{"AMOUNT_EXACT"=>"Amount matches","DATE_EXACT"=>"Date matches","DATE_NEAR"=>"Date is close","TEXT_OVERLAP"=>"Description looks similar","REFERENCE_MATCH"=>"Reference matches",_=>"Possible match"}).Distinct().ToList();
+    }
+    public sealed record JobCostRow(DateOnly Date,string SupplierOrDescription,string Category,decimal Amount,bool HasReceipt);
+}

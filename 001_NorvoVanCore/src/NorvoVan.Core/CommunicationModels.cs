@@ -1,0 +1,7 @@
+using System.Net.Mail;
+using System.Security.Cryptography;
+namespace NorvoVan.Core;
+public enum CommunicationType{AppointmentConfirmation,AppointmentReminder,AppointmentCancelled,WaitlistSlotOffer,WaitlistSlotAlreadyTaken,QuoteDelivery,QuoteFollowUp,InvoiceDelivery,InvoiceOverdueReminder,AccountantPackEmail,GeneralManualEmail,LeadOutreach}
+public enum CommunicationPurpose{AdministrativeService,SalesMarketing}
+public enum CommunicationChannel{Email,WhatsAppManual}
+public enum AcceptanceSource{CustomerToldMe,EmailConfirmationRecordedManually,Phone,Other}

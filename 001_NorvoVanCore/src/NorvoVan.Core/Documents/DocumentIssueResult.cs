@@ -1,0 +1,3 @@
+namespace NorvoVan.Core;
+
+public sealed record DocumentIssueResult(Guid Id, string Number, Guid PdfAttachmentId, string PdfSha256);

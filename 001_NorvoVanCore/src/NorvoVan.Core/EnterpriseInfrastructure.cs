@@ -1,0 +1,3 @@
+namespace NorvoVan.Core;
+
+public sealed record FindingAction(string Label, string Kind, string Target);

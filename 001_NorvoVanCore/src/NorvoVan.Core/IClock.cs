@@ -1,0 +1,7 @@
+namespace NorvoVan.Core;
+
+public interface IClock
+{
+    DateTimeOffset UtcNow { get; }
+    DateTimeOffset LocalNow { get; }
+}

@@ -1,0 +1,6 @@
+namespace NorvoVan.Core;
+
+public interface ICommunicationAttentionProvider
+{
+    Task<IReadOnlyList<AttentionItem>> GetCommunicationAttentionAsync(CancellationToken ct=default);
+}

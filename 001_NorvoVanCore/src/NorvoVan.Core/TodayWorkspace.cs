@@ -1,0 +1,7 @@
+namespace NorvoVan.Core;
+
+public sealed record TodayScheduleSummary(
+    int AppointmentCount,
+    TimeOnly? FirstAppointment,
+    int UnconfirmedCount,
+    int CancellationCount);

@@ -1,0 +1,2 @@
+namespace NorvoVan.Infrastructure;
+internal sealed record Migration(int Version,string Sql);

@@ -1,0 +1,6 @@
+using System.Windows.Controls;
+namespace NorvoVan.App;
+public partial class CommunicationsView : UserControl
+{
+    public CommunicationsView() => InitializeComponent();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace NorvoVan.App;
+
+public partial class DepartmentPageView : UserControl
+{
+    public DepartmentPageView()
+    {
+        InitializeComponent();
+    }
+}
