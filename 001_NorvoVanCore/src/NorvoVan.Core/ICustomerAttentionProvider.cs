@@ -9,3 +9,5 @@ public interface IMainBrainDataContributor
 {
     Task ContributeAsync(MainBrainContribution contribution, CancellationToken cancellationToken = default);
 }
+
+public sealed record MainBrainContribution(string SourceDepartmentId, IReadOnlyList<AttentionItem> Items);

@@ -21,3 +21,5 @@ public interface IImportCenter
     Task<IReadOnlyList<ImportBatchSummary>> GetBatchesAsync(CancellationToken ct = default);
     Task<ImportBatchDetail?> GetBatchAsync(Guid batchId, CancellationToken ct = default);
 }
+
+public sealed record ReceivedFile(string OriginalFileName, byte[] Content);

@@ -1,6 +1,6 @@
 namespace NorvoVan.Core;
 
-public interface IUpdateService
+public partial interface IUpdateService
 {
     Task<UpdateView> GetViewAsync(CancellationToken ct = default);
 

@@ -63,3 +63,6 @@ public sealed record ImportBatchDetail(
     string Kind,
     string HandlingPolicy,
     IReadOnlyList<CustomerImportRow> CustomerRows);
+
+/// <summary>One customer row read from an import batch, before approval.</summary>
+public sealed record CustomerImportRow(int SourceRow, string Name, string? Email, string? Phone);

@@ -195,6 +195,13 @@ public interface IMoneyAttentionProvider
     Task<IReadOnlyList<AttentionItem>> GetMoneyAttentionAsync(CancellationToken ct = default);
 }
 
+public interface IEncryptedAttachmentService
+{
+    Task<Guid> EncryptAsync(Stream plaintext, CancellationToken cancellationToken = default);
+    Task DecryptAsync(Guid id, Stream destination, CancellationToken cancellationToken = default);
+    Task VerifyAsync(Guid id, CancellationToken cancellationToken = default);
+}
+
 public interface IReceiptOcrEngine
 {
     ReceiptOcrCapability Capability { get; }

@@ -1,6 +1,6 @@
 namespace NorvoVan.Core;
 
-public sealed record MailboxSetup(
+public sealed partial record MailboxSetup(
     MailProvider Provider,
     MailboxMode Mode,
     string EmailAddress,
@@ -16,7 +16,7 @@ public sealed record MailboxSetup(
     AdminAutomationMode AutomationMode
 );
 
-public sealed record MailboxConfiguration(
+public sealed partial record MailboxConfiguration(
     Guid Id,
     MailProvider Provider,
     MailboxMode Mode,

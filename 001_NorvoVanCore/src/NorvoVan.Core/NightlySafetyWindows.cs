@@ -1,4 +1,4 @@
 namespace NorvoVan.Core;
 public enum EmailDeliveryMode{DirectMailbox,NormalEmail,CopyOnly}
-public sealed record MailboxConfiguration(bool Connected,string? Username,string? PasswordProtection,bool WhatsAppSendPreparedText,bool WhatsAppOpportunisticCapture,bool AutomationUserOptedInDefault);
-public sealed record MailboxSetup(string? EmailAddress,string Username,string Password,string SmtpHost,int SmtpPort,string ImapHost,int ImapPort,bool WhatsAppSendPreparedText);
+public sealed partial record MailboxConfiguration{public string? PasswordProtection{get;init;}public bool WhatsAppSendPreparedText{get;init;}public bool WhatsAppOpportunisticCapture{get;init;}public bool AutomationUserOptedInDefault{get;init;}}
+public sealed partial record MailboxSetup{public string Password{get;init;}="";public string SmtpHost{get;init;}="";public int SmtpPort{get;init;}public string ImapHost{get;init;}="";public int ImapPort{get;init;}public bool WhatsAppSendPreparedText{get;init;}}

@@ -1,20 +1,16 @@
 namespace NorvoVan.Core;
 
-public sealed record CommunicationDraft(
-    CommunicationPurpose Purpose,
-    CommunicationType SuggestedType,
-    CommunicationChannel Channel,
-    ContactMethodKind Method,
-    string Recipient,
-    string MessagePreview,
-    Guid? CustomerId=null,
-    Guid? JobId=null,
-    Guid? QuoteId=null,
-    Guid? InvoiceId=null,
-    Guid? AppointmentId=null,
-    Guid? AccountantPackId=null,
-    Guid? LeadId=null);
-public sealed record PreparedEmail(Guid MessageId,string Recipient,string Subject,string Body,IReadOnlyList<string> AttachmentPaths);
-public sealed record OutgoingMessage(Guid Id,CommunicationPurpose Purpose,CommunicationType Type,CommunicationChannel Channel,EmailDeliveryMode Mode,string Recipient,string Subject,string State,string Rule,DateTimeOffset CreatedUtc,DateTimeOffset? DueUtc,DateTimeOffset? SentUtc,string Preview,bool Approved,bool SuppressedOutsideWindow);
-public sealed record IncomingReply(Guid Id,string Sender,string Subject,string Outcome,string FilePath,DateTimeOffset ReceivedUtc,bool Unmatched);
-public sealed record CommunicationTemplate(Guid Id,string Name,CommunicationType Type,string Subject,string Body,bool Enabled,bool Protected);
+public sealed partial record CommunicationDraft
+{
+    public CommunicationType SuggestedType { get; init; }
+    public ContactMethodKind Method { get; init; }
+    public string Recipient { get; init; } = "";
+    public string MessagePreview { get; init; } = "";
+    public Guid? JobId { get; init; }
+    public Guid? AccountantPackId { get; init; }
+    public Guid? LeadId { get; init; }
+}
+public sealed partial record PreparedEmail{public string Recipient{get;init;}="";public IReadOnlyList<string> AttachmentPaths{get;init;}=[];}
+public sealed partial record OutgoingMessage{public EmailDeliveryMode Mode{get;init;}public string Recipient{get;init;}="";public string Rule{get;init;}="";public string Preview{get;init;}="";public bool Approved{get;init;}public bool SuppressedOutsideWindow{get;init;}}
+public sealed partial record IncomingReply{public string Sender{get;init;}="";public string Outcome{get;init;}="";public string FilePath{get;init;}="";public bool Unmatched{get;init;}}
+public sealed partial record CommunicationTemplate{public bool Protected{get;init;}}

@@ -7,23 +7,21 @@ public enum AttentionCategory
     Information
 }
 
-public sealed record AttentionItem(
-    string Id,
-    string SourceDepartmentId,
-    string Title,
-    string Explanation,
-    string Condition,
-    AttentionCategory Category,
-    string Action,
-    DateTimeOffset Created,
-    bool Escalated,
-    Guid? RelatedCustomerId=null,
-    Guid? RelatedJobId=null,
-    Guid? RelatedAppointmentId=null,
-    Guid? RelatedQuoteId=null,
-    Guid? RelatedInvoiceId=null,
-    Guid? RelatedJobNoteId=null,
-    Guid? RelatedNoteId=null,
-    Guid? RelatedFileId=null,
-    Guid? RelatedApprovalId=null,
-    Guid? RelatedDocumentSeriesId=null);
+public sealed partial record AttentionItem
+{
+    public string Explanation { get; init; } = "";
+    public string Condition { get; init; } = "";
+    public string Action { get; init; } = "";
+    public DateTimeOffset Created { get; init; }
+    public bool Escalated { get; init; }
+    public Guid? RelatedCustomerId { get; init; }
+    public Guid? RelatedJobId { get; init; }
+    public Guid? RelatedAppointmentId { get; init; }
+    public Guid? RelatedQuoteId { get; init; }
+    public Guid? RelatedInvoiceId { get; init; }
+    public Guid? RelatedJobNoteId { get; init; }
+    public Guid? RelatedNoteId { get; init; }
+    public Guid? RelatedFileId { get; init; }
+    public Guid? RelatedApprovalId { get; init; }
+    public Guid? RelatedDocumentSeriesId { get; init; }
+}

@@ -1,6 +1,6 @@
 namespace NorvoVan.Core;
 
-public sealed record CommunicationDraft(
+public sealed partial record CommunicationDraft(
     CommunicationType Type,
     CommunicationPurpose Purpose,
     CommunicationChannel Channel,
@@ -16,7 +16,7 @@ public sealed record CommunicationDraft(
     DateTimeOffset? DueUtc = null,
     IReadOnlyList<Guid>? AttachmentIds = null);
 
-public sealed record OutgoingMessage(
+public sealed partial record OutgoingMessage(
     Guid Id,
     CommunicationType Type,
     CommunicationPurpose Purpose,

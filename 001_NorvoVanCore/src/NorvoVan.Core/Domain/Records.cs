@@ -27,7 +27,7 @@ public sealed record VatSettings(
     bool IsRegistered,
     string? VatNumber);
 
-public sealed record AttentionItem(
+public sealed partial record AttentionItem(
     Guid Id,
     AttentionCategory Category,
     string Title,

@@ -35,9 +35,9 @@ public static partial class UkReceiptInterpreter
         var reference = lines.Select(x => new { Line = x, Clean = ReferenceLabel().Replace(x, string.Empty).Trim(' ', ':', '#', '-') })
             .FirstOrDefault(x => ReferenceLabel().IsMatch(x.Line) && !string.IsNullOrWhiteSpace(x.Clean));
         return new ReceiptSuggestions(
-            Field(supplier, supplier is null ? SuggestedFieldQuality.CouldNotFind : SuggestedFieldQuality.Unclear, supplier),
+            Field(supplier, supplier is null ? SuggestedFieldQuality.NotFound : SuggestedFieldQuality.PleaseCheck, supplier),
             DateField(dates), MoneyField(money), MoneyField(vat),
-            Field(string.IsNullOrWhiteSpace(reference?.Clean) ? null : reference.Clean, string.IsNullOrWhiteSpace(reference?.Clean) ? SuggestedFieldQuality.CouldNotFind : SuggestedFieldQuality.Unclear, reference?.Line));
+            Field(string.IsNullOrWhiteSpace(reference?.Clean) ? null : reference.Clean, string.IsNullOrWhiteSpace(reference?.Clean) ? SuggestedFieldQuality.NotFound : SuggestedFieldQuality.PleaseCheck, reference?.Line));
     }
 
     private static SuggestedReceiptField DateField(List<(string Evidence, DateOnly? Value)> values)
@@ -45,7 +45,7 @@ public static partial class UkReceiptInterpreter
         var distinct = values.Select(x => x.Value).Distinct().ToList();
         return distinct.Count == 1
             ? Field(values[0].Value!.Value.ToString("O"), SuggestedFieldQuality.LooksGood, values[0].Evidence)
-            : Field(null, values.Count == 0 ? SuggestedFieldQuality.CouldNotFind : SuggestedFieldQuality.Unclear, values.Count == 0 ? null : string.Join(" | ", values.Select(x => x.Evidence)));
+            : Field(null, values.Count == 0 ? SuggestedFieldQuality.NotFound : SuggestedFieldQuality.PleaseCheck, values.Count == 0 ? null : string.Join(" | ", values.Select(x => x.Evidence)));
     }
 
     private static SuggestedReceiptField MoneyField(List<(decimal Value, string Evidence)> values)
@@ -53,7 +53,7 @@ public static partial class UkReceiptInterpreter
         var distinct = values.Select(x => x.Value).Distinct().ToList();
         return distinct.Count == 1
             ? Field(values[0].Value.ToString("0.00", CultureInfo.InvariantCulture), SuggestedFieldQuality.LooksGood, values[0].Evidence)
-            : Field(null, values.Count == 0 ? SuggestedFieldQuality.CouldNotFind : SuggestedFieldQuality.Unclear, values.Count == 0 ? null : string.Join(" | ", values.Select(x => x.Evidence)));
+            : Field(null, values.Count == 0 ? SuggestedFieldQuality.NotFound : SuggestedFieldQuality.PleaseCheck, values.Count == 0 ? null : string.Join(" | ", values.Select(x => x.Evidence)));
     }
 
     private static SuggestedReceiptField Field(string? value, SuggestedFieldQuality quality, string? evidence) => new(value, quality, evidence);

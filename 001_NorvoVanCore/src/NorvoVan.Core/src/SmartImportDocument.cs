@@ -26,8 +26,8 @@ public static class SmartCustomerListInterpreter
     private static SmartField Field(string? value, string evidence) =>
         new(string.IsNullOrWhiteSpace(value) ? null : value.Trim(),
             string.IsNullOrWhiteSpace(value)
-                ? SuggestedFieldQuality.NeedsReview
-                : SuggestedFieldQuality.Clear,
+                ? SuggestedFieldQuality.PleaseCheck
+                : SuggestedFieldQuality.LooksGood,
             evidence);
 
     public static SmartImportBatchProposal Interpret(IEnumerable<string> sourceLines)

@@ -99,7 +99,7 @@ public sealed class MainBrain(
                     "safety-compliance"));
             }
 
-            if (status.WorkspaceHealth is WorkspaceHealth.MemoryOnly or WorkspaceHealth.Error)
+            if (status.WorkspaceHealth is WorkspaceHealth.RecoveryRequired or WorkspaceHealth.Corrupt)
             {
                 attention.Add(new AttentionItem(
                     Guid.NewGuid(),
@@ -160,3 +160,13 @@ public sealed class MainBrain(
         return item with { Id = new Guid(hash[..16]), LogicalKey = key, ActionLabel = item.ActionLabel ?? "Review" };
     }
 }
+
+public sealed record DashboardProjection(
+    string Greeting,
+    string BusinessName,
+    IReadOnlyList<AttentionItem> NeedsYou,
+    IReadOnlyList<AttentionItem> OfficeCanHandle,
+    string Summary,
+    TodayScheduleSummary? Today,
+    IReadOnlyList<AttentionItem>? Information,
+    OfficeAutomationLevel AutomationLevel);

@@ -85,9 +85,9 @@ public static class DepartmentCatalog
         values["customers-leads"] = true;
         values["money-records"] = true;
         values["communications"] = true;
-        values["jobs-appointments"] = style is BusinessStyle.Service or BusinessStyle.ServiceAndProducts or
+        values["jobs-appointments"] = style is BusinessStyle.TradeFieldService or BusinessStyle.AppointmentBased or
             BusinessStyle.GeneralService;
-        values["quotes-invoices"] = style is BusinessStyle.Service or BusinessStyle.ProductsAndSales or
+        values["quotes-invoices"] = style is BusinessStyle.TradeFieldService or BusinessStyle.FreelancerConsultant or
             BusinessStyle.GeneralService;
         return values;
     }

@@ -1,7 +1,7 @@
 namespace NorvoVan.Core;
 
 /// <summary>A fully prepared email.</summary>
-public sealed record PreparedEmail(
+public sealed partial record PreparedEmail(
     Guid MessageId,
     string To,
     string Subject,
@@ -36,13 +36,13 @@ public static class MailPresets
             mode,
             email,
             displayName,
-            ImapHost: "imap.hostinger.com",
-            ImapPort: 993,
-            ImapSecurity: TransportSecurity.SslTls,
-            SmtpHost: "smtp.hostinger.com",
-            SmtpPort: 465,
-            SmtpSecurity: TransportSecurity.SslTls,
+            IncomingServer: "imap.hostinger.com",
+            IncomingPort: 993,
+            IncomingSecurity: TransportSecurity.SslTls,
+            OutgoingServer: "smtp.hostinger.com",
+            OutgoingPort: 465,
+            OutgoingSecurity: TransportSecurity.SslTls,
             Username: email,
-            Password: password,
-            AdminAutomation: AdminAutomationMode.AskMe);
+            Secret: password,
+            AutomationMode: AdminAutomationMode.AskMe);
 }
