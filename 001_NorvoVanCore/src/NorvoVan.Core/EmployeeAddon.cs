@@ -24,7 +24,8 @@ public enum AddonCapability
     MoneyRead,
     MainBrainContribute,
     NetworkAccess,
-    BackgroundWork
+    BackgroundWork,
+    Settings
 }
 
 public enum AddonNetworkRequirement

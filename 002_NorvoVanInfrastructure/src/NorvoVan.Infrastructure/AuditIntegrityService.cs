@@ -46,7 +46,7 @@ public sealed class AuditIntegrityService
   }
   public async Task<AuditIntegrityStatus> VerifyAsync(SqliteConnection connection, CancellationToken cancellationToken = default)
   {
-    if (Convert.ToInt64(await ScalarAsync(connection, "SELECT COUNT(*) FROM audit_events WHERE sequence IS NULL", cancellationToken)) > 0) return AuditIntegrityStatus.Outdated;
+    if (Convert.ToInt64(await ScalarAsync(connection, "SELECT COUNT(*) FROM audit_events WHERE sequence IS NULL", cancellationToken)) > 0) return AuditIntegrityStatus.UnverifiedLegacy;
     byte[] key = await GetMacKeyAsync(cancellationToken);
     try
     {
@@ -56,14 +56,14 @@ public sealed class AuditIntegrityService
       await using SqliteDataReader r = await cmd.ExecuteReaderAsync(cancellationToken);
       while (await r.ReadAsync(cancellationToken))
       {
-        long seq = r.GetInt64(1); if (seq != expected++ || r.GetString(6) != previous) return AuditIntegrityStatus.Mismatch;
+        long seq = r.GetInt64(1); if (seq != expected++ || r.GetString(6) != previous) return AuditIntegrityStatus.Broken;
         string mac = Compute(key, r.GetString(0), seq, r.GetString(2), r.GetString(3), r.GetString(4), r.GetString(5), previous);
-        if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(mac), Convert.FromHexString(r.GetString(7)))) return AuditIntegrityStatus.Mismatch;
+        if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(mac), Convert.FromHexString(r.GetString(7)))) return AuditIntegrityStatus.Broken;
         previous = mac;
       }
-      return AuditIntegrityStatus.Verified;
+      return AuditIntegrityStatus.Valid;
     }
-    catch { return AuditIntegrityStatus.Mismatch; }
+    catch { return AuditIntegrityStatus.Broken; }
     finally { CryptographicOperations.ZeroMemory(key); }
   }
   public async Task<(long Sequence,string Previous,string Mac)> CreateMacAsync(SqliteConnection c, SqliteTransaction transaction, string id,string utc,string type,string entity,string metadata,CancellationToken ct)

@@ -91,13 +91,13 @@ public sealed class CustomerImportService
             var duplicate = await customers.FindDuplicateAsync(draft, ct);
             var warnings = new List<string>();
             if (string.IsNullOrWhiteSpace(draft.DisplayName) || draft.DisplayName == "Unnamed record") warnings.Add("Missing name");
-            if (CustomerNormalization.Email(draft.Email).Validation == ValidationState.Invalid) warnings.Add("Invalid email format");
-            if (CustomerNormalization.Phone(draft.Phone).Validation != ValidationState.Verified && !string.IsNullOrWhiteSpace(draft.Phone))
+            if (CustomerNormalization.Email(draft.Email).Validation == ValidationState.InvalidFormat) warnings.Add("Invalid email format");
+            if (CustomerNormalization.Phone(draft.Phone).Validation != ValidationState.ValidFormat && !string.IsNullOrWhiteSpace(draft.Phone))
                 warnings.Add("Unknown phone format");
-            if (CustomerNormalization.Website(draft.Website).Validation == ValidationState.Invalid)
+            if (CustomerNormalization.Website(draft.Website).Validation == ValidationState.InvalidFormat)
                 warnings.Add("Invalid website");
-            if (duplicate.Confidence != DuplicateConfidence.None) warnings.Add(duplicate.Confidence switch { DuplicateConfidence.BlockedExact=>"Exact duplicate", DuplicateConfidence.Likely=>"Likely duplicate", _=>"Possible duplicate"});
-            var decision = duplicate.Confidence == DuplicateConfidence.None ? DuplicateDecision.CreateNew : DuplicateDecision.ReviewLater;
+            if (duplicate.Confidence != DuplicateConfidence.NotDuplicate) warnings.Add(duplicate.Confidence switch { DuplicateConfidence.ExactDuplicate=>"Exact duplicate", DuplicateConfidence.LikelyDuplicate=>"Likely duplicate", _=>"Possible duplicate"});
+            var decision = duplicate.Confidence == DuplicateConfidence.NotDuplicate ? DuplicateDecision.ImportSeparately : DuplicateDecision.NeedsReview;
             result.Add(new ImportReviewRow(row.SourceRow, draft.DisplayName,$"{draft.Email}  {draft.Phone}  {draft.Website}".Trim(),
                 string.Join("; ", warnings), duplicate.Confidence, duplicate.ExistingId == Guid.Empty ? default(Guid?) : duplicate.ExistingId,decision));
         }
@@ -134,16 +134,16 @@ public sealed class CustomerImportService
         foreach (var item in prepared)
         {
             ct.ThrowIfCancellationRequested(); var (ordinal,source,draft,duplicate)=item; var resolution=resolved.GetValueOrDefault(ordinal);
-            var decision=resolution?.Decision ?? (duplicate.Confidence == DuplicateConfidence.None ? DuplicateDecision.CreateNew : DuplicateDecision.ReviewLater);
+            var decision=resolution?.Decision ?? (duplicate.Confidence == DuplicateConfidence.NotDuplicate ? DuplicateDecision.ImportSeparately : DuplicateDecision.NeedsReview);
             var existing=resolution?.ExistingAccountId ?? (duplicate.ExistingId == Guid.Empty ? default(Guid?) : duplicate.ExistingId);
             Guid? accountId=null;
             if(decision==DuplicateDecision.Skip) skipped++;
-            else if(decision==DuplicateDecision.ReviewLater && existing is {} held) { accountId=held; skipped++; review++; }
-            else if(decision==DuplicateDecision.Merge && existing is {} ex) { accountId=ex; merged++; await customers.AddImportedValuesAsync(connection,transaction,ex,draft,batch,ct); }
-            else { var rowReview=decision==DuplicateDecision.ReviewLater || HasWarnings(draft); accountId=await customers.CreateImportedAsync(connection,transaction,draft,batch,ordinal,rowReview,ct); created++; if(rowReview) review++; }
+            else if(decision==DuplicateDecision.NeedsReview && existing is {} held) { accountId=held; skipped++; review++; }
+            else if(decision==DuplicateDecision.MergeIntoExisting && existing is {} ex) { accountId=ex; merged++; await customers.AddImportedValuesAsync(connection,transaction,ex,draft,batch,ct); }
+            else { var rowReview=decision==DuplicateDecision.NeedsReview || HasWarnings(draft); accountId=await customers.CreateImportedAsync(connection,transaction,draft,batch,ordinal,rowReview,ct); created++; if(rowReview) review++; }
             await Exec(connection,transaction,"INSERT INTO import_source_rows VALUES($id,$batch,$row,$json,$decision,$account,$utc)",ct,
                 ("$id",Guid.NewGuid()),("$batch",batch),("$row",ordinal),("$json",JsonSerializer.Serialize(source)),("$decision",decision),("$account",accountId),("$utc",clock.UtcNow.ToString("O")));
-            if (duplicate.Confidence != DuplicateConfidence.None) await Exec(connection,transaction,"INSERT INTO duplicate_candidates VALUES($id,$batch,$row,$existing,$confidence,$reasons,$decision,$utc)",ct,
+            if (duplicate.Confidence != DuplicateConfidence.NotDuplicate) await Exec(connection,transaction,"INSERT INTO duplicate_candidates VALUES($id,$batch,$row,$existing,$confidence,$reasons,$decision,$utc)",ct,
                 ("$id",Guid.NewGuid()),("$batch",batch),("$row",ordinal),("$existing",duplicate.ExistingId),("$confidence",duplicate.Confidence),("$reasons",JsonSerializer.Serialize(duplicate.ReasonCodes)),("$decision",decision),("$utc",clock.UtcNow.ToString("O")));
             if(++done%100==0 || done==rows.Count) progress?.Report((done,rows.Count));
         }
@@ -167,21 +167,21 @@ public sealed class CustomerImportService
     private static CustomerDraft ToDraft(Dictionary<string,string> v)
     {
         var display = v.GetValueOrDefault("DisplayName"); var first=v.GetValueOrDefault("FirstName"); var last=v.GetValueOrDefault("LastName");
-        var kind = string.IsNullOrWhiteSpace(first) && string.IsNullOrWhiteSpace(last) ? AccountKind.Business : AccountKind.Person;
+        var kind = string.IsNullOrWhiteSpace(first) && string.IsNullOrWhiteSpace(last) ? AccountKind.Business : AccountKind.Individual;
         display = string.IsNullOrWhiteSpace(display) ? string.Join(' ', new[] { first, last }.Where(x => !string.IsNullOrWhiteSpace(x))) : display;
         var rel = v.GetValueOrDefault("Relationship")?.Trim().ToLowerInvariant() switch
         {
             "customer" => RelationshipState.Customer,
             "former" or "former customer" => RelationshipState.FormerCustomer,
-            _ => RelationshipState.Lead
+            _ => RelationshipState.Prospect
         };
-        var pipeline = Enum.TryParse<PipelineState>(v.GetValueOrDefault("Pipeline")?.Replace(" ", ""), true, out var p) ? p : PipelineState.Uncontacted;
+        var pipeline = Enum.TryParse<PipelineState>(v.GetValueOrDefault("Pipeline")?.Replace(" ", ""), true, out var p) ? p : PipelineState.New;
         var token=v.GetValueOrDefault("DoNotContact")?.Trim().ToLowerInvariant(); var dnc=token=="yes"||token=="true"||token=="1"||token=="do not contact";
         DateOnly? follow=DateOnly.TryParse(v.GetValueOrDefault("FollowUp"),CultureInfo.InvariantCulture,DateTimeStyles.None,out var d)?d:null;
-        return new CustomerDraft(kind,display??"Unnamed record",null,first,last,v.GetValueOrDefault("Email"),v.GetValueOrDefault("Phone"),v.GetValueOrDefault("Website"),v.GetValueOrDefault("AddressLine1"),v.GetValueOrDefault("AddressLine2"),v.GetValueOrDefault("Town"),v.GetValueOrDefault("County"),v.GetValueOrDefault("Postcode"),v.GetValueOrDefault("Notes"),rel,pipeline,follow,PreferredContactMethod.Unknown,dnc,dnc?"Imported Do Not Contact":null,LegalForm.Unknown,ValueOrigin.Staff);
+        return new CustomerDraft(kind,display??"Unnamed record",null,first,last,v.GetValueOrDefault("Email"),v.GetValueOrDefault("Phone"),v.GetValueOrDefault("Website"),v.GetValueOrDefault("AddressLine1"),v.GetValueOrDefault("AddressLine2"),v.GetValueOrDefault("Town"),v.GetValueOrDefault("County"),v.GetValueOrDefault("Postcode"),v.GetValueOrDefault("Notes"),rel,pipeline,follow,PreferredContactMethod.None,dnc,dnc?"Imported Do Not Contact":null,LegalForm.Unknown,ValueOrigin.UserConfirmed);
     }
 
-    private static bool HasWarnings(CustomerDraft d) => CustomerNormalization.Email(d.Email).Validation==ValidationState.Invalid || CustomerNormalization.Phone(d.Phone).Validation==ValidationState.Invalid || CustomerNormalization.Website(d.Website).Validation==ValidationState.Invalid || CustomerNormalization.Postcode(d.Postcode).Validation==ValidationState.Invalid;
+    private static bool HasWarnings(CustomerDraft d) => CustomerNormalization.Email(d.Email).Validation==ValidationState.InvalidFormat || CustomerNormalization.Phone(d.Phone).Validation==ValidationState.InvalidFormat || CustomerNormalization.Website(d.Website).Validation==ValidationState.InvalidFormat || CustomerNormalization.Postcode(d.Postcode).Validation==ValidationState.InvalidFormat;
 
     private static int DetectHeader(IReadOnlyList<IReadOnlyList<string>> rows)
     {

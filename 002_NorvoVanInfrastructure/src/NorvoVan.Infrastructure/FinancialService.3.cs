@@ -46,25 +46,25 @@ public sealed partial class FinancialService : IFinancialService, IFinancialAtte
         var today = DateOnly.FromDateTime(clock.LocalNow.Date);
         var items = new List<AttentionItem>();
         foreach (var inv in invoices.Where(x => x.Status == InvoiceStatus.Draft).Take(10))
-            items.Add(new AttentionItem(inv.Id, AttentionCategory.Important, "Draft invoice needs review", $"{inv.Customer} · {Money.Of(inv.Total)}", "quotes-invoices", $"invoice-draft:{inv.Id}", inv.Id, "View Invoice", "Draft invoices are never issued automatically."));
+            items.Add(new AttentionItem(inv.Id, AttentionCategory.NeedsYou, "Draft invoice needs review", $"{inv.Customer} · {Money.Of(inv.Total)}", "quotes-invoices", $"invoice-draft:{inv.Id}", inv.Id, "View Invoice", "Draft invoices are never issued automatically."));
         foreach (var inv in invoices.Where(x => x.ScheduleNeedsReview).Take(10))
-            items.Add(new AttentionItem(inv.Id, AttentionCategory.Important, "Payment schedule needs checking", $"{inv.Number} changed after a Credit Note. Please check the remaining expected payments.", "quotes-invoices", $"payment-schedule-review:{inv.Id}", inv.Id, "Check Schedule", "The invoice value changed; Office did not invent new instalment amounts."));
+            items.Add(new AttentionItem(inv.Id, AttentionCategory.NeedsYou, "Payment schedule needs checking", $"{inv.Number} changed after a Credit Note. Please check the remaining expected payments.", "quotes-invoices", $"payment-schedule-review:{inv.Id}", inv.Id, "Check Schedule", "The invoice value changed; Office did not invent new instalment amounts."));
         foreach (var inv in invoices.Where(x => x.NextPaymentDate is { } due && due < today && x.Outstanding > 0).Take(10))
-            items.Add(new AttentionItem(inv.Id, AttentionCategory.Important, "Payment overdue", $"{inv.Customer} · {Money.Of(inv.NextPaymentAmount ?? inv.Outstanding)} was expected on {(inv.NextPaymentDate ?? inv.DueDate):dd/MM/yy}.", "quotes-invoices", $"payment-overdue:{inv.Id}", inv.Id, "View Invoice", "The expected payment date has passed and this amount remains unpaid."));
+            items.Add(new AttentionItem(inv.Id, AttentionCategory.NeedsYou, "Payment overdue", $"{inv.Customer} · {Money.Of(inv.NextPaymentAmount ?? inv.Outstanding)} was expected on {(inv.NextPaymentDate ?? inv.DueDate):dd/MM/yy}.", "quotes-invoices", $"payment-overdue:{inv.Id}", inv.Id, "View Invoice", "The expected payment date has passed and this amount remains unpaid."));
 
         // Customer credit and monthly completed refunds are useful accounting attention.
         await using var c = await db.OpenAsync(ct);
         await using var over = c.CreateCommand();
         over.CommandText = "SELECT m.customer_id,a.display_name,SUM(m.amount_cents) FROM customer_credit_movements m JOIN customer_accounts a ON a.id=m.customer_id GROUP BY m.customer_id HAVING SUM(m.amount_cents)>0 LIMIT 10";
-        await using (var r = await over.ExecuteReaderAsync(ct)) while (await r.ReadAsync(ct)) { var id=Guid.Parse(r.GetString(0)); items.Add(new AttentionItem(id,AttentionCategory.Important,"Customer has credit available",$"{r.GetString(1)} has {Money.Of(M(r.GetInt64(2)))} available as customer credit.","quotes-invoices",$"customer-credit:{id}",id,"View Credit","The customer paid more than required or an issued Credit Note created a surplus."));}
+        await using (var r = await over.ExecuteReaderAsync(ct)) while (await r.ReadAsync(ct)) { var id=Guid.Parse(r.GetString(0)); items.Add(new AttentionItem(id,AttentionCategory.NeedsYou,"Customer has credit available",$"{r.GetString(1)} has {Money.Of(M(r.GetInt64(2)))} available as customer credit.","quotes-invoices",$"customer-credit:{id}",id,"View Credit","The customer paid more than required or an issued Credit Note created a surplus."));}
         var held = M(Convert.ToInt64(await Scalar(c,null,"SELECT COALESCE(SUM(amount_cents),0) FROM customer_credit_movements",ct)??0));
         var monthly = M(Convert.ToInt64(await Scalar(c,null,"SELECT COALESCE(SUM(amount_cents),0) FROM refunds WHERE state='Completed' AND date>=$month",ct,("$month",new DateOnly(today.Year,today.Month,1)))??0));
-        if (held > 0 || monthly > 0) items.Add(new AttentionItem(Guid.Empty,AttentionCategory.Routine,"Customer credits and refunds",$"{Money.Of(held)} customer credit held · {Money.Of(monthly)} refunded this month.","quotes-invoices","finance:credit-refund-summary",null,"View Credits & Refunds"));
+        if (held > 0 || monthly > 0) items.Add(new AttentionItem(Guid.Empty,AttentionCategory.Information,"Customer credits and refunds",$"{Money.Of(held)} customer credit held · {Money.Of(monthly)} refunded this month.","quotes-invoices","finance:credit-refund-summary",null,"View Credits & Refunds"));
 
         var due = invoices.Where(x => x.NextPaymentDate is { } d && d == today.AddDays(1) && x.Outstanding > 0).ToList();
-        if (due.Count > 0) items.Add(new AttentionItem(Guid.Empty, AttentionCategory.Reminder, $"{Money.Of(due.Sum(x => x.NextPaymentAmount ?? 0))} is expected tomorrow", "Office can prepare administrative payment reminders for review. No financial decision is automatic.", "quotes-invoices", "finance:scheduled-payment-reminders", due[0].Id, "Review", "Any reminder still passes Communications consent, relevance, and delivery checks."));
+        if (due.Count > 0) items.Add(new AttentionItem(Guid.Empty, AttentionCategory.OfficeCanHandle, $"{Money.Of(due.Sum(x => x.NextPaymentAmount ?? 0))} is expected tomorrow", "Office can prepare administrative payment reminders for review. No financial decision is automatic.", "quotes-invoices", "finance:scheduled-payment-reminders", due[0].Id, "Review", "Any reminder still passes Communications consent, relevance, and delivery checks."));
         var total = invoices.Sum(x => x.Outstanding);
-        if (total > 0) items.Add(new AttentionItem(Guid.Empty, AttentionCategory.Routine, "Money still owed", $"{Money.Of(total)} is currently outstanding across issued invoices.", "quotes-invoices", "finance:money-owed", null, "View Invoices"));
+        if (total > 0) items.Add(new AttentionItem(Guid.Empty, AttentionCategory.Information, "Money still owed", $"{Money.Of(total)} is currently outstanding across issued invoices.", "quotes-invoices", "finance:money-owed", null, "View Invoices"));
         return items;
     }
 

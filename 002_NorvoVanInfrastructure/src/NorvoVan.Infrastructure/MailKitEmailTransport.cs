@@ -18,7 +18,7 @@ public sealed class MailKitEmailTransport : IEmailTransport {
   }catch(OperationCanceledException) when(accepted){return new(false,false,null,"CONNECTION_LOST_AFTER_SEND_STARTED");}
   catch(Exception ex){return new(false,!accepted,null,ex.GetType().Name.ToUpperInvariant());}
  }
- public async Task<(MailboxSyncCursor Cursor,IReadOnlyList<IncomingEnvelope> Messages)> CheckNewAsync(MailboxConfiguration c,string secret,MailboxSyncCursor cursor,CancellationToken ct=default){
+ public async Task<(MailboxSyncCursor Cursor,IReadOnlyList<IncomingEnvelope> Envelopes)> CheckNewAsync(MailboxConfiguration c,string secret,MailboxSyncCursor cursor,CancellationToken ct=default){
   using var imap=new ImapClient(); await imap.ConnectAsync(c.IncomingServer,c.IncomingPort,Security(c.IncomingSecurity),ct); await imap.AuthenticateAsync(c.Username,secret,ct); await imap.Inbox.OpenAsync(FolderAccess.ReadOnly,ct);
   var uidValidity=imap.Inbox.UidValidity; var from=uidValidity==cursor.UidValidity?cursor.LastUid+1:1; var values=new List<IncomingEnvelope>();
   if(imap.Inbox.Count>0 && from<=uint.MaxValue)

@@ -98,7 +98,7 @@ UPDATE money_records SET state='Reversed',updated_utc=(SELECT updated_utc FROM r
         await Exec(c,t,"DELETE FROM receipt_extraction_fields WHERE receipt_id=$id",ct,("$id",receiptId));
         foreach(var(name,field)in new[]{("Supplier",s.Supplier),("Date",s.Date),("Total",s.Total),("VAT",s.Vat),("Reference",s.Reference)})
             await Exec(c,t,"INSERT INTO receipt_extraction_fields VALUES($field,$receipt,$name,$value,$quality,NULL,1)",ct,("$field",Guid.NewGuid()),("$receipt",receiptId),("$name",name),("$value",field.Value),("$quality",field.Quality));
-        string quality=new[]{s.Supplier,s.Date,s.Total,s.Vat,s.Reference}.Any(x=>x.Quality==SuggestedFieldQuality.Low)
+        string quality=new[]{s.Supplier,s.Date,s.Total,s.Vat,s.Reference}.Any(x=>x.Quality==SuggestedFieldQuality.PleaseCheck)
             ?"Please check OCR suggestions"
             :"OCR suggestions - user confirmation required";
         await Exec(c,t,"UPDATE receipt_documents SET supplier=$supplier,receipt_date=$date,total_cents=$total,vat_cents=$vat,quality=$quality,extraction_version=1,updated_utc=$utc WHERE id=$id AND state='NeedsReview'",ct,
@@ -209,7 +209,7 @@ UPDATE money_records SET state='Reversed',updated_utc=(SELECT updated_utc FROM r
             {
                 var id=Guid.Parse(r.GetString(0));
                 var details=string.Join(" · ",new[]{r.GetString(1),r.IsDBNull(2)?null:DateOnly.Parse(r.GetString(2)).ToString("dd/MM/yy"),r.IsDBNull(3)?null:Money.Of(r.GetInt64(3)/100m).ToString()}.Where(x=>x!=null));
-                items.Add(new(id,AttentionCategory.NeedsAttention,"Receipt needs details",$"{details}. Office couldn't read all the details.","money-records",$"receipt:{id}",id,"Check Receipt","Receipt details must be confirmed by you before they affect Money & Records."));
+                items.Add(new(id,AttentionCategory.NeedsYou,"Receipt needs details",$"{details}. Office couldn't read all the details.","money-records",$"receipt:{id}",id,"Check Receipt","Receipt details must be confirmed by you before they affect Money & Records."));
             }
         }
         using(var q=c.CreateCommand())
@@ -219,13 +219,13 @@ UPDATE money_records SET state='Reversed',updated_utc=(SELECT updated_utc FROM r
             while(await r.ReadAsync(ct))
             {
                 var id=Guid.Parse(r.GetString(0)); var amount=Money.Of(r.GetInt64(3)/100m);
-                items.Add(new(id,AttentionCategory.NeedsAttention,"Bank transaction needs matching",$"{r.GetString(1)} · {DateOnly.Parse(r.GetString(2)):dd/MM/yy} · {amount} {r.GetString(4).ToLowerInvariant()}","money-records",$"bank:{id}",id,"Review Match","Matching prevents the same money being counted twice."));
+                items.Add(new(id,AttentionCategory.NeedsYou,"Bank transaction needs matching",$"{r.GetString(1)} · {DateOnly.Parse(r.GetString(2)):dd/MM/yy} · {amount} {r.GetString(4).ToLowerInvariant()}","money-records",$"bank:{id}",id,"Review Match","Matching prevents the same money being counted twice."));
             }
         }
         var monthStart=new DateOnly(clock.LocalNow.Year,clock.LocalNow.Month,1);var nextMonth=monthStart.AddMonths(1);
         var received=Convert.ToInt64(await Scalar(c,"SELECT COALESCE(SUM(amount_cents),0) FROM money_records WHERE state='Confirmed' AND direction='In' AND date>=$start AND date<$end",ct,("$start",monthStart),("$end",nextMonth))??0);
         var spent=Convert.ToInt64(await Scalar(c,"SELECT COALESCE(SUM(amount_cents),0) FROM money_records WHERE state='Confirmed' AND direction='Out' AND date>=$start AND date<$end",ct,("$start",monthStart),("$end",nextMonth))??0);
-        items.Add(new(Guid.Empty,AttentionCategory.GoodUpdate,"Money this month",$"{Money.Of(received/100m)} received · {Money.Of(spent/100m)} spent","money-records","money:month-summary",null,"View Money","Confirmed records only; items still needing review are excluded."));
+        items.Add(new(Guid.Empty,AttentionCategory.Information,"Money this month",$"{Money.Of(received/100m)} received · {Money.Of(spent/100m)} spent","money-records","money:month-summary",null,"View Money","Confirmed records only; items still needing review are excluded."));
         return items;
     }
 
@@ -290,7 +290,7 @@ UPDATE money_records SET state='Reversed',updated_utc=(SELECT updated_utc FROM r
         bool validDate=DateOnly.TryParse(V(BankOfficeField.Date),CultureInfo.GetCultureInfo("en-GB"),DateTimeStyles.None,out var date);
         decimal? moneyIn=ParseMoney(V(BankOfficeField.MoneyIn)),moneyOut=ParseMoney(V(BankOfficeField.MoneyOut)),signed=ParseMoney(V(BankOfficeField.Amount));
         if(signed is not null){bool positiveIn=convention==SignedAmountConvention.PositiveIsMoneyIn;if((signed>=0)==positiveIn)moneyIn=Math.Abs(signed.Value);else moneyOut=Math.Abs(signed.Value);}
-        string type=V(BankOfficeField.Type);
+        string type=V(BankOfficeField.Direction);
         if(signed is not null&&!string.IsNullOrWhiteSpace(type)){bool debit=type.Contains("debit",StringComparison.OrdinalIgnoreCase)||type.Equals("D",StringComparison.OrdinalIgnoreCase);moneyIn=debit?null:Math.Abs(signed.Value);moneyOut=debit?Math.Abs(signed.Value):null;}
         string status=validDate&&!string.IsNullOrWhiteSpace(description)&&(moneyIn>0)^(moneyOut>0)?"Ready":"Needs Review";
         return new(row,validDate?date:null,description,moneyIn,moneyOut,string.IsNullOrWhiteSpace(reference)?null:reference,status);
@@ -403,7 +403,7 @@ UPDATE money_records SET state='Reversed',updated_utc=(SELECT updated_utc FROM r
         string json=JsonSerializer.Serialize(metadata);
         string entityText=entity.ToString();
         var integrity=await phase6Audit.CreateMacAsync(c,t,id,utc,type,entityText,json,ct);
-        await Exec(c,t,"INSERT INTO audit_events(id,occurred_utc,event_type,entity_reference,safe_metadata,sequence,integrity_version,previous_mac,event_mac) VALUES($id,$utc,$type,$entity,$json,$sequence,1,$previous,$mac)",ct,("$id",id),("$utc",utc),("$type",type),("$entity",entityText),("$json",json),("$sequence",integrity.Sequence),("$previous",integrity.PreviousMac),("$mac",integrity.EventMac));
+        await Exec(c,t,"INSERT INTO audit_events(id,occurred_utc,event_type,entity_reference,safe_metadata,sequence,integrity_version,previous_mac,event_mac) VALUES($id,$utc,$type,$entity,$json,$sequence,1,$previous,$mac)",ct,("$id",id),("$utc",utc),("$type",type),("$entity",entityText),("$json",json),("$sequence",integrity.Sequence),("$previous",integrity.Previous),("$mac",integrity.Mac));
     }
     async Task AuditStandalone(string type,Guid entity,object metadata,CancellationToken ct)
     {using var c=await db.OpenAsync(ct);using var t=(Microsoft.Data.Sqlite.SqliteTransaction)await c.BeginTransactionAsync(ct);await Audit(c,t,type,entity,metadata,ct);await t.CommitAsync(ct);}

@@ -29,9 +29,9 @@ public sealed class SmartImportService(
                 throw new InvalidOperationException($"Choose an existing customer for row {row.SourceRow}.");
             if (row.Action == SmartCustomerBatchAction.CreateNew && string.IsNullOrWhiteSpace(row.Name) && string.IsNullOrWhiteSpace(row.BusinessName))
                 throw new InvalidOperationException($"Enter a name for row {row.SourceRow}.");
-            if (CustomerNormalization.Email(row.Email).Validation == ValidationState.Invalid ||
-                (!string.IsNullOrWhiteSpace(row.Phone) && CustomerNormalization.Phone(row.Phone).Validation == ValidationState.Invalid) ||
-                (!string.IsNullOrWhiteSpace(row.Postcode) && CustomerNormalization.Postcode(row.Postcode).Validation == ValidationState.Invalid))
+            if (CustomerNormalization.Email(row.Email).Validation == ValidationState.InvalidFormat ||
+                (!string.IsNullOrWhiteSpace(row.Phone) && CustomerNormalization.Phone(row.Phone).Validation == ValidationState.InvalidFormat) ||
+                (!string.IsNullOrWhiteSpace(row.Postcode) && CustomerNormalization.Postcode(row.Postcode).Validation == ValidationState.InvalidFormat))
                 throw new InvalidOperationException($"Check the contact details in row {row.SourceRow}.");
         }
         var newRows = active.Where(x => x.Action == SmartCustomerBatchAction.CreateNew).ToList();
@@ -73,9 +73,9 @@ public sealed class SmartImportService(
                 else
                 {
                     id = await customers.CreateImportedAsync(c, t, new CustomerDraft(
-                        string.IsNullOrWhiteSpace(row.BusinessName) ? AccountKind.Person : AccountKind.Organisation,
+                        string.IsNullOrWhiteSpace(row.BusinessName) ? AccountKind.Individual : AccountKind.Business,
                         (row.BusinessName ?? row.Name).Trim(), row.BusinessName,
-                        Email: row.Email, Phone: row.Phone, Address: row.Address, Postcode: row.Postcode),
+                        Email: row.Email, Phone: row.Phone, AddressLine1: row.Address, Postcode: row.Postcode),
                         batch, row.SourceRow, false, ct);
                     created++;
                 }

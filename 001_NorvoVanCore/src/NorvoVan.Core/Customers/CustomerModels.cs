@@ -11,7 +11,7 @@ public sealed record CustomerDetail(Guid Id, AccountKind Kind, string DisplayNam
 
 public sealed record DuplicateMatch(Guid ExistingId, DuplicateConfidence Confidence, IReadOnlyList<string> ReasonCodes);
 
-public sealed record CustomerDraft(AccountKind Kind, string DisplayName, string? LegalName, string? ContactFirstName, string? ContactLastName, string? Email, string? Phone = null, string? Website = null,
+public sealed record CustomerDraft(AccountKind Kind, string DisplayName, string? LegalName, string? ContactFirstName = null, string? ContactLastName = null, string? Email = null, string? Phone = null, string? Website = null,
     string? AddressLine1 = null, string? AddressLine2 = null, string? Town = null, string? County = null, string? Postcode = null, string? Notes = null,
     RelationshipState Relationship = RelationshipState.Prospect, PipelineState Pipeline = PipelineState.New, DateOnly? FollowUpOn = null, PreferredContactMethod PreferredContact = PreferredContactMethod.None,
     bool DoNotContact = false, string? SuppressionReason = null, LegalForm LegalForm = LegalForm.Unknown, ValueOrigin LegalFormOrigin = ValueOrigin.UserConfirmed);

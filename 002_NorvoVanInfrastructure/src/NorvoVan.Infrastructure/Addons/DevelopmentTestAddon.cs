@@ -10,8 +10,8 @@ public sealed class DevelopmentTestAddon : IFirstPartyAddon
     public const string Entitlement = "development.test";
     public FirstPartyAddonManifest Manifest { get; } = new(Id, "Development Test Add-on",
         "Harmless local records proving the optional add-on framework.", new Version(1, 0, 0), new Version(1, 0, 0), null,
-        new HashSet<AddonCapability> { AddonCapability.LocalWorker, AddonCapability.Settings },
-        AddonNetworkRequirement.None, Array.Empty<string>(),
+        new HashSet<AddonCapability> { AddonCapability.BackgroundWork, AddonCapability.Settings, AddonCapability.MainBrainContribute },
+        AddonNetworkRequirement.NoNetwork, Array.Empty<string>(),
         new[] { new AddonNavigationEntry("development-test", "Test Add-on", "Development-only framework proof") },
         new[] { new AddonSettingsEntry("development-toggle", "Development toggle", "Harmless test setting") }, true, Entitlement);
     public IReadOnlyList<IAddonSchemaMigration> Migrations { get; } = new[] { new DevelopmentMigration() };
@@ -19,7 +19,7 @@ public sealed class DevelopmentTestAddon : IFirstPartyAddon
 
     public Task<IReadOnlyList<AttentionItem>> GetAttentionAsync(CancellationToken ct)
         => Task.FromResult<IReadOnlyList<AttentionItem>>(new[] { new AttentionItem(
-            Guid.Empty, AttentionCategory.Updates, "Development Test Add-on is on",
+            Guid.Empty, AttentionCategory.Information, "Development Test Add-on is on",
             "Its local worker is idle and requires no network.", Id, "addon:development-test", null,
             "Open Test Add-on") });
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using NorvoVan.Core;
-using NorvoVan.Core.Interfaces;
 
 namespace NorvoVan.Infrastructure;
 
@@ -35,6 +34,24 @@ public sealed record SmartImportDecision(
     decimal? Total,
     IReadOnlyList<DocumentLine> Lines,
     SmartImportProposal? OriginalProposal = null);
+
+/// <summary>What the operator chose for one row of a customer list.</summary>
+public enum SmartCustomerBatchAction { CreateNew, UseExisting, Skip }
+
+/// <summary>Operator-approved row of a customer list.</summary>
+public sealed record SmartCustomerBatchDecision(
+    int SourceRow,
+    SmartCustomerBatchAction Action,
+    Guid? ExistingCustomerId,
+    string? Name,
+    string? BusinessName,
+    string? Email,
+    string? Phone,
+    string? Address,
+    string? Postcode);
+
+/// <summary>Result of committing one customer list.</summary>
+public sealed record SmartImportBatchOutcome(int Created, int Linked, int Skipped, Guid SourceAttachmentId);
 
 /// <summary>Result of committing one import.</summary>
 public sealed record SmartImportOutcome(Guid CustomerId, Guid? InvoiceId, Guid SourceAttachmentId, Guid? QuoteId = null);

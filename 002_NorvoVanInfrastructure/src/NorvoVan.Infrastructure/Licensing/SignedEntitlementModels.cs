@@ -76,8 +76,8 @@ public sealed class SignedLicenceService:ILicenceService,IAddonEntitlementProvid
   try
   {
    var p=await Load(ct);
-   return p is not null && p.Standing==LicenceStanding.Active &&
-    p.Products.Any(x=>x.ProductId==entitlementKey && x.Ownership!=ProductOwnership.Unknown &&
+   return p is not null && p.Standing==LicenceStanding.Valid &&
+    p.Products.Any(x=>x.ProductId==entitlementKey && x.Ownership!=ProductOwnership.None &&
      (x.Ownership==ProductOwnership.Perpetual || (x.EntitledUntil is {} until && until>=DateOnly.FromDateTime(Clock.UtcNow.Date))));
   }catch(CryptographicException){return false;}
  }
@@ -86,7 +86,7 @@ public sealed class SignedLicenceService:ILicenceService,IAddonEntitlementProvid
  {
   var p=await Load(ct);
   if(p is null || !await OwnsCoreAsync(ct))return false;
-  if(kind==ReleaseKind.Security)return true;
+  if(kind==ReleaseKind.CriticalSecurity)return true;
   return p.UpdatesMode==UpdateCoverageMode.Lifetime || p.FeatureUpdatesUntil is {} until && until>=releaseDate;
  }
  public async Task<LicenceView> GetViewAsync(CancellationToken ct=default)
@@ -95,10 +95,10 @@ public sealed class SignedLicenceService:ILicenceService,IAddonEntitlementProvid
   {
    var p=await Load(ct);
    if(p is null)return new("Not activated","","Not owned","Not available",new Dictionary<string,string>(),false,false,"Enter a licence key to activate Office.");
-   var owned=p.Products.ToDictionary(x=>x.ProductId,x=>x.Ownership==ProductOwnership.Unknown?"Not owned":"Owned");
+   var owned=p.Products.ToDictionary(x=>x.ProductId,x=>x.Ownership==ProductOwnership.None?"Not owned":"Owned");
    string updates=p.UpdatesMode==UpdateCoverageMode.Lifetime?"Lifetime updates":p.FeatureUpdatesUntil is {} u?$"Updates included until {u:dd MMMM yyyy}":"Optional updates plan not currently active. Your installed version will continue working.";
-   string state=p.Standing==LicenceStanding.Active?"Activated":"Licence needs attention";
-   return new(state,await Secrets.RetrieveAsync(Masked,ct)??"••••",owned.GetValueOrDefault("weltalia.office.core","Not owned"),updates,owned.Where(x=>x.Key!="weltalia.office.core").ToDictionary(),true,true,p.Standing==LicenceStanding.Active?"Your installed version continues working offline.":"Office couldn't verify this licence information. Your data and exports remain safe.");
+   string state=p.Standing==LicenceStanding.Valid?"Activated":"Licence needs attention";
+   return new(state,await Secrets.RetrieveAsync(Masked,ct)??"••••",owned.GetValueOrDefault("weltalia.office.core","Not owned"),updates,owned.Where(x=>x.Key!="weltalia.office.core").ToDictionary(),true,true,p.Standing==LicenceStanding.Valid?"Your installed version continues working offline.":"Office couldn't verify this licence information. Your data and exports remain safe.");
   }catch(CryptographicException){return new("Licence needs attention","••••","Data access remains available","Unknown",new Dictionary<string,string>(),true,false,"Office couldn't verify this licence information. Try Licence Refresh or enter the licence key again.");}
  }
  private async Task<SignedEntitlementPayload?> Load(CancellationToken ct){if(!File.Exists(CachePath))return null;var doc=JsonSerializer.Deserialize<SignedEntitlementDocument>(await File.ReadAllTextAsync(CachePath,ct))??throw new CryptographicException();return Verifier.Verify(doc);}

@@ -5,6 +5,7 @@ using NorvoVan.Core;
 namespace NorvoVan.Infrastructure;
 public sealed partial class FinancialService:NorvoVan.Core.IFinancialService,NorvoVan.Core.IFinancialAttentionProvider
 {EncryptedDatabaseEngine db;IEncryptedAttachmentService atts;IClock clock;IWorkspaceKeyProvider keys;
+EncryptedDatabaseEngine aep=>db;IClock aer=>clock;IEncryptedAttachmentService aeq=>atts;IEncryptedAttachmentService attachment=>atts;
 public FinancialService(EncryptedDatabaseEngine db,IEncryptedAttachmentService attachments,IClock clock,IWorkspaceKeyProvider? keys=null){this.db=db;atts=attachments;this.clock=clock;this.keys=keys!;}
 static long C(decimal value)=>(long)decimal.Round(value*100m,0,MidpointRounding.AwayFromZero);static decimal M(long cents)=>cents/100m;
 public async Task<DocumentSettings> GetSettingsAsync(CancellationToken ct=default)

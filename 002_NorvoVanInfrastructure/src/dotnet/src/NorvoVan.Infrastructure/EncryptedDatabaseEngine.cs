@@ -85,7 +85,7 @@ public sealed class EncryptedDatabaseEngine
             return string.Equals((string?)result,"ok",StringComparison.OrdinalIgnoreCase)?WorkspaceHealth.Healthy:WorkspaceHealth.Corrupt;
         }
         catch(OperationCanceledException) { throw; }
-        catch { return WorkspaceHealth.Locked; }
+        catch { return WorkspaceHealth.RecoveryRequired; }
     }
     public static string BuildConnectionString(string path, ReadOnlySpan<byte> key)
     {
