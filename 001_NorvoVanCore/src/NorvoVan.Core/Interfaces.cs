@@ -92,7 +92,7 @@ public interface IFinancialService
     Task MarkQuoteSentAsync(Guid id, CancellationToken ct = default);
     Task SetQuoteFollowUpAsync(Guid id, DateOnly? date, CancellationToken ct = default);
     Task<Guid> CreateQuoteRevisionAsync(Guid id, CancellationToken ct = default);
-    Task RecordQuoteDecisionAsync(Guid id, bool accepted, AcceptanceSource source, string note, CancellationToken ct = default);
+    Task RecordQuoteDecisionAsync(Guid id, bool accepted, AcceptanceSource source, string note = "", CancellationToken ct = default);
     Task<Guid> CreateJobFromAcceptedQuoteAsync(Guid id, CancellationToken ct = default);
     Task<IReadOnlyList<QuoteSummary>> QueryQuotesAsync(string? search = null, int limit = 100, CancellationToken ct = default);
 
@@ -105,7 +105,7 @@ public interface IFinancialService
     Task MarkInvoiceSentAsync(Guid id, CancellationToken ct = default);
     Task<IReadOnlyList<InvoiceSummary>> QueryInvoicesAsync(string? search = null, int limit = 100, CancellationToken ct = default);
 
-    Task<Guid> RecordPaymentAsync(Guid invoiceId, decimal amount, DateOnly date, PaymentMethod method, string reference, string note, CancellationToken ct = default);
+    Task<Guid> RecordPaymentAsync(Guid invoiceId, decimal amount, DateOnly date, PaymentMethod method, string reference = "", string note = "", CancellationToken ct = default);
     Task<Guid> ReversePaymentAsync(Guid paymentId, string reason, CancellationToken ct = default);
     Task<IReadOnlyList<PaymentRecord>> GetPaymentsAsync(Guid invoiceId, CancellationToken ct = default);
 

@@ -105,6 +105,79 @@ public sealed class SmartImportService(
         }
     }
 
+    /// <summary>
+    /// Commits one reviewed document: the customer is linked or created with the source kept encrypted; a quote
+    /// becomes an editable draft quote and an invoice a draft invoice carrying its original number as reference.
+    /// </summary>
+    public async Task<SmartImportOutcome> CommitAsync(SmartImportDecision decision, CancellationToken ct = default)
+    {
+        var name = (decision.BusinessName ?? decision.CustomerName)?.Trim();
+        if (decision.ExistingCustomerId is null && string.IsNullOrWhiteSpace(name))
+            throw new InvalidOperationException("Enter a customer name or choose an existing customer.");
+        if (CustomerNormalization.Email(decision.Email).Validation == ValidationState.InvalidFormat ||
+            (!string.IsNullOrWhiteSpace(decision.Phone) && CustomerNormalization.Phone(decision.Phone).Validation == ValidationState.InvalidFormat) ||
+            (!string.IsNullOrWhiteSpace(decision.Postcode) && CustomerNormalization.Postcode(decision.Postcode).Validation == ValidationState.InvalidFormat))
+            throw new InvalidOperationException("Check the customer's contact details.");
+        var document = decision.Kind is SmartDocumentKind.Quote or SmartDocumentKind.Invoice;
+        if (document) DocumentCalculator.Calculate(decision.Lines.Count > 0 ? decision.Lines : throw new InvalidOperationException("Enter the document's lines before importing it."), false);
+        var hash = await HashFile(decision.SourcePath, ct);
+        if (!hash.Equals(decision.SourceHash, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("The source file changed during review. Analyse it again.");
+        Guid attachment;
+        await using (var source = File.OpenRead(decision.SourcePath)) attachment = await attachments.EncryptAsync(source, ct);
+        var documentId = Guid.NewGuid();
+        Guid customer;
+        try
+        {
+            await using var c = await db.OpenAsync(ct);
+            await using var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct);
+            if (Convert.ToInt64(await Scalar(c, t, "SELECT COUNT(*) FROM smart_import_documents WHERE source_sha256=$hash", ct, ("$hash", hash))) != 0)
+                throw new InvalidOperationException("This source document was already imported.");
+            var now = clock.UtcNow.ToString("O");
+            var batch = Guid.NewGuid();
+            await Exec(c, t,
+                "INSERT INTO import_batches(id,source_label,source_type,started_utc,completed_utc,status,rows_read,records_created,source_sha256) VALUES($id,$label,'SmartImport',$utc,$utc,'Completed',1,$created,$hash)",
+                ct, ("$id", batch), ("$label", Path.GetFileName(decision.SourcePath)), ("$utc", now), ("$created", decision.ExistingCustomerId is null ? 1 : 0), ("$hash", hash));
+            if (decision.ExistingCustomerId is { } existing)
+            {
+                if (Convert.ToInt64(await Scalar(c, t, "SELECT COUNT(*) FROM customer_accounts WHERE id=$id AND is_archived=0", ct, ("$id", existing))) == 0)
+                    throw new InvalidOperationException("The selected customer is no longer available.");
+                customer = existing;
+            }
+            else
+                customer = await customers.CreateImportedAsync(c, t, new CustomerDraft(
+                    string.IsNullOrWhiteSpace(decision.BusinessName) ? AccountKind.Individual : AccountKind.Business,
+                    name!, decision.BusinessName,
+                    Email: decision.Email, Phone: decision.Phone, AddressLine1: decision.Address, Postcode: decision.Postcode),
+                    batch, 1, false, ct);
+            var review = System.Text.Json.JsonSerializer.Serialize(new { Reviewed = true, Kind = decision.Kind.ToString(), decision.InvoiceNumber, decision.InvoiceDate, decision.DueDate, decision.Subtotal, decision.Vat, decision.Total });
+            await Exec(c, t, "INSERT INTO smart_import_documents VALUES($id,$hash,$file,$attachment,$utc,$kind,$customer,NULL,$review)",
+                ct, ("$id", documentId), ("$hash", hash), ("$file", Path.GetFileName(decision.SourcePath)), ("$attachment", attachment),
+                ("$utc", now), ("$kind", decision.Kind), ("$customer", customer), ("$review", review));
+            await customers.AuditImportAsync(c, t, "SMART_IMPORT_CONFIRMED", batch, new { Kind = decision.Kind.ToString(), Linked = decision.ExistingCustomerId is not null }, ct);
+            await t.CommitAsync(ct);
+        }
+        catch
+        {
+            var path = Path.Combine(paths.AttachmentsDirectory, attachment.ToString("N") + ".sloa");
+            if (File.Exists(path)) File.Delete(path);
+            throw;
+        }
+        if (!document) return new SmartImportOutcome(customer, null, attachment);
+        var date = decision.InvoiceDate ?? DateOnly.FromDateTime(clock.LocalNow.Date);
+        var note = $"Imported from {Path.GetFileName(decision.SourcePath)}" + (decision.InvoiceNumber is null ? "." : $", original number {decision.InvoiceNumber}.");
+        if (decision.Kind == SmartDocumentKind.Quote)
+            return new SmartImportOutcome(customer, null, attachment, await finances.CreateQuoteAsync(new QuoteDraft(customer, null, "Imported quote " + (decision.InvoiceNumber ?? ""), date, decision.DueDate ?? date.AddDays(30), decision.Lines, note), ct));
+        var invoice = await finances.CreateInvoiceAsync(new InvoiceDraft(customer, null, null, date, date, decision.DueDate ?? date.AddDays(30), decision.Lines, decision.InvoiceNumber, note), ct);
+        await using (var c = await db.OpenAsync(ct))
+        await using (var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct))
+        {
+            await Exec(c, t, "UPDATE smart_import_documents SET invoice_id=$invoice WHERE id=$id", ct, ("$invoice", invoice), ("$id", documentId));
+            await t.CommitAsync(ct);
+        }
+        return new SmartImportOutcome(customer, invoice, attachment);
+    }
+
     /// <summary>Returns a present, bounded comparison. Nothing is written or automatically merged.</summary>
     public async Task<SmartImportReview> ReviewAsync(string path, SmartImportProposal proposal, CancellationToken ct = default)
     {

@@ -19,7 +19,7 @@ public sealed class BankImportWizardViewModel : ViewModelBase
     private readonly Action close;
     private int step = 1, headerRow = 1, detectedHeader, progress;
     private string fileName = "No file selected.", message = "Choose a CSV downloaded from your bank.", account = "Current account", result = "";
-    private BankImportInspection? inspection; private BankImportPreview? preview; private SignedAmountConvention convention = SignedAmountConvention.NegativeOut;
+    private BankImportInspection? inspection; private BankImportPreview? preview; private SignedAmountConvention convention = SignedAmountConvention.PositiveIsMoneyIn;
     private CancellationTokenSource? cancellation;
     public BankImportWizardViewModel(IMoneyService service, Action completed, Action close) { this.service = service; this.completed = completed; this.close = close; SourceRows = []; Mappings = []; PreviewRows = []; }
     public int Step { get => step; set { if (Set(ref step, value)) { Changed(nameof(StepTitle)); NotifySteps(); } } }

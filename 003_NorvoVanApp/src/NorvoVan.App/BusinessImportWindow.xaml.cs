@@ -11,7 +11,7 @@ public partial class BusinessImportWindow : Window
 }
 public sealed class BusinessImportViewModel : ViewModelBase
 {
-    private readonly BusinessImportService service; private readonly Action close; private BusinessImportType type = BusinessImportType.Customer;
+    private readonly BusinessImportService service; private readonly Action close; private BusinessImportType type = BusinessImportType.Customers;
     private string path = "", fileName = "No CSV selected", status = "Choose a record type and CSV file.", headerSummary = "";
     private int progress; private bool createMissingCustomers = true; private CancellationTokenSource? cancellation; private BusinessImportPreview? preview;
     public BusinessImportViewModel(BusinessImportService service, Action close) { this.service = service; this.close = close; Rows = []; }

@@ -6,6 +6,7 @@ using NorvoVan.Infrastructure;
 using System.Windows;
 using System.Windows.Input;
 using IOPath=System.IO.Path;
+using ImportPreview=NorvoVan.Infrastructure.ImportPreview;
 namespace NorvoVan.App;
 public sealed class ImportWizardViewModel : ViewModelBase
 {
@@ -30,7 +31,7 @@ public sealed class ImportWizardViewModel : ViewModelBase
         else if(Step==6)Step=7;NotifySteps();}
     private async Task BuildPreview(){if(_workbook is null)return;Busy=true;try{_preview=await Task.Run(()=>_imports.PreviewAsync(_workbook.SourcePath,SelectedSheet,Math.Max(0,HeaderRow-1)));var suggestions=_imports.SuggestMappings(_preview).ToDictionary(x=>x.ColumnKey);Mappings.Clear();foreach(var c in _preview.Columns){var first=_preview.Rows.FirstOrDefault();Mappings.Add(new MappingRowViewModel(c,suggestions.GetValueOrDefault(c.Key)?.TargetField,first is not null&&c.Ordinal<first.Values.Count?first.Values[c.Ordinal]:""));}Message=$"Office thinks row {_preview.HeaderRow+1} contains your headings. Preview contains {_preview.Rows.Count} non-blank row(s).";}finally{Busy=false;}}
     private IReadOnlyList<ImportMapping> CurrentMappings()=>Mappings.Select(x=>new ImportMapping(x.ColumnKey,x.TargetField=="Ignore"?null:x.TargetField)).ToList();
-    private async Task BuildReview(){if(_preview is null)return;Busy=true;try{var rows=await Task.Run(()=>_imports.ReviewAsync(_preview,CurrentMappings()));ReviewRows.Clear();foreach(var r in rows)ReviewRows.Add(new ReviewRowViewModel(r));Message=$"{rows.Count} reviewed: {rows.Count(x=>string.IsNullOrWhiteSpace(x.Warning))} ready, {rows.Count(x=>!string.IsNullOrWhiteSpace(x.Warning))} warning(s), {rows.Count(x=>x.DuplicateConfidence!=DuplicateConfidence.Low)} duplicate(s).";}finally{Busy=false;}}
+    private async Task BuildReview(){if(_preview is null)return;Busy=true;try{var rows=await Task.Run(()=>_imports.ReviewAsync(_preview,CurrentMappings()));ReviewRows.Clear();foreach(var r in rows)ReviewRows.Add(new ReviewRowViewModel(r));Message=$"{rows.Count} reviewed: {rows.Count(x=>string.IsNullOrWhiteSpace(x.Warning))} ready, {rows.Count(x=>!string.IsNullOrWhiteSpace(x.Warning))} warning(s), {rows.Count(x=>x.DuplicateConfidence!=DuplicateConfidence.NotDuplicate)} duplicate(s).";}finally{Busy=false;}}
     private async Task Commit(){if(_preview is null)return;Busy=true;Progress=0;_cancel=new();try{var decisions=ReviewRows.Select(x=>new ImportDecision(x.SourceRow,x.Decision,x.ExistingId)).ToList();Message="Importing customers… You can cancel safely before the transaction completes.";var reporter=new Progress<(int Done,int Total)>(p=>{Progress=p.Total==0?0:(int)(p.Done*100d/p.Total);Message=$"Importing customers… {p.Done:N0} of {p.Total:N0}";});var r=await Task.Run(()=>_imports.CommitAsync(_preview,CurrentMappings(),decisions,_cancel.Token,reporter));Progress=100;Result=$"Import complete — {r.Read} processed, {r.Created} new, {r.Merged} merged, {r.Skipped} skipped, {r.NeedsReview} need review.";Message=Result;}catch(OperationCanceledException){Progress=0;Message="Import cancelled. No partial customer records were committed.";}catch(Exception x){Progress=0;Message="Import stopped safely: "+x.Message;}finally{Busy=false;}}
     private void NotifySteps(){foreach(var p in new[]{nameof(Step1),nameof(Step2),nameof(Step3),nameof(Step4),nameof(Step5),nameof(Step6),nameof(Step7)})Changed(p);}
 }

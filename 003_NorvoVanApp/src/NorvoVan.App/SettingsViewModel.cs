@@ -50,7 +50,7 @@ public sealed class SettingsViewModel : ViewModelBase
     private string _releaseNotes = "";
     private bool _canInstallUpdate;
     private int _updateProgress;
-    private OfficeAutomationLevel automationLevel = OfficeAutomationLevel.Suggest;
+    private OfficeAutomationLevel automationLevel = OfficeAutomationLevel.ShowMe;
     private int quoteSegment;
     private int invoiceSegment;
     private int creditSegment;
@@ -362,7 +362,7 @@ public sealed class SettingsViewModel : ViewModelBase
     private async Task RefreshSecurityAsync()
     {
         var status = await _security.GetStatusAsync();
-        WorkspaceProtection = status.WorkspaceHealth == WorkspaceHealth.Protected ? "Protected" : $"Problem — {status.WorkspaceHealth}";
+        WorkspaceProtection = status.WorkspaceHealth == WorkspaceHealth.Healthy ? "Protected" : $"Problem — {status.WorkspaceHealth}";
         RecoveryStatus = status.RecoveryKeySaved ? "Saved" : "Needs attention";
         RecoveryConfirmed = status.RecoveryKeySaved;
         BackupDestination = status.BackupDestination ?? "";

@@ -239,7 +239,7 @@ public sealed class DashboardViewModel
     {
         Greeting = projection.Greeting;
         BusinessName = projection.BusinessName;
-        var automationLabel = projection.AutomationLevel switch { OfficeAutomationLevel.RecordOnly => "Show me", OfficeAutomationLevel.AskFirst => "Ask me first", _ => "Handle routine admin" };
+        var automationLabel = projection.AutomationLevel switch { OfficeAutomationLevel.ShowMe => "Show me", OfficeAutomationLevel.AskMeFirst => "Ask me first", _ => "Handle routine admin" };
         Automation = $"Office automation: {automationLabel}";
         NeedsYou = new (projection.NeedsYou.Select(x => new AttentionCardViewModel(x, open, snooze, projection.AutomationLevel)));
         OfficeCanHandle = new (projection.OfficeCanHandle.Select(x => new AttentionCardViewModel(x, open, snooze, projection.AutomationLevel)));

@@ -17,7 +17,7 @@ public partial class SmartImportWindow : Window
   private readonly Queue<string> pending = new();
   private bool busy;
   private readonly List<BatchRow> batchRows = [];
-  private sealed record MatchChoice(Guid? Id,string Label,SmartCustomerBatchAction Action=SmartCustomerBatchAction.Create);
+  private sealed record MatchChoice(Guid? Id,string Label,SmartCustomerBatchAction Action=SmartCustomerBatchAction.CreateNew);
   private sealed class BatchRow
   {
     public BatchRow(SmartCustomerRecordProposal proposal)
@@ -121,9 +121,9 @@ Warning.Text=""
         foreach(var record in read.Batch.Customers)
         {
           var row=new BatchRow(record);
-          row.Choices.Add(new(null,"Create new customer",SmartCustomerBatchAction.Create));
+          row.Choices.Add(new(null,"Create new customer",SmartCustomerBatchAction.CreateNew));
           row.Choices.Add(new(null,"Skip this row",SmartCustomerBatchAction.Skip));
-          var sourceField=new SmartField(null,SuggestedFieldQuality.Missing,null);
+          var sourceField=new SmartField(null,SuggestedFieldQuality.NotFound,null);
           var candidateProposal=new SmartImportProposal(
             SmartDocumentKind.Customer,
             record.Name,
@@ -144,7 +144,7 @@ Warning.Text=""
           var rowReview=await imports.ReviewAsync(source,candidateProposal);
           foreach(var candidate in rowReview.Customers)
           {
-            row.Choices.Add(new(candidate.Id,$"Use existing: {candidate.Name} — {candidate.Reason}",SmartCustomerBatchAction.LinkExisting));
+            row.Choices.Add(new(candidate.Id,$"Use existing: {candidate.Name} — {candidate.Reason}",SmartCustomerBatchAction.UseExisting));
           }
           row.Choice=rowReview.Customers.Count==0?row.Choices[0]:null;
           batchRows.Add(row);
@@ -207,11 +207,11 @@ Warning.Text=""
   private static void Put(TextBox box,SmartField field)
   {
     box.Text=field.Value??"";
-    box.ToolTip=field.Evidence??(field.Quality==SuggestedFieldQuality.Missing?"Not found in document":"Check against the source document");
+    box.ToolTip=field.Evidence??(field.Quality==SuggestedFieldQuality.NotFound?"Not found in document":"Check against the source document");
     box.Background=field.Quality switch
     {
-      SuggestedFieldQuality.Confident=>Brushes.Honeydew,
-      SuggestedFieldQuality.Missing=>Brushes.MistyRose,
+      SuggestedFieldQuality.LooksGood=>Brushes.Honeydew,
+      SuggestedFieldQuality.NotFound=>Brushes.MistyRose,
       _=>Brushes.LightYellow
     };
   }

@@ -183,9 +183,9 @@ public sealed class ReviewRowViewModel(ImportReviewRow row) : ViewModelBase
 {
     DuplicateDecision decision = row.Decision;
     public int SourceRow => row.SourceRow; public string IncomingName => row.IncomingName; public string Summary => row.Summary; public string Warning => row.Warning;
-    public string Confidence => row.DuplicateConfidence == DuplicateConfidence.None ? "Ready" : row.DuplicateConfidence.ToString();
+    public string Confidence => row.DuplicateConfidence == DuplicateConfidence.NotDuplicate ? "Ready" : row.DuplicateConfidence.ToString();
     public Guid? ExistingId => row.ExistingId;
     public DuplicateDecision Decision { get => decision; set => Set(ref decision, value); }
     public DuplicateDecision[] Decisions => Enum.GetValues<DuplicateDecision>();
-    public string MergePreview => Decision == DuplicateDecision.Merge ? "Existing values and Do Not Contact are retained; only new non-conflicting details and notes are added." : "No existing record will be overwritten.";
+    public string MergePreview => Decision == DuplicateDecision.MergeIntoExisting ? "Existing values and Do Not Contact are retained; only new non-conflicting details and notes are added." : "No existing record will be overwritten.";
 }

@@ -31,7 +31,7 @@ public sealed class AttentionCardViewModel
     public string Title => item.Title;
     public string Message => item.Message;
 
-    public string ActionLabel => item.Category == AttentionCategory.DueSoon && automation == OfficeAutomationLevel.AlwaysOn
+    public string ActionLabel => item.Category == AttentionCategory.OfficeCanHandle && automation == OfficeAutomationLevel.HandleRoutineAdmin
         ? "Office is handling this"
         : item.ActionLabel ?? "Review";
 

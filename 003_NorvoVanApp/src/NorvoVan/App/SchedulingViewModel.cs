@@ -27,8 +27,8 @@ public sealed class SchedulingViewModel : ViewModelBase
     private WaitingListEntry? selectedWaiting;
     private RefillSlot? selectedSlot;
     private RecurrenceKind recurrence = RecurrenceKind.None;
-    private ConfirmationStatus confirmation = ConfirmationStatus.NotRequested;
-    private AppointmentStatus appointmentStatus = AppointmentStatus.Scheduled;
+    private ConfirmationStatus confirmation = ConfirmationStatus.NotRequired;
+    private AppointmentStatus appointmentStatus = AppointmentStatus.Booked;
     private string autoCustomerLocation = "";
     private decimal recordedJobCosts, customerCharged, differenceBeforeOtherCosts;
     private string quickContactName = "", quickContactEmail = "";
@@ -344,7 +344,7 @@ public sealed class SchedulingViewModel : ViewModelBase
     private async Task CancelAppointment()
     {
         if (SelectedAppointment is null) return;
-        var slot = await schedulingService.CancelAppointmentAsync(SelectedAppointment.Id, "Cancelled in diary", CancelledBy.OwnerOrBusiness);
+        var slot = await schedulingService.CancelAppointmentAsync(SelectedAppointment.Id, "Cancelled in diary", CancelledBy.Business);
         Message = $"Appointment cancelled. Slot {slot.StartUtc:t} is available for waiting-list review.";
         await RefreshAll();
     }
@@ -353,7 +353,7 @@ public sealed class SchedulingViewModel : ViewModelBase
     {
         if (SelectedCustomer is null) { Message = "Choose a customer."; return; }
         await schedulingService.CreateJobAsync(new JobDraft(SelectedCustomer.Id, JobTitle, JobDescription, Location, null, null, null, null, null,
-            JobStatus.Lead, DateOnly.FromDateTime(TargetDate)));
+            JobStatus.Enquiry, DateOnly.FromDateTime(TargetDate)));
         JobTitle = JobDescription = ""; await RefreshJobs(); Message = "Job created.";
     }
 
@@ -379,7 +379,7 @@ public sealed class SchedulingViewModel : ViewModelBase
     {
         if (string.IsNullOrWhiteSpace(QuickContactName) || string.IsNullOrWhiteSpace(QuickContactEmail) || !QuickContactEmail.Contains('@'))
         { Message = "Enter the contact's name and email address."; return; }
-        var id = await customerService.CreateAsync(new CustomerDraft(AccountKind.Person, QuickContactName.Trim(), null, null, null, QuickContactEmail.Trim()));
+        var id = await customerService.CreateAsync(new CustomerDraft(AccountKind.Individual, QuickContactName.Trim(), null, null, null, QuickContactEmail.Trim()));
         await RefreshCustomers();
         SelectedOfferContacts.Clear();
         var created = Customers.First(x => x.Id == id);
@@ -408,8 +408,8 @@ public sealed class SchedulingViewModel : ViewModelBase
             try
             {
                 var text = $"Hi {contact.Name},\n\nAn appointment has become available for {SelectedSlot.ServiceType} on {localStart:dddd d MMMM yyyy} from {localStart:h:mm tt} to {localEnd:h:mm tt}.\n\nPlease reply if you would like this appointment.\n\nThanks";
-                await communicationService.PrepareAsync(new CommunicationDraft(CommunicationType.Email,
-                    CommunicationPurpose.Operational, CommunicationChannel.Manual, contact.Email, "Appointment available",
+                await communicationService.PrepareAsync(new CommunicationDraft(CommunicationType.GeneralManualEmail,
+                    CommunicationPurpose.AdministrativeService, CommunicationChannel.WhatsAppManual, contact.Email, "Appointment available",
                     text, CustomerId: contact.Id,
                     IdempotencyKey: $"cancelled-slot:{SelectedSlot.Id}:{contact.Id}:{Guid.NewGuid()}"));
                 sent++;

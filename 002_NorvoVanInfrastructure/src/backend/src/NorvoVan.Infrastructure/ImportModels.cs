@@ -11,7 +11,7 @@ public sealed record ImportWorkbook(
 public sealed record ImportMapping(
     string ColumnKey,
     string TargetField,
-    bool Suggested
+    bool Suggested = false
 );
 
 public sealed record ImportPreview(

@@ -71,7 +71,7 @@ public sealed class FinancialViewModel : ViewModelBase
     public string CreditCustomerEmptyState=>CreditCustomer is null?"Search for a customer to view their credit and refund history.":"";
     CreditNoteSummary? credit; public CreditNoteSummary? SelectedCreditNote { get=>credit; set { Set(ref credit,value); Changed(nameof(CreditNoteEmptyState)); } }
     DocumentLine? line; public DocumentLine? SelectedLine { get=>line; set=>Set(ref line,value); }
-    DocumentSettings settings=new("",null,BusinessStructure.Unknown,"",null,null,null,null,false,null,30,30,"INV-","Q-","CN-",null,null,null); public DocumentSettings Settings { get=>settings; set=>Set(ref settings,value); }
+    DocumentSettings settings=new("",null,BusinessStructure.Other,"",null,null,null,null,false,null,30,30,"INV-","Q-","CN-",null,null,null); public DocumentSettings Settings { get=>settings; set=>Set(ref settings,value); }
     private string message="Ready."; public string Message { get=>message; set=>Set(ref message,value); }
     private string description="Bathroom installation labour"; public string Description { get=>description; set=>Set(ref description,value); }
     private string unit="service"; public string Unit { get=>unit; set=>Set(ref unit,value); }
@@ -88,7 +88,7 @@ public sealed class FinancialViewModel : ViewModelBase
     private decimal customerCreditAmount; public decimal CustomerCreditAmount { get=>customerCreditAmount; set=>Set(ref customerCreditAmount,value); }
     private decimal refundAmount; public decimal RefundAmount { get=>refundAmount; set=>Set(ref refundAmount,value); }
     private decimal scheduleAmount; public decimal ScheduleAmount { get=>scheduleAmount; set=>Set(ref scheduleAmount,value); }
-    private VatCode vatCode=VatCode.Standard; public VatCode VatCode { get=>vatCode; set=>Set(ref vatCode,value); }
+    private VatCode vatCode=VatCode.StandardRate; public VatCode VatCode { get=>vatCode; set=>Set(ref vatCode,value); }
     public IReadOnlyList<VatCode> VatCodes=>Enum.GetValues<VatCode>();
     private PaymentMethod paymentMethod=PaymentMethod.BankTransfer; public PaymentMethod PaymentMethod { get=>paymentMethod; set=>Set(ref paymentMethod,value); }
     public IReadOnlyList<PaymentMethod> PaymentMethods=>Enum.GetValues<PaymentMethod>();
@@ -170,8 +170,8 @@ public sealed class FinancialViewModel : ViewModelBase
     });
     public ICommand IssueQuoteCommand=>Cmd(async()=>{NeedQuote();if(!Confirm("Check the quote details before issuing. It will receive a permanent number and become read-only."))return;var r=await _service.IssueQuoteAsync(SelectedQuote!.Id);await Refresh();Message=$"Quote {r.Number} issued.";});
     public ICommand SentQuoteCommand=>Cmd(async()=>{NeedQuote();await _service.MarkQuoteSentAsync(SelectedQuote!.Id);await Refresh();Message="Marked as sent manually. No message was sent.";});
-    public ICommand AcceptCommand=>Cmd(async()=>{NeedQuote();await _service.RecordQuoteDecisionAsync(SelectedQuote!.Id,true,AcceptanceSource.Manual);await Refresh();Message="Quote recorded as accepted.";});
-    public ICommand DeclineCommand=>Cmd(async()=>{NeedQuote();await _service.RecordQuoteDecisionAsync(SelectedQuote!.Id,false,AcceptanceSource.Manual);await Refresh();});
+    public ICommand AcceptCommand=>Cmd(async()=>{NeedQuote();await _service.RecordQuoteDecisionAsync(SelectedQuote!.Id,true,AcceptanceSource.CustomerToldMe);await Refresh();Message="Quote recorded as accepted.";});
+    public ICommand DeclineCommand=>Cmd(async()=>{NeedQuote();await _service.RecordQuoteDecisionAsync(SelectedQuote!.Id,false,AcceptanceSource.CustomerToldMe);await Refresh();});
     public ICommand RevisionCommand=>Cmd(async()=>{NeedQuote();await _service.CreateQuoteRevisionAsync(SelectedQuote!.Id);await Refresh();Message="Editable revision created; original preserved.";});
     public ICommand JobCommand=>Cmd(async()=>{NeedQuote();await _service.CreateJobFromAcceptedQuoteAsync(SelectedQuote!.Id);await Refresh();Message="Job created or existing job retained.";});
     public ICommand FollowUpCommand=>Cmd(async()=>{NeedQuote();await _service.SetQuoteFollowUpAsync(SelectedQuote!.Id,DateOnly.FromDateTime(FollowUp));Message="Follow-up saved.";});
@@ -193,7 +193,7 @@ public sealed class FinancialViewModel : ViewModelBase
         }
         var recipient=Customers.FirstOrDefault(x=>x.Name==SelectedQuote!.Customer);
         if(string.IsNullOrWhiteSpace(recipient?.Email))throw new InvalidOperationException((recipient?.Name??"This customer")+" doesn't have an email address saved yet.");
-        await _communications.PrepareAsync(new(CommunicationType.QuoteEmailPrepared,CommunicationPurpose.Quote,CommunicationChannel.Email,recipient.Email,"Quote "+SelectedQuote!.Number,$"Hi {recipient.Name},\n\nPlease find quote {SelectedQuote.Number} attached.\n\nThanks",recipient.Id,null,null,null,SelectedQuote.Id));
+        await _communications.PrepareAsync(new(CommunicationType.QuoteDelivery,CommunicationPurpose.AdministrativeService,CommunicationChannel.Email,recipient.Email,"Quote "+SelectedQuote!.Number,$"Hi {recipient.Name},\n\nPlease find quote {SelectedQuote.Number} attached.\n\nThanks",recipient.Id,null,null,null,SelectedQuote.Id));
         Message="Quote email prepared. Open Communications to review and send it.";
     });
     public ICommand EmailInvoiceCommand=>Cmd(async()=>
@@ -208,7 +208,7 @@ public sealed class FinancialViewModel : ViewModelBase
         }
         var recipient=Customers.FirstOrDefault(x=>x.Name==SelectedInvoice!.Customer);
         if(string.IsNullOrWhiteSpace(recipient?.Email))throw new InvalidOperationException((recipient?.Name??"This customer")+" doesn't have an email address saved yet.");
-        await _communications.PrepareAsync(new(CommunicationType.InvoiceEmailPrepared,CommunicationPurpose.Quote,CommunicationChannel.Email,recipient.Email,"Invoice "+SelectedInvoice!.Number,$"Hi {recipient.Name},\n\nPlease find invoice {SelectedInvoice.Number} attached.\n\nThanks",recipient.Id,null,null,SelectedInvoice.Id));
+        await _communications.PrepareAsync(new(CommunicationType.InvoiceDelivery,CommunicationPurpose.AdministrativeService,CommunicationChannel.Email,recipient.Email,"Invoice "+SelectedInvoice!.Number,$"Hi {recipient.Name},\n\nPlease find invoice {SelectedInvoice.Number} attached.\n\nThanks",recipient.Id,null,null,SelectedInvoice.Id));
         Message="Invoice email prepared. Open Communications to review and send it.";
     });
     public ICommand DeleteQuoteCommand=>Cmd(async()=>{await DeleteSelectedQuoteAsync(Confirm);});
@@ -264,7 +264,7 @@ public sealed class FinancialViewModel : ViewModelBase
     });
     public ICommand RemoveCreditCommand=>Cmd(async()=>
     {
-        if(SelectedCreditMovement is null || SelectedCreditMovement.Kind!=CustomerCreditKind.AppliedToInvoice)
+        if(SelectedCreditMovement is null || SelectedCreditMovement.Kind!=CustomerCreditKind.Applied)
             throw new InvalidOperationException("Choose a customer-credit application to remove.");
         await _service.ReverseCreditApplicationAsync(SelectedCreditMovement.Id,"Owner correction");
         await LoadCustomerMoney();
