@@ -167,7 +167,7 @@ public sealed class ShellViewModel(IOfficeRepository repository, MainBrain mainB
 
     private async Task OpenAddonAsync(string id)
     {
-        if (id != "development-test") return;
+        if (id is not ("development-test" or DevelopmentTestAddon.Id)) return;
         var vm = new DevelopmentAddonViewModel(addons);
         await vm.InitializeAsync();
         Navigate(vm);
