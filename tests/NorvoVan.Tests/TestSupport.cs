@@ -53,3 +53,37 @@ public class Workspace : IDisposable
         try { Directory.Delete(Paths.Root, true); } catch (IOException) { }
     }
 }
+
+/// <summary>Every service of the workspace, constructed as App.xaml.cs registers them (without the development switches).</summary>
+public sealed class Office : Workspace
+{
+    public Office()
+    {
+        Attachments = new EncryptedAttachmentService(Paths, Keys);
+        Security = new SecurityStatusService(Paths, Keys, Clock);
+        Customers = new CustomerService(Paths, Keys, Clock);
+        Scheduling = new SchedulingService(Paths, Keys, Clock);
+        Financial = new FinancialService(Database, Attachments, Clock, Keys);
+        Money = new MoneyService(Database, Attachments, Clock, Keys);
+        Communications = new CommunicationService(Database, Secrets, new MailKitEmailTransport(), Clock, Keys, Attachments, Scheduling, Paths, true);
+        State = new MainBrainStateStore(Database, Clock);
+        Licence = new SignedLicenceService(Paths, Secrets, new UnavailableLicenceApi(), new EntitlementVerifier(new Dictionary<string, byte[]>()), Clock);
+        Addons = new AddonManager(Database, Clock, Licence, Array.Empty<IFirstPartyAddon>(), Keys);
+        Brain = new MainBrain(Repository, Clock, new NullPerformanceRecorder(), Security, Customers, Scheduling, Financial, Money, Communications, State, Addons);
+    }
+
+    public TestSecrets Secrets { get; } = new();
+    public EncryptedAttachmentService Attachments { get; }
+    public SecurityStatusService Security { get; }
+    public CustomerService Customers { get; }
+    public SchedulingService Scheduling { get; }
+    public FinancialService Financial { get; }
+    public MoneyService Money { get; }
+    public CommunicationService Communications { get; }
+    public MainBrainStateStore State { get; }
+    public SignedLicenceService Licence { get; }
+    public AddonManager Addons { get; }
+    public MainBrain Brain { get; }
+
+    public new async Task<Office> OpenAsync() { await base.OpenAsync(); await Addons.InitializeAsync(); return this; }
+}
