@@ -35,7 +35,7 @@ public sealed class EncryptedDatabaseEngine
     // so the copy is a normal encrypted workspace.
     private async Task SnapshotBeforeSchemaChangeAsync(byte[] key, CancellationToken ct)
     {
-        const int supported = 17;
+        const int supported = Migrations.CurrentVersion;
         using var probe = new SqliteConnection(BuildConnectionString(paths.DatabasePath, key));
         await probe.OpenAsync(ct);
         using (var existing = probe.CreateCommand())
@@ -107,7 +107,7 @@ public sealed class EncryptedDatabaseEngine
         {
             await using(var source=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=paths.DatabasePath,Mode=SqliteOpenMode.ReadWrite}.ToString()))
             {
-                await source.OpenAsync(ct); await using(var version=source.CreateCommand()) { version.CommandText="SELECT COALESCE(MAX(version),0) FROM schema_migrations"; var v=Convert.ToInt32(await version.ExecuteScalarAsync(ct)); if(v>17) throw new InvalidOperationException($"Database schema {v} is newer than supported schema 17."); }
+                await source.OpenAsync(ct); await using(var version=source.CreateCommand()) { version.CommandText="SELECT COALESCE(MAX(version),0) FROM schema_migrations"; var v=Convert.ToInt32(await version.ExecuteScalarAsync(ct)); if(v>Migrations.CurrentVersion) throw new InvalidOperationException($"Database schema {v} is newer than supported schema {Migrations.CurrentVersion}."); }
                 await using var checkpoint=source.CreateCommand(); checkpoint.CommandText="PRAGMA wal_checkpoint(TRUNCATE)"; await checkpoint.ExecuteNonQueryAsync(ct);
             }
             SqliteConnection.ClearAllPools(); File.Copy(paths.DatabasePath,staging);
