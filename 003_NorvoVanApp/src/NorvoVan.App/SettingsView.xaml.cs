@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace NorvoVan.App;
+public partial class SettingsView:UserControl{public SettingsView(){InitializeComponent();}}
