@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace NorvoVan.App;
+public partial class ReportsView:UserControl{public ReportsView(){InitializeComponent();}}
