@@ -36,7 +36,7 @@ public sealed class SignedLicenceService:ILicenceService,IAddonEntitlementProvid
   try{result=await Api.ActivateAsync(new(key.Trim().ToUpperInvariant(),installation,AddonManager.OfficeVersion.ToString()),ct);}
   catch{return new(false,"FIRST_ACTIVATION_NEEDS_INTERNET",null,null);}
   if(!result.Success || result.Entitlement is null || string.IsNullOrEmpty(result.ActivationToken))return result;
-  var payload=Verifier.Verify(result.Entitlement); await Store(result.Entitlement,ct); await Secrets.StoreAsync(Token,result.ActivationToken,ct);
+  SignedEntitlementPayload payload;try{payload=Verifier.Verify(result.Entitlement);}catch(CryptographicException){return new(false,"ENTITLEMENT_INVALID",null,null);}await Store(result.Entitlement,ct); await Secrets.StoreAsync(Token,result.ActivationToken,ct);
   await Secrets.StoreAsync(Masked,"•••• "+key.Trim()[^Math.Min(4,key.Trim().Length)..].ToUpperInvariant(),ct);
   await Audit("LICENCE_ACTIVATED",payload,ct);
   return result;
