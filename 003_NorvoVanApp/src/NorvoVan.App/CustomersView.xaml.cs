@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace NorvoVan.App;
+public partial class CustomersView:UserControl{public CustomersView(){InitializeComponent();}}
