@@ -1,0 +1,119 @@
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MimeKit;
+using NorvoVan.Core;
+using NorvoVan.Infrastructure;
+using Xunit;
+
+namespace NorvoVan.Tests;
+
+/// <summary>Runs against the mail servers tests/mail/start-mail-servers.sh starts (NORVOVAN_TEST_MAIL_HOST, default localhost).</summary>
+public class CommunicationTests
+{
+    static readonly string Host = Environment.GetEnvironmentVariable("NORVOVAN_TEST_MAIL_HOST") ?? "localhost";
+    const string Password = "norvovan-test";
+
+    static (CommunicationService Service, CustomerService Customers) Services(Workspace w)
+    {
+        var attachments = new EncryptedAttachmentService(w.Paths, w.Keys);
+        var secrets = new TestSecrets();
+        return (new CommunicationService(w.Database, secrets, new MailKitEmailTransport(), w.Clock, w.Keys, attachments, new SchedulingService(w.Paths, w.Keys, w.Clock), w.Paths, false), new CustomerService(w.Paths, w.Keys, w.Clock));
+    }
+
+    static MailboxSetup Office(int smtpPort = 3465) => new(MailProvider.OtherImapSmtp, MailboxMode.SendAndMonitor, "office@norvovan.test", "Test Office", Host, 3993, TransportSecurity.SslTls, Host, smtpPort, TransportSecurity.SslTls, "office@norvovan.test", Password, AdminAutomationMode.AskMe);
+
+    static CommunicationDraft Draft(string to, Guid? customer = null, string? key = null) => new(CommunicationType.AppointmentReminder, CommunicationPurpose.AdministrativeService, CommunicationChannel.Email, to, "Your appointment on Friday", "Hi Jane,\n\nSee you on Friday at 10:00.", customer, IdempotencyKey: key);
+
+    [Fact]
+    public async Task EmailIsSentThroughTheMailboxAndTheReplyIsMatched()
+    {
+        using var w = await new Workspace().OpenAsync();
+        var (service, customers) = Services(w);
+        var customer = await customers.CreateAsync(new CustomerDraft(AccountKind.Individual, "Jane Customer", null, "Jane", "Customer", "customer@norvovan.test"));
+        await service.ConnectAsync(Office());
+        var file = Path.Combine(w.Paths.TempDirectory, "Appointment details.txt");
+        await File.WriteAllTextAsync(file, "Bring the parking permit.");
+        var subject = "Your appointment " + Guid.NewGuid().ToString("N")[..8];
+        var id = await service.PrepareWithFileAsync(Draft("customer@norvovan.test", customer) with { Subject = subject }, file);
+        await service.ApproveAsync(id);
+        await service.SendNowAsync(id);
+        Assert.Equal(OutgoingMessageState.Sent, (await service.QueryOutgoingAsync()).Single(x => x.Id == id).State);
+
+        using var imap = new ImapClient();
+        await imap.ConnectAsync(Host, 3993, MailKit.Security.SecureSocketOptions.SslOnConnect);
+        await imap.AuthenticateAsync("customer@norvovan.test", Password);
+        MimeMessage? received = null;
+        for (var i = 0; i < 50 && received is null; i++)
+        {
+            await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
+            foreach (var uid in await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject)))
+                received = await imap.Inbox.GetMessageAsync(uid);
+            await imap.Inbox.CloseAsync();
+            if (received is null) await Task.Delay(200);
+        }
+        Assert.NotNull(received);
+        Assert.Contains(received!.Attachments, x => x is MimePart part && part.FileName == "Appointment details.txt");
+
+        var reply = new MimeMessage { Subject = "Re: " + subject, InReplyTo = received.MessageId, Body = new TextPart("plain") { Text = "Yes, that works." } };
+        reply.From.Add(MailboxAddress.Parse("customer@norvovan.test"));
+        reply.To.Add(MailboxAddress.Parse("office@norvovan.test"));
+        reply.References.Add(received.MessageId);
+        using (var smtp = new SmtpClient())
+        {
+            await smtp.ConnectAsync(Host, 3587, MailKit.Security.SecureSocketOptions.StartTls);
+            await smtp.AuthenticateAsync("customer@norvovan.test", Password);
+            await smtp.SendAsync(reply);
+            await smtp.DisconnectAsync(true);
+        }
+
+        IncomingReply? stored = null;
+        for (var i = 0; i < 50 && stored is null; i++)
+        {
+            await service.CheckRepliesAsync();
+            stored = (await service.QueryIncomingAsync()).FirstOrDefault(x => x.Subject == "Re: " + subject);
+            if (stored is null) await Task.Delay(200);
+        }
+        Assert.NotNull(stored);
+        Assert.Equal("Matched", stored!.State);
+        Assert.Contains("Yes, that works.", stored.Body);
+        await service.CheckRepliesAsync();
+        Assert.Single(await service.QueryIncomingAsync(), x => x.Subject == "Re: " + subject);
+        w.Clock.UtcNow = DateTimeOffset.UtcNow;
+        Assert.Contains(await service.GetCommunicationAttentionAsync(), x => x.LogicalKey == $"reply:{stored.Id}" && x.EntityId == stored.Id && x.SourceDepartmentId == "communications");
+    }
+
+    [Fact]
+    public async Task PreparingAndDiscardingFollowTheRules()
+    {
+        using var w = await new Workspace().OpenAsync();
+        var (service, customers) = Services(w);
+
+        var first = await service.PrepareAsync(Draft("jane@example.com", key: "reminder:42"));
+        Assert.Equal(first, await service.PrepareAsync(Draft("jane@example.com", key: "reminder:42")));
+        Assert.Single(await service.QueryOutgoingAsync());
+
+        var blocked = await customers.CreateAsync(new CustomerDraft(AccountKind.Individual, "Sam Blocked", null, "Sam", "Blocked", "sam@example.com"));
+        await customers.SetDoNotContactAsync(blocked, true, "Asked not to be contacted");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.PrepareAsync(Draft("sam@example.com", blocked)));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.PrepareAsync(Draft("not an address")));
+
+        await service.MarkManualSentAsync(first);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => service.DiscardPreparedAsync(first));
+        Assert.Equal("A sent message can't be discarded.", refused.Message);
+        var second = await service.PrepareAsync(Draft("jane@example.com"));
+        await service.DiscardPreparedAsync(second);
+        Assert.Equal(OutgoingMessageState.Discarded, (await service.QueryOutgoingAsync()).Single(x => x.Id == second).State);
+    }
+
+    [Fact]
+    public async Task FailedConnectKeepsNoSecretAndNoMailbox()
+    {
+        using var w = await new Workspace().OpenAsync();
+        var secrets = new TestSecrets();
+        var service = new CommunicationService(w.Database, secrets, new MailKitEmailTransport(), w.Clock, w.Keys, new EncryptedAttachmentService(w.Paths, w.Keys), new SchedulingService(w.Paths, w.Keys, w.Clock), w.Paths, false);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ConnectAsync(Office(smtpPort: 1)));
+        Assert.Empty(secrets.Values);
+        Assert.False((await service.GetMailboxAsync()).Connected);
+    }
+}
