@@ -124,19 +124,19 @@ public class CustomerTests
         var mappings = imports.SuggestMappings(preview);
         Assert.Equal(new[] { "DisplayName", "Email", "Phone", "Postcode", "Notes" }, mappings.Select(x => x.TargetField));
         var review = await imports.ReviewAsync(preview, mappings);
-        Assert.Equal(new[] { 3, 4, 5 }, review.Select(x => x.SourceRow));
+        Assert.Equal(new[] { 3, 4, 6 }, review.Select(x => x.SourceRow));
         Assert.Equal(("", DuplicateConfidence.NotDuplicate, DuplicateDecision.ImportSeparately), (review[0].Warning, review[0].DuplicateConfidence, review[0].Decision));
         Assert.Equal((DuplicateConfidence.ExactDuplicate, existing, DuplicateDecision.NeedsReview), (review[1].DuplicateConfidence, review[1].ExistingId, review[1].Decision));
         Assert.Equal("Invalid email format", review[2].Warning);
 
         var appMappings = mappings.Select(x => new ImportMapping(x.ColumnKey, x.TargetField)).ToList();
         await Assert.ThrowsAsync<InvalidOperationException>(() => imports.CommitAsync(preview, appMappings.Select(x => x.TargetField == "DisplayName" ? x with { TargetField = null! } : x).ToList()));
-        var result = await imports.CommitAsync(preview, appMappings, review.Select(x => new ImportDecision(x.SourceRow, x.SourceRow == 4 ? DuplicateDecision.MergeIntoExisting : x.Decision, x.ExistingId)).ToList());
-        Assert.Equal((3, 2, 1, 0, 1), (result.Read, result.Created, result.Merged, result.Skipped, result.NeedsReview));
+        var result = await imports.CommitAsync(preview, appMappings, review.Select(x => new ImportDecision(x.SourceRow, x.SourceRow switch { 4 => DuplicateDecision.MergeIntoExisting, 6 => DuplicateDecision.Skip, _ => x.Decision }, x.ExistingId)).ToList());
+        Assert.Equal((3, 1, 1, 1, 0), (result.Read, result.Created, result.Merged, result.Skipped, result.NeedsReview));
         var anne = Assert.Single(await s.QueryAsync(new CustomerQuery("anne")));
         Assert.Equal(("Brown, Anne", "anne@brown.example", "07700 900111", false), (anne.Name, anne.Email, anne.Phone, anne.NeedsReview));
         Assert.Equal("Likes \"early\" visits", Assert.Single((await s.GetAsync(anne.Id))!.Notes).Text);
-        Assert.True(Assert.Single(await s.QueryAsync(new CustomerQuery(Filter: "Needs Review"))).Name == "Carl Dee");
+        Assert.Equal(0, await Count(s, "carl"));
         Assert.Equal(2, (await s.GetAsync(existing))!.ContactMethods.Count);
 
         var xlsx = Path.Combine(w.Paths.Root, "customers.xlsx");
@@ -178,6 +178,7 @@ public class CustomerTests
         Assert.Equal(lead, needs.Single(x => x.Title == "Possible duplicate customer").EntityId);
         var rita = needs.Single(x => x.Title == "Customer record needs review").EntityId!.Value;
 
+        Assert.Equal(rita, Assert.Single(await s.QueryAsync(new CustomerQuery(Filter: "Needs Review"))).Id);
         await s.ResolveReviewAsync(rita);
         await s.SetFollowUpAsync(lead, null);
         Assert.False((await s.GetAsync(rita))!.NeedsReview);

@@ -97,7 +97,7 @@ public sealed class BusinessImportService(EncryptedDatabaseEngine db, IClock clo
     private static string NormalizeHeader(string value)=>string.Join(' ',value.Trim().ToLowerInvariant().Split(Array.Empty<char>(),StringSplitOptions.RemoveEmptyEntries));
     private static string? Get(Dictionary<string,string?> v,params string[] names){foreach(var n in names)if(v.TryGetValue(n,out var x)&&!string.IsNullOrWhiteSpace(x))return x.Trim();return null;}
     private static string? Safe(string? value)=>value is null?null:(value.Length>MaxCell?value[..MaxCell]:value).TrimStart().Length>0&&"=+@".Contains((value.Length>MaxCell?value[..MaxCell]:value).TrimStart()[0])?"'"+(value.Length>MaxCell?value[..MaxCell]:value):(value.Length>MaxCell?value[..MaxCell]:value);
-    private static string Normalize(string value)=>string.Join(' ',value.Trim().ToUpperInvariant().Split(Array.Empty<char>(),StringSplitOptions.RemoveEmptyEntries));
+    private static string Normalize(string value)=>CustomerNormalization.ComparisonName(value);
     private static long C(decimal value)=>(long)decimal.Round(value*100m,0,MidpointRounding.AwayFromZero);
     private static decimal ParseMoney(string? value,decimal fallback=0m)=>decimal.TryParse((value??"").Replace("£","").Replace(",",""),NumberStyles.Currency&~NumberStyles.AllowParentheses,CultureInfo.GetCultureInfo("en-GB"),out var v)?v:fallback;
     private static DateOnly ParseDate(string? value,DateOnly? fallback=null)=>DateOnly.TryParse(value,CultureInfo.GetCultureInfo("en-GB"),DateTimeStyles.None,out var d)?d:fallback??throw new InvalidDataException("Invalid date: "+value);

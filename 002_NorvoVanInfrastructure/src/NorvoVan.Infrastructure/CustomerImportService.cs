@@ -72,7 +72,7 @@ public sealed class CustomerImportService
             ? raw[header][i].Trim() : $"Column {i + 1}").ToArray();
         var duplicates = new Dictionary<string,int>(StringComparer.OrdinalIgnoreCase);
         var columns = rawHeading.Select((x,i) => { duplicates[x]=duplicates.GetValueOrDefault(x)+1; return new ImportColumn(i,x,$"{x}#{duplicates[x]}"); }).ToList();
-        var rows = raw.Skip(header+1).Where(x => x.Any(v => !string.IsNullOrWhiteSpace(v))).Take(Math.Clamp(limit,1,1000)).Select((x,i)=>new ImportRow(header+2+i,x)).ToList();
+        var rows = raw.Select((x,i)=>new ImportRow(i+1,x)).Skip(header+1).Where(x => x.Values.Any(v => !string.IsNullOrWhiteSpace(v))).Take(Math.Clamp(limit,1,1000)).ToList();
         await using var hashStream = File.OpenRead(path); var hash = Convert.ToHexString(await SHA256.HashDataAsync(hashStream, ct));
         return new(path, Path.GetExtension(path).TrimStart('.').ToUpperInvariant(), sheet ?? "CSV", header, columns, rows, hash);
     }
@@ -110,12 +110,13 @@ public sealed class CustomerImportService
         if (!map.Values.Contains("DisplayName") && !map.Values.Contains("FirstName")) throw new InvalidOperationException("Map a customer/business name or first name before importing.");
         var raw = Path.GetExtension(preview.SourcePath).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? await ReadCsvAsync(preview.SourcePath, ct) : await ReadExcelAsync(preview.SourcePath, preview.Sheet, ct);
         var rows = raw.Skip(preview.HeaderRow + 1).Where(x => x.Any(v => !string.IsNullOrWhiteSpace(v))).ToList();
+        var ordinals = raw.Select((x,i)=>(x,i)).Skip(preview.HeaderRow + 1).Where(p => p.x.Any(v => !string.IsNullOrWhiteSpace(v))).Select(p => p.i + 1).ToList();
         var resolved = (decisions ?? Array.Empty<ImportDecision>()).ToDictionary(x=>x.SourceRow);
         var prepared = new List<(int Row, IReadOnlyList<string> Source, CustomerDraft Draft, DuplicateMatch Duplicate)>();
         for (int i = 0; i < rows.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
-            int ordinal = preview.HeaderRow + 2 + i;
+            int ordinal = ordinals[i];
             var values = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
             foreach (var c in preview.Columns) if (c.Ordinal < rows[i].Count && map.TryGetValue(c.Key, out var target) && !values.ContainsKey(target)) values[target] = rows[i][c.Ordinal].Trim();
             var draft = ToDraft(values);

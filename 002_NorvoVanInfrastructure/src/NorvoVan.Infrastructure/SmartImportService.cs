@@ -74,7 +74,7 @@ public sealed class SmartImportService(
                 {
                     id = await customers.CreateImportedAsync(c, t, new CustomerDraft(
                         string.IsNullOrWhiteSpace(row.BusinessName) ? AccountKind.Individual : AccountKind.Business,
-                        (row.BusinessName ?? row.Name).Trim(), row.BusinessName,
+                        (string.IsNullOrWhiteSpace(row.BusinessName) ? row.Name : row.BusinessName)!.Trim(), row.BusinessName,
                         Email: row.Email, Phone: row.Phone, AddressLine1: row.Address, Postcode: row.Postcode),
                         batch, row.SourceRow, false, ct);
                     created++;
@@ -194,7 +194,7 @@ public sealed class SmartImportService(
             while (await r.ReadAsync(ct))
             {
                 var id = Guid.Parse(r.GetString(0));
-                candidates[id] = new SmartCustomerCandidate(id, r.GetString(1), reason);
+                candidates.TryAdd(id, new SmartCustomerCandidate(id, r.GetString(1), reason));
             }
         }
         var email = CustomerNormalization.Email(proposal.Email.Value).Canonical;
