@@ -30,17 +30,18 @@ public sealed class MoneyService : IMoneyService, IMoneyAttentionProvider
         using var t = (Microsoft.Data.Sqlite.SqliteTransaction)await c.BeginTransactionAsync(ct);
         await Exec(c, t, """
 INSERT OR IGNORE INTO money_records(id,date,direction,amount_cents,category,description,party,customer_id,invoice_id,payment_id,vat_cents,source,state,created_utc,updated_utc)
-SELECT lower(hex(randomblob(4)))||'-'||lower(hex(randomblob(2)))||'-4'||substr(lower(hex(randomblob(2))),2)||'-a'||substr(lower(hex(randomblob(2))),2)||'-'||lower(hex(randomblob(6))),p.date,'In',p.amount_cents,'Money in — sales','Invoice payment',a.display_name,i.customer_id,i.id,p.id,0,'InvoicePayment',CASE WHEN p.is_reversal=1 THEN 'Reversed' ELSE 'Confirmed' END,p.created_utc,p.created_utc
+SELECT hex(randomblob(4))||'-'||hex(randomblob(2))||'-4'||substr(hex(randomblob(2)),2)||'-A'||substr(hex(randomblob(2)),2)||'-'||hex(randomblob(6)),p.date,'In',p.amount_cents,'Money in — sales','Invoice payment',a.display_name,i.customer_id,i.id,p.id,0,'InvoicePayment',CASE WHEN p.is_reversal=1 THEN 'Reversed' ELSE 'Confirmed' END,p.created_utc,p.created_utc
 FROM invoice_payments p JOIN invoices i ON i.id=p.invoice_id JOIN customer_accounts a ON a.id=i.customer_id WHERE NOT EXISTS(SELECT 1 FROM money_records m WHERE m.payment_id=p.id);
 
 INSERT OR IGNORE INTO money_records(id,date,direction,amount_cents,category,description,party,customer_id,invoice_id,vat_cents,source,state,reference,note,created_utc,updated_utc)
-SELECT lower(hex(randomblob(4)))||'-'||lower(hex(randomblob(2)))||'-4'||substr(lower(hex(randomblob(2))),2)||'-a'||substr(lower(hex(randomblob(2))),2)||'-'||lower(hex(randomblob(6))),r.date,'Out',r.amount_cents,'Refunds','Customer refund',a.display_name,r.customer_id,r.invoice_id,0,'Manual',CASE WHEN r.state='Completed' THEN 'Confirmed' ELSE 'Reversed' END,r.reference,r.reason,r.created_utc,r.updated_utc
+SELECT hex(randomblob(4))||'-'||hex(randomblob(2))||'-4'||substr(hex(randomblob(2)),2)||'-A'||substr(hex(randomblob(2)),2)||'-'||hex(randomblob(6)),r.date,'Out',r.amount_cents,'Refunds','Customer refund',a.display_name,r.customer_id,r.invoice_id,0,'Manual',CASE WHEN r.state='Completed' THEN 'Confirmed' ELSE 'Reversed' END,r.reference,r.reason,r.created_utc,r.updated_utc
 FROM refunds r JOIN customer_accounts a ON a.id=r.customer_id WHERE NOT EXISTS(SELECT 1 FROM money_records m WHERE m.reference=r.reference AND m.category='Refunds');
 
 UPDATE money_records SET state='Reversed',updated_utc=(SELECT updated_utc FROM refunds WHERE reference=money_records.reference) WHERE category='Refunds' AND state='Confirmed' AND EXISTS(SELECT 1 FROM refunds r WHERE r.reference=money_records.reference AND r.state='Corrected');
+UPDATE money_records SET state='Reversed' WHERE source='InvoicePayment' AND state='Confirmed' AND EXISTS(SELECT 1 FROM invoice_payments p WHERE p.reverses_payment_id=money_records.payment_id);
 """, ct);
         var unaudited=new List<(Guid Id,string State)>();
-        using(var q=c.CreateCommand()){q.Transaction=t;q.CommandText="SELECT id,state FROM money_records m WHERE (source='InvoicePayment' OR category='Refunds') AND NOT EXISTS(SELECT 1 FROM audit_events a WHERE a.entity_reference=m.id AND a.event_type IN ('MONEY_RECORD_CONFIRMED','MONEY_RECORD_REVERSED'))";using var r=await q.ExecuteReaderAsync(ct);while(await r.ReadAsync(ct))unaudited.Add((Guid.Parse(r.GetString(0)),r.GetString(1)));}
+        using(var q=c.CreateCommand()){q.Transaction=t;q.CommandText="SELECT id,state FROM money_records m WHERE (source='InvoicePayment' OR category='Refunds') AND NOT EXISTS(SELECT 1 FROM audit_events a WHERE a.entity_reference=lower(m.id) AND a.event_type IN ('MONEY_RECORD_CONFIRMED','MONEY_RECORD_REVERSED'))";using var r=await q.ExecuteReaderAsync(ct);while(await r.ReadAsync(ct))unaudited.Add((Guid.Parse(r.GetString(0)),r.GetString(1)));}
         foreach(var items in unaudited)await Audit(c,t,items.State=="Reversed"?"MONEY_RECORD_REVERSED":"MONEY_RECORD_CONFIRMED",items.Id,new{State=items.State,Source="InvoicePaymentOrRefund"},ct);
         await t.CommitAsync(ct);
     }
