@@ -154,7 +154,7 @@ public class QuoteInvoiceTests
         await w.IssuedInvoiceAsync(customer, 10m);
         await w.Finance.SaveSettingsAsync(await w.Finance.GetSettingsAsync()); // saving unchanged settings keeps the numbering screen's prefix
         await w.IssuedInvoiceAsync(customer, 10m);
-        Assert.Equal(["INV-2026-0041", "INV-2026-0042", "SALE-000001"], (await w.Finance.QueryInvoicesAsync()).Select(x => x.Number).Order());
+        Assert.Equal(["INV-2026-0041", "INV-2026-0042", "SALE-000001"], (await w.Finance.QueryInvoicesAsync()).Select(x => x.Number).Order(StringComparer.Ordinal));
         var used = await Assert.ThrowsAsync<InvalidOperationException>(() => w.Finance.ConfigureNumberingAsync(DocumentKind.Invoice, "INV-2026-0042", 1, false));
         Assert.StartsWith("INV-2026-0042 is already in your records.", used.Message);
 
