@@ -87,7 +87,8 @@ public class PaymentCreditTests
         await w.Finance.SavePaymentScheduleAsync(invoice, [new(100m, w.Today.AddDays(5))], intentionallyIncomplete: true);
 
         var payment = await w.Finance.RecordPaymentAsync(invoice, 150m, w.Today, PaymentMethod.BankTransfer, "BACS 1", "Paid in full and more");
-        Assert.Equal((0m, "PAID"), ((await w.Finance.QueryInvoicesAsync()).Single(x => x.Id == invoice).Outstanding, (await w.Finance.QueryInvoicesAsync()).Single(x => x.Id == invoice).PaymentState));
+        var row = (await w.Finance.QueryInvoicesAsync()).Single(x => x.Id == invoice);
+        Assert.Equal((0m, "PAID"), (row.Outstanding, row.PaymentState));
         Assert.Equal(230m, await w.Finance.GetCustomerCreditBalanceAsync(customer)); // 200 prepaid + 30 overpaid
         Assert.True((await w.Finance.GetNextPaymentAsync(invoice))!.IsPaid);
         var reversal = await w.Finance.ReversePaymentAsync(payment, "Bounced");
