@@ -136,9 +136,9 @@ public sealed class MoneyViewModel : ViewModelBase
     }));
     public ICommand CreatePackCommand => new RelayCommand(async _ => await Run(async () =>
     {
-        var dialog = new OpenFolderDialog { Title = "Choose where to save the accountant pack" };
+        var dialog = new SaveFileDialog { Title = "Save the accountant pack", Filter = "ZIP file (*.zip)|*.zip", FileName = $"Accountant pack {PackFrom:yyyy-MM-dd} to {PackTo:yyyy-MM-dd}.zip" };
         if (dialog.ShowDialog() != true) return;
-        var result = await packs.CreateAsync(new AccountantPackRequest(DateOnly.FromDateTime(PackFrom), DateOnly.FromDateTime(PackTo), dialog.FolderName, new BusinessRecordExportOptions()), new Progress<string>(x => Message = x));
+        var result = await packs.CreateAsync(new AccountantPackRequest(DateOnly.FromDateTime(PackFrom), DateOnly.FromDateTime(PackTo), dialog.FileName, new BusinessRecordExportOptions()), new Progress<string>(x => Message = x));
         LastPackPath = result.Path; Message = $"Accountant pack saved to {result.Path}.";
     }));
     public ICommand EmailPackCommand => new RelayCommand(async _ => await Run(async () =>

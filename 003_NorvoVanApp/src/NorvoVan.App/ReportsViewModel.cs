@@ -94,15 +94,15 @@ public sealed class ReportsViewModel : ViewModelBase
 
     private async Task CreatePackAsync()
     {
-        var dialog = new OpenFolderDialog { Title = "Choose where to save the accountant pack" };
+        var dialog = new SaveFileDialog { Title = "Save the accountant pack", Filter = "ZIP file (*.zip)|*.zip", FileName = $"Accountant pack {period.From:yyyy-MM-dd} to {period.To:yyyy-MM-dd}.zip" };
         if (dialog.ShowDialog() != true) return;
         PackProgress.Clear();
         try
         {
-            var result = await packs.CreateAsync(new AccountantPackRequest(period.From, period.To, dialog.FolderName, new BusinessRecordExportOptions()), new Progress<string>(PackProgress.Add));
+            var result = await packs.CreateAsync(new AccountantPackRequest(period.From, period.To, dialog.FileName, new BusinessRecordExportOptions()), new Progress<string>(PackProgress.Add));
             LastPackPath = result.Path;
             Message = $"Accountant pack saved: {result.Entries.Count} file(s), {result.ReceiptFiles} receipt(s), {result.InvoiceFiles} invoice(s), {result.CreditNoteFiles} credit note(s).";
-            Process.Start(new ProcessStartInfo(dialog.FolderName) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(Path.GetDirectoryName(result.Path)!) { UseShellExecute = true });
         }
         catch (Exception ex) { Message = ex.Message; }
     }
