@@ -144,7 +144,7 @@ public sealed class CommunicationService : ICommunicationService, ICommunication
         foreach (var attachment in d.AttachmentIds ?? [])
             await Exec(c, t, "INSERT INTO message_attachments VALUES($id,$message,$attachment,$name,'File')", ct, ("$id", Guid.NewGuid()), ("$message", id), ("$attachment", attachment), ("$name", $"Attachment {++index}"));
         if (file is { } f) await Exec(c, t, "INSERT INTO message_attachments VALUES($id,$message,$attachment,$name,'File')", ct, ("$id", Guid.NewGuid()), ("$message", id), ("$attachment", f.Id), ("$name", f.Name));
-        await Exec(c, t, "INSERT INTO delivery_state VALUES($id,'Prepared',$utc,NULL)", ct, ("$id", id), ("$utc", now));
+        await SetDeliveryState(c, t, id, OutgoingMessageState.Prepared, null, ct);
         await Audit(c, t, "EMAIL_PREPARED", id, new { Type = d.Type.ToString(), Purpose = d.Purpose.ToString(), Channel = d.Channel.ToString() }, ct);
         await t.CommitAsync(ct);
         return id;
@@ -341,9 +341,10 @@ public sealed class CommunicationService : ICommunicationService, ICommunication
     /// <summary>Failed or uncertain sends, messages waiting for approval, replies from the last week and a mailbox that stopped answering.</summary>
     public async Task<IReadOnlyList<AttentionItem>> GetCommunicationAttentionAsync(CancellationToken ct = default)
     {
+        var mailbox = await GetMailboxAsync(ct);
         if (runDueWork)
         {
-            try { await ProcessDueAsync(ct); if ((await GetMailboxAsync(ct)) is { Connected: true, Mode: MailboxMode.SendAndMonitor }) await CheckRepliesAsync(ct); }
+            try { await ProcessDueAsync(ct); if (mailbox is { Connected: true, Mode: MailboxMode.SendAndMonitor }) await CheckRepliesAsync(ct); }
             catch (Exception ex) when (ex is not OperationCanceledException) { }
         }
         var items = new List<AttentionItem>();
@@ -353,7 +354,6 @@ public sealed class CommunicationService : ICommunicationService, ICommunication
                 : new(m.Id, AttentionCategory.OfficeCanHandle, "Email ready for your approval", $"{m.Subject} · to {m.To}", DepartmentIds.Communications, $"message:{m.Id}", m.Id, "Review Email", "Prepared messages are sent only after you approve them."));
         foreach (var reply in (await QueryIncomingAsync(20, ct)).Where(x => clock.UtcNow - x.ReceivedUtc < TimeSpan.FromDays(7)))
             items.Add(new(reply.Id, AttentionCategory.NeedsYou, reply.State == "Matched" ? "Customer replied" : "New email received", $"{reply.From} · {reply.Subject}", DepartmentIds.Communications, $"reply:{reply.Id}", reply.Id, "Read Reply"));
-        var mailbox = await GetMailboxAsync(ct);
         if (mailbox.Connected && mailbox.ConnectionStatus != "Connected")
             items.Add(new(mailbox.Id, AttentionCategory.NeedsYou, "Mailbox connection problem", $"{mailbox.EmailAddress}: {mailbox.ConnectionStatus}.", DepartmentIds.Communications, "communications:mailbox", null, "Check Mailbox"));
         return items;
