@@ -20,6 +20,8 @@ public partial class App : Application
         base.OnStartup(e);
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("en-GB");
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("en-GB");
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage("en-GB")));
+        DispatcherUnhandledException += (_, failure) => { MessageBox.Show(failure.Exception.Message, "NorvoVan", MessageBoxButton.OK, MessageBoxImage.Warning); failure.Handled = true; };
         Stopwatch.StartNew();
         var paths = ResolvePaths(e.Args);
         _instanceGuard = WorkspaceInstanceGuard.TryAcquire(paths.Root);

@@ -277,8 +277,10 @@ public sealed class SettingsViewModel : ViewModelBase
 
     private async Task AfterLicenceChange()
     {
+        var message = LicenceMessage;
         if (_addons is not null) await _addons.InitializeAsync();
         await RefreshLicenceView(); await RefreshAddonsAsync(); await _changed();
+        LicenceMessage = message;
     }
 
     private async Task RefreshLicenceView()

@@ -80,6 +80,7 @@ public sealed class ShellViewModel(IOfficeRepository repository, MainBrain mainB
     private async Task OpenAttentionAsync(AttentionItem item)
     {
         if (item.SourceDepartmentId == "weltalia.development.test") { await OpenAddonAsync("development-test"); return; }
+        if (item.SourceDepartmentId == "safety-compliance") { await ShowSettingsAsync(); return; }
         if (item.SourceDepartmentId == "money-records")
         {
             var vm = new MoneyViewModel(money, ocr, accountantPacks, communications);
