@@ -135,6 +135,8 @@ public class PaymentCreditTests
         var owed = await w.Finance.GetMoneyOwedAsync(w.Today);
         Assert.Equal((120m, 0m, 120m, 0m), (owed.TotalOutstanding, owed.DueSoon, owed.Overdue1To7, owed.Overdue8To30));
         Assert.Equal(120m, (await w.Finance.GetMoneyOwedAsync(w.Today.AddDays(10))).Overdue8To30);
+        await w.Finance.CreateInvoiceAsync(new InvoiceDraft(customer, null, null, w.Today, w.Today, w.Today, [new("Draft", 1, "item", 230m)])); // a draft is not owed
+        Assert.StartsWith("£120.00 ", Assert.Single(await w.Service.GetFinancialAttentionAsync(), x => x.LogicalKey == "finance:money-owed").Message);
     }
 
     [Fact]

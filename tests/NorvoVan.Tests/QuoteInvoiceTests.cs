@@ -55,9 +55,10 @@ public class QuoteInvoiceTests
     {
         using var w = await FinanceWorkspace.OpenWithSettingsAsync(vatRegistered: true);
         var customer = await w.CustomerAsync("Jane Smith");
-        var draft = new QuoteDraft(customer, null, "Brake service", w.Today, w.Today.AddDays(30), [Labour, Parts]);
+        var draft = new QuoteDraft(customer, null, "Brake service", w.Today, w.Today.AddDays(30), [Labour, Parts], FollowUpOn: w.Today.AddDays(7));
         var id = await w.Finance.CreateQuoteAsync(draft);
         Assert.Equal(draft.Lines, (await w.Finance.GetQuoteDraftAsync(id)).Lines);
+        Assert.Equal(w.Today.AddDays(7), (await w.Finance.GetQuoteDraftAsync(id)).FollowUpOn);
         await w.Finance.UpdateQuoteDraftAsync(id, draft with { Title = "Brake service and check", Notes = "Parts ordered" });
         Assert.Equal("Brake service and check", (await w.Finance.GetQuoteDraftAsync(id)).Title);
         Assert.Equal(140m, (await w.Finance.QueryQuotesAsync()).Single().Total); // 80 + 50 + 20% VAT on the parts only
@@ -146,6 +147,8 @@ public class QuoteInvoiceTests
         await w.Finance.SaveSettingsAsync(settings);
         var first = await w.IssuedInvoiceAsync(customer, 10m);
         Assert.Equal("SALE-000001", (await w.Finance.QueryInvoicesAsync()).Single().Number);
+        settings.InvoicePrefix = "NEW-";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => w.Finance.SaveSettingsAsync(settings)); // a used sequence keeps its prefix
 
         var config = await w.Finance.ConfigureNumberingAsync(DocumentKind.Invoice, "INV-2026-0041", 1, false);
         Assert.Equal(["INV-2026-0041", "INV-2026-0042", "INV-2026-0043"], config.Preview);

@@ -63,7 +63,7 @@ public sealed partial class FinancialService : IFinancialService, IFinancialAtte
 
         var due = invoices.Where(x => x.NextPaymentDate is { } d && d == today.AddDays(1) && x.Outstanding > 0).ToList();
         if (due.Count > 0) items.Add(new AttentionItem(Guid.Empty, AttentionCategory.OfficeCanHandle, $"{Money.Of(due.Sum(x => x.NextPaymentAmount ?? 0))} is expected tomorrow", "Office can prepare administrative payment reminders for review. No financial decision is automatic.", "quotes-invoices", "finance:scheduled-payment-reminders", due[0].Id, "Review", "Any reminder still passes Communications consent, relevance, and delivery checks."));
-        var total = invoices.Sum(x => x.Outstanding);
+        var total = invoices.Where(x => x.Status != InvoiceStatus.Draft).Sum(x => x.Outstanding);
         if (total > 0) items.Add(new AttentionItem(Guid.Empty, AttentionCategory.Information, "Money still owed", $"{Money.Of(total)} is currently outstanding across issued invoices.", "quotes-invoices", "finance:money-owed", null, "View Invoices"));
         return items;
     }
