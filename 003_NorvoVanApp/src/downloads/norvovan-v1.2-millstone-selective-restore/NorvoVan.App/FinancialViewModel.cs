@@ -78,6 +78,8 @@ public sealed class FinancialViewModel : ViewModelBase
     private string title="New work"; public string Title { get=>title; set=>Set(ref title,value); }
     private string notes=""; public string Notes { get=>notes; set=>Set(ref notes,value); }
     private string terms=""; public string Terms { get=>terms; set=>Set(ref terms,value); }
+    private string documentNumber=""; public string DocumentNumber { get=>documentNumber; set=>Set(ref documentNumber,value); }
+    private string creditNumber=""; public string CreditNumber { get=>creditNumber; set=>Set(ref creditNumber,value); }
     private string creditReason="Goodwill credit"; public string CreditReason { get=>creditReason; set=>Set(ref creditReason,value); }
     private string refundReason="Customer refund"; public string RefundReason { get=>refundReason; set=>Set(ref refundReason,value); }
     private string scheduleNote="Next payment"; public string ScheduleNote { get=>scheduleNote; set=>Set(ref scheduleNote,value); }
@@ -124,6 +126,7 @@ public sealed class FinancialViewModel : ViewModelBase
     public int DraftQuotes=>Quotes.Count(x=>x.Status==QuoteStatus.Draft); public int WaitingQuotes=>Quotes.Count(x=>x.Status is QuoteStatus.Issued or QuoteStatus.Sent); public int AcceptedQuotes=>Quotes.Count(x=>x.Status==QuoteStatus.Accepted); public int Unpaid=>Invoices.Count(x=>x.Status!=InvoiceStatus.Draft && x.PaymentState=="UNPAID"); public int PartPaid=>Invoices.Count(x=>x.PaymentState=="PART_PAID"); public int Overdue=>Invoices.Count(x=>x.IsOverdue);
     ImageSource? logoPreview; public ImageSource? LogoPreview { get=>logoPreview; private set=>Set(ref logoPreview,value); }
     public string LogoStatus=>Settings.LogoAttachmentId.HasValue ? "Business logo stored securely." : "No business logo configured.";
+    public event EventHandler? DraftSaved;
     public ICommand RefreshCommand=>Cmd(Refresh);
     public ICommand ImportDocumentCommand=>Cmd(async()=>
     {
@@ -141,6 +144,8 @@ public sealed class FinancialViewModel : ViewModelBase
         var draft=new QuoteDraft(Customer!.Id,null,Title,today,DateOnly.FromDateTime(Expiry),Lines.ToList(),Notes,Terms,DateOnly.FromDateTime(FollowUp));
         var id=editingQuoteId ?? await _service.CreateQuoteAsync(draft);
         if(editingQuoteId is not null)await _service.UpdateQuoteDraftAsync(id,draft);
+        editingQuoteId=id;
+        if(!string.IsNullOrWhiteSpace(DocumentNumber))await _service.SetManualDocumentNumberAsync(DocumentKind.Quote,id,DocumentNumber);
         editingQuoteId=null;
         await RememberUnits();
         var ready=await _service.GetReadinessAsync(DocumentKind.Quote,id);
@@ -150,6 +155,7 @@ public sealed class FinancialViewModel : ViewModelBase
             ? "Draft quote saved — Ready to Issue."
             : "Draft quote saved — Needs Details. "+ready.Summary;
         MessageBox.Show(Message,"Draft saved",MessageBoxButton.OK,MessageBoxImage.Information);
+        DraftSaved?.Invoke(this,EventArgs.Empty);
     });
     public ICommand CreateInvoiceCommand=>Cmd(async()=>
     {
@@ -158,6 +164,8 @@ public sealed class FinancialViewModel : ViewModelBase
         var draft=new InvoiceDraft(Customer!.Id,invoiceJobId,InvoiceQuote?.Id,today,today,today.AddDays(Settings.PaymentTermsDays),Lines.ToList(),Title,Notes);
         var id=editingInvoiceId ?? await _service.CreateInvoiceAsync(draft);
         if(editingInvoiceId is not null)await _service.UpdateInvoiceDraftAsync(id,draft);
+        editingInvoiceId=id;
+        if(!string.IsNullOrWhiteSpace(DocumentNumber))await _service.SetManualDocumentNumberAsync(DocumentKind.Invoice,id,DocumentNumber);
         editingInvoiceId=null;
         await RememberUnits();
         var ready=await _service.GetReadinessAsync(DocumentKind.Invoice,id);
@@ -167,6 +175,7 @@ public sealed class FinancialViewModel : ViewModelBase
             ? "Draft invoice saved — Ready to Issue."
             : "Draft invoice saved — Needs Details. "+ready.Summary;
         MessageBox.Show(Message,"Draft saved",MessageBoxButton.OK,MessageBoxImage.Information);
+        DraftSaved?.Invoke(this,EventArgs.Empty);
     });
     public ICommand IssueQuoteCommand=>Cmd(async()=>{NeedQuote();if(!Confirm("Check the quote details before issuing. It will receive a permanent number and become read-only."))return;var r=await _service.IssueQuoteAsync(SelectedQuote!.Id);await Refresh();Message=$"Quote {r.Number} issued.";});
     public ICommand SentQuoteCommand=>Cmd(async()=>{NeedQuote();await _service.MarkQuoteSentAsync(SelectedQuote!.Id);await Refresh();Message="Marked as sent manually. No message was sent.";});
@@ -179,8 +188,8 @@ public sealed class FinancialViewModel : ViewModelBase
     public ICommand IssueInvoiceCommand=>Cmd(async()=>{NeedInvoice();if(!Confirm("Check the invoice details before issuing. Corrections afterwards require a Credit Note."))return;var r=await _service.IssueInvoiceAsync(SelectedInvoice!.Id);await Refresh();Message=$"Invoice {r.Number} issued.";});
     public ICommand SentInvoiceCommand=>Cmd(async()=>{NeedInvoice();await _service.MarkInvoiceSentAsync(SelectedInvoice!.Id);await Refresh();Message="Marked as sent manually. No message was sent.";});
     public ICommand PaymentCommand=>Cmd(async()=>{NeedInvoice();if(!Confirm($"Check the payment details before recording. Record {CurrencyFormatting.Format(PaymentAmount)} received on {PaymentDate:dd/MM/yyyy}? Remaining: {Remaining}"))return;await _service.RecordPaymentAsync(SelectedInvoice!.Id,PaymentAmount,DateOnly.FromDateTime(PaymentDate),PaymentMethod);await Refresh();Message="Payment recorded.";});
-    public ICommand ReverseCommand=>Cmd(async()=>{var last=Payments.LastOrDefault(x=>!x.IsReversal) ?? throw new InvalidOperationException("No payment to correct.");await _service.ReversePaymentAsync(last.Id,"Owner correction");await Refresh();Message="Payment reversed; original retained.";});
-    public ICommand CreditCommand=>Cmd(async()=>{NeedInvoice();if(!Confirm("Check the Credit Note details before issuing. Issue a Credit Note for "+CurrencyFormatting.Format(CreditAmount)+"?"))return;var r=await _service.IssueCreditNoteAsync(SelectedInvoice!.Id,CreditAmount,"Owner-recorded correction");await _service.RepairPdfLayoutAsync(DocumentKind.CreditNote,r.Id);await Refresh();SelectedCreditNote=CreditNotes.FirstOrDefault(c=>c.Id==r.Id);Message=$"Credit note {r.Number} issued. Choose where to save its PDF copy.";await SavePdf(DocumentKind.CreditNote,r.Id);});
+    public ICommand ReverseCommand=>Cmd(async()=>{var last=Payments.LastOrDefault(x=>!x.IsReversal && Payments.All(r=>r.ReversesPaymentId!=x.Id)) ?? throw new InvalidOperationException("No payment to correct.");await _service.ReversePaymentAsync(last.Id,"Owner correction");await Refresh();Message="Payment reversed; original retained.";});
+    public ICommand CreditCommand=>Cmd(async()=>{NeedInvoice();if(!Confirm("Check the Credit Note details before issuing. Issue a Credit Note for "+CurrencyFormatting.Format(CreditAmount)+"?"))return;var r=await _service.IssueCreditNoteAsync(SelectedInvoice!.Id,CreditAmount,"Owner-recorded correction",CreditNumber);await _service.RepairPdfLayoutAsync(DocumentKind.CreditNote,r.Id);await Refresh();SelectedCreditNote=CreditNotes.FirstOrDefault(c=>c.Id==r.Id);Message=$"Credit note {r.Number} issued. Choose where to save its PDF copy.";await SavePdf(DocumentKind.CreditNote,r.Id);});
     public ICommand EmailQuoteCommand=>Cmd(async()=>
     {
         NeedQuote();
@@ -247,7 +256,7 @@ public sealed class FinancialViewModel : ViewModelBase
     {
         if(CreditNoteInvoice is null)throw new InvalidOperationException("Choose a customer and an eligible issued invoice.");
         if(!Confirm("Check the Credit Note details before issuing. Issue a Credit Note for "+CurrencyFormatting.Format(CreditAmount)+"?"))return;
-        var result=await _service.IssueCreditNoteAsync(CreditNoteInvoice.Id,CreditAmount,CreditReason);
+        var result=await _service.IssueCreditNoteAsync(CreditNoteInvoice.Id,CreditAmount,CreditReason,CreditNumber);
         await _service.RepairPdfLayoutAsync(DocumentKind.CreditNote,result.Id);
         await Refresh();
         SelectedCreditNote=CreditNotes.FirstOrDefault(c=>c.Id==result.Id);
@@ -326,7 +335,9 @@ public sealed class FinancialViewModel : ViewModelBase
         InvoiceQuote=null;
         Customer=Customers.FirstOrDefault();
         Title="New work";
+        Expiry=DateTime.Today.AddDays(Settings.QuoteValidityDays);
         Notes="";
+        DocumentNumber="";
         Lines.Clear();
         TotalsChanged();
     }
@@ -355,6 +366,7 @@ public sealed class FinancialViewModel : ViewModelBase
             Expiry=draft.ExpiryDate.ToDateTime(TimeOnly.MinValue);
             FollowUp=(draft.FollowUpOn ?? draft.CreatedDate.AddDays(7)).ToDateTime(TimeOnly.MinValue);
             Notes=draft.Notes ?? "";
+            Terms=draft.Terms ?? "";
             Lines.Clear();
             foreach(var line in draft.Lines)Lines.Add(line);
         }
@@ -365,11 +377,14 @@ public sealed class FinancialViewModel : ViewModelBase
             editingInvoiceId=SelectedInvoice.Id;
             editingQuoteId=null;
             Customer=Customers.FirstOrDefault(x=>x.Id==draft.CustomerId);
+            invoiceJobId=draft.JobId;
+            InvoiceQuote=Quotes.FirstOrDefault(x=>x.Id==draft.SourceQuoteId);
             Title=draft.Reference ?? "";
             Notes=draft.Notes ?? "";
             Lines.Clear();
             foreach(var line in draft.Lines)Lines.Add(line);
         }
+        DocumentNumber=(quote?SelectedQuote!.Number:SelectedInvoice!.Number) ?? "";
         TotalsChanged();
         return true;
     }
@@ -400,7 +415,7 @@ public sealed class FinancialViewModel : ViewModelBase
                     PaymentSchedule.Add(item);
                     ScheduleDrafts.Add(new(item.Amount,item.ExpectedDate,item.Note));
                 }
-                nextPayment=await _service.GetNextPaymentAsync(SelectedInvoice.Id);
+                if(SelectedInvoice.Status!=InvoiceStatus.Draft)nextPayment=await _service.GetNextPaymentAsync(SelectedInvoice.Id);
                 var customerSummary=await _service.GetCustomerMoneySummaryAsync(SelectedInvoice.CustomerId);
                 selectedInvoiceCredit=customerSummary.CreditAvailable;
                 CustomerCreditAmount=Math.Min(selectedInvoiceCredit,SelectedInvoice.Outstanding);
