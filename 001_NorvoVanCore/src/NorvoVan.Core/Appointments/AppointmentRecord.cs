@@ -19,4 +19,5 @@ public sealed record AppointmentRecord(
     string? CancellationReason,
     CancelledBy? CancelledBy,
     DateTimeOffset UpdatedUtc,
-    string? JobTitle = null);
+    string? JobTitle = null,
+    string? Notes = null);

@@ -103,6 +103,8 @@ public sealed class SchedulingViewModel : ViewModelBase
                 AppointmentStart = TimeZoneInfo.ConvertTime(value.StartUtc,
                     TimeZoneInfo.FindSystemTimeZoneById(value.TimeZoneId)).DateTime;
                 AppointmentStatus = value.Status; Confirmation = value.Confirmation;
+                selectedCustomer = Customers.FirstOrDefault(x => x.Id == value.CustomerId); Changed(nameof(SelectedCustomer));
+                SelectedJob = Jobs.FirstOrDefault(x => x.Id == value.JobId); Notes = value.Notes ?? "";
             }
         }
     }
