@@ -411,7 +411,7 @@ public sealed class SchedulingViewModel : ViewModelBase
             {
                 var text = $"Hi {contact.Name},\n\nAn appointment has become available for {SelectedSlot.ServiceType} on {localStart:dddd d MMMM yyyy} from {localStart:h:mm tt} to {localEnd:h:mm tt}.\n\nPlease reply if you would like this appointment.\n\nThanks";
                 await communicationService.PrepareAsync(new CommunicationDraft(CommunicationType.GeneralManualEmail,
-                    CommunicationPurpose.AdministrativeService, CommunicationChannel.WhatsAppManual, contact.Email, "Appointment available",
+                    CommunicationPurpose.AdministrativeService, CommunicationChannel.Email, contact.Email, "Appointment available",
                     text, CustomerId: contact.Id,
                     IdempotencyKey: $"cancelled-slot:{SelectedSlot.Id}:{contact.Id}:{Guid.NewGuid()}"));
                 sent++;
