@@ -30,11 +30,12 @@ public class CommunicationTests
     {
         using var w = await new Workspace().OpenAsync();
         var (service, customers) = Services(w);
-        var customer = await customers.CreateAsync(new CustomerDraft(AccountKind.Individual, "Jane Customer", null, "Jane", "Customer", "customer@norvovan.test"));
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var customer = await customers.CreateAsync(new CustomerDraft(AccountKind.Individual, "Jane " + tag, null, "Jane", tag, "customer@norvovan.test"));
         await service.ConnectAsync(Office());
         var file = Path.Combine(w.Paths.TempDirectory, "Appointment details.txt");
         await File.WriteAllTextAsync(file, "Bring the parking permit.");
-        var subject = "Your appointment " + Guid.NewGuid().ToString("N")[..8];
+        var subject = "Your appointment " + tag;
         var id = await service.PrepareWithFileAsync(Draft("customer@norvovan.test", customer) with { Subject = subject }, file);
         await service.ApproveAsync(id);
         await service.SendNowAsync(id);
@@ -43,29 +44,35 @@ public class CommunicationTests
         using var imap = new ImapClient();
         await imap.ConnectAsync(Host, 3993, MailKit.Security.SecureSocketOptions.SslOnConnect);
         await imap.AuthenticateAsync("customer@norvovan.test", Password);
-        MimeMessage? received = null;
-        for (var i = 0; i < 50 && received is null; i++)
+        async Task<MimeMessage> Receive(MailKit.Search.SearchQuery query)
         {
-            await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
-            foreach (var uid in await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject)))
-                received = await imap.Inbox.GetMessageAsync(uid);
-            await imap.Inbox.CloseAsync();
-            if (received is null) await Task.Delay(200);
+            MimeMessage? received = null;
+            for (var i = 0; i < 50 && received is null; i++)
+            {
+                await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
+                foreach (var uid in await imap.Inbox.SearchAsync(query))
+                    received = await imap.Inbox.GetMessageAsync(uid);
+                await imap.Inbox.CloseAsync();
+                if (received is null) await Task.Delay(200);
+            }
+            Assert.NotNull(received);
+            return received!;
         }
-        Assert.NotNull(received);
-        Assert.Contains(received!.Attachments, x => x is MimePart part && part.FileName == "Appointment details.txt");
-
-        var reply = new MimeMessage { Subject = "Re: " + subject, InReplyTo = received.MessageId, Body = new TextPart("plain") { Text = "Yes, that works." } };
-        reply.From.Add(MailboxAddress.Parse("customer@norvovan.test"));
-        reply.To.Add(MailboxAddress.Parse("office@norvovan.test"));
-        reply.References.Add(received.MessageId);
-        using (var smtp = new SmtpClient())
+        async Task Reply(MimeMessage received, string text)
         {
+            var reply = new MimeMessage { Subject = "Re: " + received.Subject, InReplyTo = received.MessageId, Body = new TextPart("plain") { Text = text } };
+            reply.From.Add(MailboxAddress.Parse("customer@norvovan.test"));
+            reply.To.Add(MailboxAddress.Parse("office@norvovan.test"));
+            reply.References.Add(received.MessageId);
+            using var smtp = new SmtpClient();
             await smtp.ConnectAsync(Host, 3587, MailKit.Security.SecureSocketOptions.StartTls);
             await smtp.AuthenticateAsync("customer@norvovan.test", Password);
             await smtp.SendAsync(reply);
             await smtp.DisconnectAsync(true);
         }
+        var received = await Receive(MailKit.Search.SearchQuery.SubjectContains(subject));
+        Assert.Contains(received.Attachments, x => x is MimePart part && part.FileName == "Appointment details.txt");
+        await Reply(received, "Yes, that works.");
 
         IncomingReply? stored = null;
         for (var i = 0; i < 50 && stored is null; i++)
@@ -81,6 +88,22 @@ public class CommunicationTests
         Assert.Single(await service.QueryIncomingAsync(), x => x.Subject == "Re: " + subject);
         w.Clock.UtcNow = DateTimeOffset.UtcNow;
         Assert.Contains(await service.GetCommunicationAttentionAsync(), x => x.LogicalKey == $"reply:{stored.Id}" && x.EntityId == stored.Id && x.SourceDepartmentId == "communications");
+
+        // A waiting-list offer from the seeded template keeps its line breaks, and the customer's YES books the slot.
+        var scheduling = new SchedulingService(w.Paths, w.Keys, w.Clock);
+        var visit = (await scheduling.CreateAppointmentAsync(new AppointmentDraft(customer, null, "Boiler service", DateTime.Today.AddDays(3).AddHours(10), 60, "UTC", null))).Single();
+        var slot = await scheduling.CancelAppointmentAsync(visit, "Away", CancelledBy.Customer);
+        await scheduling.AddWaitingListAsync(new WaitingListDraft(customer, "Boiler service", 60, true));
+        var offer = await scheduling.StartOfferSequenceAsync(slot.Id, TimeSpan.FromMinutes(30));
+        await service.ProcessDueAsync();
+        var offerId = (await service.QueryOutgoingAsync()).Single(x => x.OfferId == offer).Id;
+        await service.ApproveAsync(offerId);
+        await service.SendNowAsync(offerId);
+        var offerMail = await Receive(MailKit.Search.SearchQuery.BodyContains(tag));
+        Assert.StartsWith($"Hi Jane {tag},\n\nAn appointment has become available", offerMail.TextBody.ReplaceLineEndings("\n"));
+        await Reply(offerMail, "YES");
+        for (var i = 0; i < 50 && await scheduling.GetActiveOfferAsync(slot.Id) is not null; i++) { await service.CheckRepliesAsync(); await Task.Delay(200); }
+        Assert.Contains(await scheduling.QueryDiaryAsync(new(slot.StartUtc, slot.EndUtc)), x => x.CustomerId == customer && x.Status == AppointmentStatus.Booked);
     }
 
     [Fact]

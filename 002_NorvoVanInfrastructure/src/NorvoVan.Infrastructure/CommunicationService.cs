@@ -330,6 +330,8 @@ public sealed class CommunicationService : ICommunicationService, ICommunication
                 ("$id", id), ("$thread", string.IsNullOrEmpty(thread) ? null : thread), ("$provider", envelope.MessageId), ("$inReplyTo", envelope.InReplyTo), ("$references", string.Join(' ', envelope.References)), ("$from", envelope.From), ("$subject", envelope.Subject), ("$body", body), ("$utc", envelope.Date == DateTimeOffset.MinValue ? clock.UtcNow : envelope.Date), ("$state", thread is null ? "Unmatched" : "Matched"), ("$uid", envelope.Uid));
             await Audit(c, t, "REPLY_RECEIVED", id, new { Matched = thread is not null }, ct);
             await t.CommitAsync(ct);
+            if (!string.IsNullOrEmpty(thread) && await Scalar(c, null, "SELECT offer_id FROM communication_threads WHERE id=$id", ct, ("$id", thread)) is string offer)
+                await (ReplyParser.ParseYesNo(body ?? "") switch { ReplyDecision.Yes => scheduling.AcceptOfferAsync(Guid.Parse(offer), ct), ReplyDecision.No => scheduling.DeclineOfferAsync(Guid.Parse(offer), TimeSpan.FromMinutes(30), ct), _ => Task.CompletedTask });
         }
         using (var c = await db.OpenAsync(ct))
         {
@@ -383,10 +385,10 @@ public sealed class CommunicationService : ICommunicationService, ICommunication
             if (await r.ReadAsync(ct)) { templateSubject = r.GetString(0); templateBody = r.GetString(1); }
         }
         var local = start?.ToLocalTime();
-        string Fill(string text) => text.Replace("{CustomerName}", customer ?? "there").Replace("{BusinessName}", business ?? "").Replace("{AppointmentDate}", local?.ToString("dddd d MMMM yyyy", CultureInfo.GetCultureInfo("en-GB")) ?? "").Replace("{AppointmentTime}", local?.ToString("HH:mm") ?? "");
+        string Fill(string text) => text.Replace("{CustomerName}", customer ?? "there").Replace("{BusinessName}", business ?? "").Replace("{AppointmentDate}", local?.ToString("dddd d MMMM yyyy", CultureInfo.GetCultureInfo("en-GB")) ?? "").Replace("{AppointmentTime}", local?.ToString("HH:mm") ?? "").Replace("\\n", "\n");
         var type = Enum.TryParse<CommunicationType>(intent.Kind.ToString(), out var same) ? same : CommunicationType.GeneralManualEmail;
         var subject = templateSubject is null ? (start is null ? "Message from " + (business ?? "us") : $"Your appointment on {local:d MMMM} at {local:HH:mm}") : Fill(templateSubject);
-        var body = templateBody is null ? $"Hi {customer ?? "there"},\n\n{intent.PreparedText}\n\nThanks,\n{business}" : Fill(templateBody);
+        var body = templateBody is null ? $"Hi {customer ?? "there"},\n\n{(intent.Kind == CommunicationIntentKind.AppointmentCancelled ? $"Your appointment on {local:d MMMM} at {local:HH:mm} has been cancelled." : intent.PreparedText)}\n\nThanks,\n{business}" : Fill(templateBody);
         var channel = email is not null ? CommunicationChannel.Email : CommunicationChannel.WhatsAppManual;
         var state = CommunicationIntentState.Consumed;
         try
