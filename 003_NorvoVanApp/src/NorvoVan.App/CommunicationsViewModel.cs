@@ -89,10 +89,10 @@ public sealed class CommunicationsViewModel : ViewModelBase
     public ICommand MarkSentCommand => new RelayCommand(async _ => await OnMessage(id => service.MarkManualSentAsync(id), "Marked as sent by you."));
     public ICommand MarkWhatsAppSentCommand => new RelayCommand(async _ => await OnMessage(id => service.MarkWhatsAppSentAsync(id), "Marked as sent on WhatsApp."));
     public ICommand CopyTextCommand => new RelayCommand(_ => { if (SelectedMessage is { } m) { Clipboard.SetText(m.Body); Message = "Message text copied."; } });
-    public ICommand DiscardCommand => new RelayCommand(async _ => await OnMessage(async id =>
+    public ICommand DiscardCommand => new RelayCommand(async _ =>
     {
-        if (MessageBox.Show("Discard this prepared message?", "Discard", MessageBoxButton.YesNo) == MessageBoxResult.Yes) await service.DiscardPreparedAsync(id);
-    }, "Message discarded."));
+        if (SelectedMessage is null || MessageBox.Show("Discard this prepared message?", "Discard", MessageBoxButton.YesNo) == MessageBoxResult.Yes) await OnMessage(id => service.DiscardPreparedAsync(id), "Message discarded.");
+    });
     public ICommand CheckRepliesCommand => new RelayCommand(async _ => await Run(async () => { await service.CheckRepliesAsync(); await RefreshAsync(); SelectedTab = 1; Message = "Replies checked."; }));
     public ICommand ProcessDueCommand => new RelayCommand(async _ => await Run(async () => { await service.ProcessDueAsync(); await RefreshAsync(); Message = "Due messages prepared and approved email sent."; }));
     public ICommand NewTemplateCommand => new RelayCommand(_ => { SelectedTemplate = null; TemplateName = TemplateSubject = TemplateBody = ""; TemplateEnabled = true; });
