@@ -20,13 +20,25 @@ public class AddonTests
         return Convert.ToInt32(await q.ExecuteScalarAsync()) == 1;
     }
 
+    static async Task Sql(Workspace w, string sql)
+    {
+        await using var c = await w.Database.OpenAsync();
+        await using var q = c.CreateCommand();
+        q.CommandText = sql;
+        await q.ExecuteNonQueryAsync();
+    }
+
     [Fact]
     public async Task LicensedDevelopmentAddonRunsStoresRecordsAndReachesTheDashboard()
     {
         using var w = await new Workspace().OpenAsync();
         var licence = await DevelopmentLicensing.ActivatedAsync(w, DevelopmentLicensingFixture.LifetimeAddonKey);
         var addons = Addons(w, licence, new DevelopmentTestAddon());
+        await Sql(w, "CREATE TRIGGER no_migrations BEFORE INSERT ON addon_schema_migrations BEGIN SELECT RAISE(ABORT, 'disk trouble'); END");
         await addons.InitializeAsync();
+        Assert.Equal(("Couldn't Start", "ADDON_START_FAILED"), (await addons.GetStatusesAsync()).Select(x => (x.CustomerStatus, x.SafeErrorCode)).Single());
+        await Sql(w, "DROP TRIGGER no_migrations");
+        await addons.RetryAsync(DevelopmentTestAddon.Id);
 
         Assert.True(await TableExists(w));
         var status = (await addons.GetStatusesAsync()).Single();

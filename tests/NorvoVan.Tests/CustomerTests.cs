@@ -140,7 +140,7 @@ public class CustomerTests
         Assert.Equal(2, (await s.GetAsync(existing))!.ContactMethods.Count);
 
         var xlsx = Path.Combine(w.Paths.Root, "customers.xlsx");
-        WriteWorkbook(xlsx, "Leads", ["First name", "Surname", "Email", "Town"], ["Dan", "Evans", "dan@evans.example", "York"], ["Jane", "Brown", "anne@brown.example", "Hull"]);
+        WriteWorkbook(xlsx, "Leads", ["First name", "Surname", "Email", "Town"], ["Dan", "Evans", "dan@evans.example", "York"], ["Jane", "Brown", "anne@brown.example", "Hull"], ["", "", "", "Leeds"]);
         Assert.Equal(("XLSX", "Leads"), ((await imports.InspectAsync(xlsx)).SourceType, (await imports.InspectAsync(xlsx)).Sheets[0].Name));
         var sheet = await imports.PreviewAsync(xlsx, "Leads");
         var sheetMappings = imports.SuggestMappings(sheet).Select(x => new ImportMapping(x.ColumnKey, x.TargetField)).ToList();
@@ -148,7 +148,8 @@ public class CustomerTests
         var sheetReview = await imports.ReviewAsync(sheet, sheetMappings);
         Assert.Equal((DuplicateConfidence.ExactDuplicate, anne.Id), (sheetReview[1].DuplicateConfidence, sheetReview[1].ExistingId));
         var imported = await imports.CommitAsync(sheet, sheetMappings, sheetReview.Select(x => new ImportDecision(x.SourceRow, x.Decision, x.ExistingId)).ToList());
-        Assert.Equal((2, 1, 1, 1), (imported.Read, imported.Created, imported.Skipped, imported.NeedsReview));
+        Assert.Equal((3, 2, 1, 2), (imported.Read, imported.Created, imported.Skipped, imported.NeedsReview));
+        Assert.True(Assert.Single(await s.QueryAsync(new CustomerQuery("Unnamed record"))).NeedsReview);
         var dan = Assert.Single(await s.QueryAsync(new CustomerQuery("york")));
         Assert.Equal(("Dan Evans", AccountKind.Individual, RelationshipState.Prospect), (dan.Name, dan.Kind, dan.Relationship));
         Assert.Equal("Dan Evans", Assert.Single(await s.GetContactsAsync(dan.Id)).DisplayName);

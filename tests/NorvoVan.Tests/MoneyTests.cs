@@ -49,7 +49,7 @@ public class MoneyTests
         using var office = await new Office().OpenAsync();
         var money = office.Money;
         var (ada, job, invoice, payment) = await PaidInvoice(office);
-        Assert.Equal(("New boiler", "Ada Lovelace"), (await money.QueryMoneyJobsAsync()).Select(x => (x.Title, x.Customer)).Single());
+        Assert.Equal(("New boiler", "Ada Lovelace", ada), (await money.QueryMoneyJobsAsync()).Select(x => (x.Title, x.Customer, x.CustomerId)).Single());
 
         var sale = await money.AddManualAsync(new MoneyRecordDraft(new(2026, 6, 3), MoneyDirection.In, 120m, MoneyCategories.All[1], "Cash call-out", CustomerId: ada));
         var pipe = await money.AddManualAsync(new MoneyRecordDraft(new(2026, 6, 4), MoneyDirection.Out, 60m, "Materials / stock", "Copper pipe", "Pipes Ltd", job, VatAmount: 10m));
@@ -180,6 +180,8 @@ public class MoneyTests
         Assert.Equal(2, suggestions.Count);
         Assert.Equal((record, 135, "Strong match"), (suggestions[0].MoneyRecordId, suggestions[0].Score, suggestions[0].Confidence));
         Assert.Equal(["EXACT_AMOUNT", "EXACT_REFERENCE", "SUPPLIER_NAME_MATCH", "DATE_SAME_DAY"], suggestions[0].ReasonCodes);
+        Assert.Equal(["Amount matches", "Reference matches", "Description looks similar", "Date matches"], suggestions[0].HumanReasons);
+        Assert.Equal(["Amount matches", "Date is close"], suggestions[1].HumanReasons);
         Assert.Empty(await money.GetBankMatchSuggestionsAsync(transfer.Id));
         var paid = (await money.QueryAsync(MoneyDirection.In)).Single(x => x.PaymentId == payment);
         var fromCustomer = (await money.GetBankMatchSuggestionsAsync(customer.Id)).Single();

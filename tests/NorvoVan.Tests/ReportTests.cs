@@ -78,6 +78,7 @@ public class ReportTests
         using var __ = office;
         var receipt = await office.Money.ImportReceiptAsync(new MemoryStream([137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3, 4]), "till.png");
         await office.Money.ConfirmReceiptAsync(receipt.Id, new ReceiptConfirmation("Screwfix", today, 12m, 2m, "Materials / stock", job));
+        await office.Money.ReverseAsync((await office.Money.QueryAsync(MoneyDirection.Out)).Single(x => x.Amount == 40m).Id, "Returned");
         var packs = new AccountantPackService(office.Database, office.Attachments, office.Keys);
         var zipPath = Path.Combine(office.Paths.Root, "Exports", "June pack.zip");
         var steps = new List<string>();
@@ -94,6 +95,8 @@ public class ReportTests
         Assert.All(new[] { "Business Summary.pdf", "Money In.csv", "Money Out.csv", "Invoices.csv", "Outstanding Invoices.csv", "Refunds.csv", "VAT Records.csv", "Read Me.pdf" }, x => Assert.Contains(x, names));
         using (var outstanding = new StreamReader(zip.GetEntry("Outstanding Invoices.csv")!.Open()))
             Assert.EndsWith(",Jane Smith,120.00,70.00", (await outstanding.ReadToEndAsync()).Trim());
+        using (var moneyOut = new StreamReader(zip.GetEntry("Money Out.csv")!.Open()))
+            Assert.Contains("\",-40.00,0.00,Materials / stock,Van repair,", await moneyOut.ReadToEndAsync());
 
         Assert.Equal("The end date must not be before the start date.", (await Assert.ThrowsAsync<ArgumentException>(() => packs.CreateAsync(new AccountantPackRequest(new DateOnly(2026, 6, 30), new DateOnly(2026, 6, 1), zipPath + "2", new BusinessRecordExportOptions())))).Message);
         Assert.Equal("Choose an export location.", (await Assert.ThrowsAsync<ArgumentException>(() => packs.CreateAsync(new AccountantPackRequest(new DateOnly(2026, 6, 1), new DateOnly(2026, 6, 30), Path.GetPathRoot(zipPath)!, new BusinessRecordExportOptions())))).Message);

@@ -179,10 +179,10 @@ public sealed class CustomerImportService
         var pipeline = Enum.TryParse<PipelineState>(v.GetValueOrDefault("Pipeline")?.Replace(" ", ""), true, out var p) ? p : PipelineState.New;
         var token=v.GetValueOrDefault("DoNotContact")?.Trim().ToLowerInvariant(); var dnc=token=="yes"||token=="true"||token=="1"||token=="do not contact";
         DateOnly? follow=DateOnly.TryParse(v.GetValueOrDefault("FollowUp"),CultureInfo.InvariantCulture,DateTimeStyles.None,out var d)?d:null;
-        return new CustomerDraft(kind,display??"Unnamed record",null,first,last,v.GetValueOrDefault("Email"),v.GetValueOrDefault("Phone"),v.GetValueOrDefault("Website"),v.GetValueOrDefault("AddressLine1"),v.GetValueOrDefault("AddressLine2"),v.GetValueOrDefault("Town"),v.GetValueOrDefault("County"),v.GetValueOrDefault("Postcode"),v.GetValueOrDefault("Notes"),rel,pipeline,follow,PreferredContactMethod.None,dnc,dnc?"Imported Do Not Contact":null,LegalForm.Unknown,ValueOrigin.UserConfirmed);
+        return new CustomerDraft(kind,display is ""?"Unnamed record":display,null,first,last,v.GetValueOrDefault("Email"),v.GetValueOrDefault("Phone"),v.GetValueOrDefault("Website"),v.GetValueOrDefault("AddressLine1"),v.GetValueOrDefault("AddressLine2"),v.GetValueOrDefault("Town"),v.GetValueOrDefault("County"),v.GetValueOrDefault("Postcode"),v.GetValueOrDefault("Notes"),rel,pipeline,follow,PreferredContactMethod.None,dnc,dnc?"Imported Do Not Contact":null,LegalForm.Unknown,ValueOrigin.UserConfirmed);
     }
 
-    private static bool HasWarnings(CustomerDraft d) => CustomerNormalization.Email(d.Email).Validation==ValidationState.InvalidFormat || CustomerNormalization.Phone(d.Phone).Validation==ValidationState.InvalidFormat || CustomerNormalization.Website(d.Website).Validation==ValidationState.InvalidFormat || CustomerNormalization.Postcode(d.Postcode).Validation==ValidationState.InvalidFormat;
+    private static bool HasWarnings(CustomerDraft d) => d.DisplayName=="Unnamed record" || CustomerNormalization.Email(d.Email).Validation==ValidationState.InvalidFormat || CustomerNormalization.Phone(d.Phone).Validation==ValidationState.InvalidFormat || CustomerNormalization.Website(d.Website).Validation==ValidationState.InvalidFormat || CustomerNormalization.Postcode(d.Postcode).Validation==ValidationState.InvalidFormat;
 
     private static int DetectHeader(IReadOnlyList<IReadOnlyList<string>> rows)
     {

@@ -394,8 +394,8 @@ UPDATE money_records SET state='Reversed' WHERE source='InvoicePayment' AND stat
     public async Task<IReadOnlyList<MoneyJob>> QueryMoneyJobsAsync(CancellationToken ct=default)
     {
         using var c=await db.OpenAsync(ct);using var q=c.CreateCommand();
-        q.CommandText="SELECT j.id,j.title,a.display_name FROM jobs j JOIN customer_accounts a ON a.id=j.customer_id WHERE j.is_archived=0 ORDER BY j.updated_utc DESC LIMIT 500";
-        using var r=await q.ExecuteReaderAsync(ct);var rows=new List<MoneyJob>();while(await r.ReadAsync(ct))rows.Add(new(Guid.Parse(r.GetString(0)),r.GetString(1),r.GetString(2)));return rows;
+        q.CommandText="SELECT j.id,j.title,a.display_name,j.customer_id FROM jobs j JOIN customer_accounts a ON a.id=j.customer_id WHERE j.is_archived=0 ORDER BY j.updated_utc DESC LIMIT 500";
+        using var r=await q.ExecuteReaderAsync(ct);var rows=new List<MoneyJob>();while(await r.ReadAsync(ct))rows.Add(new(Guid.Parse(r.GetString(0)),r.GetString(1),r.GetString(2),Guid.Parse(r.GetString(3))));return rows;
     }
     async Task Audit(Microsoft.Data.Sqlite.SqliteConnection c,Microsoft.Data.Sqlite.SqliteTransaction t,string type,Guid entity,object metadata,CancellationToken ct)
     {

@@ -93,7 +93,7 @@ public sealed class MoneyViewModel : ViewModelBase
     public ICommand RefreshCommand => new RelayCommand(async _ => await Run(RefreshAsync));
     public ICommand AddManualCommand => new RelayCommand(async _ => await Run(async () =>
     {
-        await money.AddManualAsync(new MoneyRecordDraft(DateOnly.FromDateTime(NewDate), NewDirection, NewAmount, NewCategory, NewDescription, Blank(NewParty), NewJob?.Id, null, NewVat, Blank(NewReference), Blank(NewNote)));
+        await money.AddManualAsync(new MoneyRecordDraft(DateOnly.FromDateTime(NewDate), NewDirection, NewAmount, NewCategory, NewDescription, Blank(NewParty), NewJob?.Id, NewJob?.CustomerId, NewVat, Blank(NewReference), Blank(NewNote)));
         NewAmount = 0; NewVat = 0; NewDescription = NewParty = NewReference = NewNote = "";
         await RefreshAsync(); Message = "Money record saved.";
     }));

@@ -8,7 +8,7 @@ public sealed record JobFinancialSummary(
     IReadOnlyList<JobCostRow> Costs);
 
 public sealed record CustomerFinancialActivity(DateOnly Date, string Summary, decimal Amount);
-public sealed record MoneyJob(Guid Id, string Title, string Customer);
+public sealed record MoneyJob(Guid Id, string Title, string Customer, Guid CustomerId);
 public sealed record VatAdjustment(Guid Id, DateOnly Date, decimal Amount, VatAdjustmentDirection Direction, string Reason, string Source);
 
 public sealed record AccountantNote(
