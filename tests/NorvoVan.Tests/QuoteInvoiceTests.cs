@@ -57,8 +57,9 @@ public class QuoteInvoiceTests
         var customer = await w.CustomerAsync("Jane Smith");
         var draft = new QuoteDraft(customer, null, "Brake service", w.Today, w.Today.AddDays(30), [Labour, Parts], FollowUpOn: w.Today.AddDays(7));
         var id = await w.Finance.CreateQuoteAsync(draft);
-        Assert.Equal(draft.Lines, (await w.Finance.GetQuoteDraftAsync(id)).Lines);
-        Assert.Equal(w.Today.AddDays(7), (await w.Finance.GetQuoteDraftAsync(id)).FollowUpOn);
+        var stored = await w.Finance.GetQuoteDraftAsync(id);
+        Assert.Equal(draft.Lines, stored.Lines);
+        Assert.Equal(w.Today.AddDays(7), stored.FollowUpOn);
         await w.Finance.UpdateQuoteDraftAsync(id, draft with { Title = "Brake service and check", Notes = "Parts ordered" });
         Assert.Equal("Brake service and check", (await w.Finance.GetQuoteDraftAsync(id)).Title);
         Assert.Equal(140m, (await w.Finance.QueryQuotesAsync()).Single().Total); // 80 + 50 + 20% VAT on the parts only
