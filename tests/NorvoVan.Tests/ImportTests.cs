@@ -50,6 +50,8 @@ public class ImportTests
         var (anne, tom, carl) = (batch.Customers[0], batch.Customers[1], batch.Customers[2]);
         Assert.Equal(("Anne Brown", null, "anne@brown.example", "07700 900111", "2 Mill Lane, York", "YO1 7HH"), (anne.Name.Value, anne.BusinessName.Value, anne.Email.Value, anne.Phone.Value, anne.Address.Value, anne.Postcode.Value));
         Assert.Equal(("Smith & Sons Ltd", 4), (tom.BusinessName.Value, tom.SourceRow));
+        var bordered = SmartCustomerListInterpreter.Interpret(lines.Skip(1).Select(x => $"| {x} |"));
+        Assert.Equal((true, "Carl Dee", "M1 1AE"), (bordered.IsClear, bordered.Customers[2].Name.Value, bordered.Customers[2].Postcode.Value));
         var review = await s.Smart.ReviewAsync(source, SmartImportInterpreter.Interpret(lines));
         Assert.False(review.AlreadyImported);
         Assert.Empty((await s.Smart.ReviewAsync(source, RowProposal(anne))).Customers);

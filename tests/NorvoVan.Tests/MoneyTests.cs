@@ -103,6 +103,8 @@ public class MoneyTests
         Assert.Equal(("SCREWFIX", SuggestedFieldQuality.PleaseCheck), (s.Supplier.Value, s.Supplier.Quality));
         Assert.Equal(("2026-06-08", "54.00", "9.00", "4471"), (s.Date.Value, s.Total.Value, s.Vat.Value, s.Reference.Value));
         Assert.Equal((SuggestedFieldQuality.LooksGood, SuggestedFieldQuality.LooksGood), (s.Total.Quality, s.Vat.Quality));
+        var large = UkReceiptInterpreter.Interpret(new ReceiptOcrResult(ocr.Capability, "en-GB", "Windows.Media.Ocr", "10.0", [new("BOILER WORLD", 0.9), new("TOTAL INC VAT £1234.56", 0.9)]));
+        Assert.Equal(("1234.56", SuggestedFieldQuality.LooksGood, null, SuggestedFieldQuality.NotFound), (large.Total.Value, large.Total.Quality, large.Vat.Value, large.Vat.Quality));
         await money.SaveReceiptSuggestionsAsync(receipt.Id, s);
         var suggested = (await money.QueryReceiptsAsync()).Single();
         Assert.Equal(("SCREWFIX", new DateOnly(2026, 6, 8), 54m, 9m, "Please check OCR suggestions"), (suggested.Supplier, suggested.Date, suggested.Total, suggested.VatAmount, suggested.Quality));

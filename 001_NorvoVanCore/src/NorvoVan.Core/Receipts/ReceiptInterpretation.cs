@@ -27,7 +27,7 @@ public static partial class UkReceiptInterpreter
             foreach (Match match in MoneyPattern().Matches(line))
             {
                 if (!decimal.TryParse(match.Groups[1].Value.Replace(",", string.Empty), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)) continue;
-                if (VatLabel().IsMatch(line)) vat.Add((value, line));
+                if (VatLabel().IsMatch(line) && !TotalLabel().IsMatch(line)) vat.Add((value, line));
                 if (TotalLabel().IsMatch(line)) money.Add((value, line));
             }
         }
@@ -65,7 +65,7 @@ public static partial class UkReceiptInterpreter
     }
 
     [GeneratedRegex(@"\b(\d{1,2}[/-]\d{1,2}[/-](?:\d{2}|\d{4})|\d{1,2}\s+[A-Za-z]{3}\s+(?:\d{2}|\d{4}))\b", RegexOptions.IgnoreCase)] private static partial Regex DatePattern();
-    [GeneratedRegex(@"(?:GBP|£)?\s*(\d{1,3}(?:,\d{3})*\.\d{2})\b", RegexOptions.IgnoreCase)] private static partial Regex MoneyPattern();
+    [GeneratedRegex(@"(?:GBP|£)?\s*(\d+(?:,\d{3})*\.\d{2})\b", RegexOptions.IgnoreCase)] private static partial Regex MoneyPattern();
     [GeneratedRegex(@"\b(TOTAL|AMOUNT\s+DUE|BALANCE\s+DUE|CARD\s+TOTAL)\b", RegexOptions.IgnoreCase)] private static partial Regex TotalLabel();
     [GeneratedRegex(@"\b(VAT|V\.A\.T\.)\b", RegexOptions.IgnoreCase)] private static partial Regex VatLabel();
     [GeneratedRegex(@"^\s*(?:RECEIPT|REFERENCE|REF|ORDER|INVOICE)(?:\s+(?:NO|NUMBER|REFERENCE|REF))?\s*[:#-]?", RegexOptions.IgnoreCase)] private static partial Regex ReferenceLabel();

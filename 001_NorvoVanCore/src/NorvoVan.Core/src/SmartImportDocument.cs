@@ -70,7 +70,8 @@ public static class SmartCustomerListInterpreter
             if (delimited)
             {
                 var cells = System.Text.RegularExpressions.Regex.Split(
-                    row.Text, "\\s*\\|\\s*|\\t+|\\s{2,}");
+                    System.Text.RegularExpressions.Regex.Replace(row.Text, "^\\|\\s*|\\s*\\|$", string.Empty),
+                    "\\s*\\|\\s*|\\t+|\\s{2,}");
                 if (cells.Length != columns.Length)
                 {
                     warnings.Add($"Row {row.Line} does not match the list columns.");
