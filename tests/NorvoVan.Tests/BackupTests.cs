@@ -69,6 +69,23 @@ public class BackupTests
         await Assert.ThrowsAsync<InvalidDataException>(() => backups.RestoreAsync(paths[2], RecoveryKey(), allowWithoutSafetyBackup: true));
         Assert.Equal("Kept Name", (await office.Customers.GetAsync(customer)).DisplayName);
 
+        // A restore into another workspace that fails part-way leaves that workspace's database, key and attachments as they were.
+        var licence = Path.Combine(office.Paths.SecurityDirectory, "Licensing", "entitlement.signed.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(licence)!);
+        await File.WriteAllTextAsync(licence, "{}");
+        var withLicence = await backups.CreateAsync(folder, key);
+        using var other = await new Office().OpenAsync();
+        var ada = await other.Customers.CreateAsync(new CustomerDraft(AccountKind.Individual, "Ada Lovelace", null, "Ada", "Lovelace"));
+        var restore = new BackupService(other.Paths, other.Keys, other.Clock);
+        var stray = other.Paths.AttachmentsDirectory + ".restore-safety-owned";
+        await File.WriteAllTextAsync(stray, "");
+        await Assert.ThrowsAnyAsync<IOException>(() => restore.RestoreAsync(withLicence, key, allowWithoutSafetyBackup: true));
+        Assert.Equal("Ada Lovelace", (await other.Customers.GetAsync(ada))!.DisplayName);
+        File.Delete(stray);
+        Directory.CreateDirectory(Path.Combine(other.Paths.SecurityDirectory, "Licensing", "entitlement.signed.json"));
+        await Assert.ThrowsAnyAsync<UnauthorizedAccessException>(() => restore.RestoreAsync(withLicence, key, allowWithoutSafetyBackup: true));
+        Assert.Equal("Ada Lovelace", (await other.Customers.GetAsync(ada))!.DisplayName);
+
         var last = office.Clock.UtcNow;
         Assert.True(BackupService.IsAutomaticBackupDue(last, null));
         Assert.False(BackupService.IsAutomaticBackupDue(last.AddHours(23).AddMinutes(59), last));

@@ -104,6 +104,18 @@ public class CommunicationTests
         await Reply(offerMail, "YES");
         for (var i = 0; i < 50 && await scheduling.GetActiveOfferAsync(slot.Id) is not null; i++) { await service.CheckRepliesAsync(); await Task.Delay(200); }
         Assert.Contains(await scheduling.QueryDiaryAsync(new(slot.StartUtc, slot.EndUtc)), x => x.CustomerId == customer && x.Status == AppointmentStatus.Booked);
+
+        // The mailbox cursor: a check with nothing new returns nothing; after a reset (new UID validity, empty inbox) it starts again from the first UID.
+        var (mailbox, transport) = (await service.GetMailboxAsync(), new MailKitEmailTransport());
+        var (cursor, _) = await transport.CheckNewAsync(mailbox, Password, new(0, 0, null));
+        Assert.Empty((await transport.CheckNewAsync(mailbox, Password, cursor)).Envelopes);
+        using var office = new ImapClient();
+        await office.ConnectAsync(Host, 3993, MailKit.Security.SecureSocketOptions.SslOnConnect);
+        await office.AuthenticateAsync("office@norvovan.test", Password);
+        await office.Inbox.OpenAsync(FolderAccess.ReadWrite);
+        await office.Inbox.AddFlagsAsync(UniqueIdRange.All, MessageFlags.Deleted, true);
+        await office.Inbox.ExpungeAsync();
+        Assert.Equal(0, (await transport.CheckNewAsync(mailbox, Password, cursor with { UidValidity = cursor.UidValidity + 1 })).Cursor.LastUid);
     }
 
     [Fact]
@@ -112,6 +124,7 @@ public class CommunicationTests
         using var w = await new Workspace().OpenAsync();
         var (service, customers) = Services(w);
 
+        Assert.All(await service.QueryTemplatesAsync(), x => Assert.DoesNotContain("\\n", x.Body));
         var first = await service.PrepareAsync(Draft("jane@example.com", key: "reminder:42"));
         Assert.Equal(first, await service.PrepareAsync(Draft("jane@example.com", key: "reminder:42")));
         Assert.Single(await service.QueryOutgoingAsync());

@@ -153,6 +153,7 @@ public class CustomerTests
         var dan = Assert.Single(await s.QueryAsync(new CustomerQuery("york")));
         Assert.Equal(("Dan Evans", AccountKind.Individual, RelationshipState.Prospect), (dan.Name, dan.Kind, dan.Relationship));
         Assert.Equal("Dan Evans", Assert.Single(await s.GetContactsAsync(dan.Id)).DisplayName);
+        Assert.Equal(3, (await imports.CommitAsync(await imports.PreviewAsync(xlsx), sheetMappings)).Read);
         await Assert.ThrowsAsync<InvalidDataException>(() => imports.PreviewAsync(xlsx, "Missing"));
         await File.WriteAllTextAsync(csv + ".txt", "Name\nA\n");
         await Assert.ThrowsAsync<NotSupportedException>(() => imports.InspectAsync(csv + ".txt"));

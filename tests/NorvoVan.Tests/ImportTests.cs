@@ -85,7 +85,7 @@ public class ImportTests
         SmartImportDecision Decision(string path, string hash, SmartDocumentKind kind = SmartDocumentKind.Customer, Guid? existing = null, IReadOnlyList<DocumentLine>? lines = null) =>
             new(path, hash, kind, existing, proposal.CustomerName.Value, null, proposal.Email.Value, proposal.Phone.Value, proposal.Address.Value, proposal.Postcode.Value, null, null, null, null, null, null, lines ?? [], proposal);
 
-        var outcome = await s.Smart.CommitAsync(Decision(source, review.SourceHash));
+        var outcome = await s.Smart.CommitAsync(Decision(source, review.SourceHash) with { BusinessName = "" });
         var priya = (await s.Customers.GetAsync(outcome.CustomerId))!;
         Assert.Equal(("Priya Patel", "HU1 2AB", (Guid?)null), (priya.DisplayName, priya.Postcode, outcome.InvoiceId));
         int Kept() => Directory.GetFiles(w.Paths.AttachmentsDirectory, "*.sloa").Length;
@@ -166,11 +166,18 @@ public class ImportTests
         var badDate = await Source(w, "payments.csv", "Invoice Number,Customer,Date,Amount", "INV-3,Anne Brown,31/31/2026,5.00");
         var paymentPreview = await s.Business.PreviewAsync(badDate, BusinessImportType.Payments);
         Assert.Equal("", Assert.Single(paymentPreview.Rows).Warning);
-        Assert.StartsWith("Invalid date", (await Assert.ThrowsAsync<InvalidDataException>(() => s.Business.CommitAsync(paymentPreview))).Message);
+        Assert.Equal((1, 0, 0, 1), Counts(await s.Business.CommitAsync(paymentPreview)));
         Assert.Equal(0m, Assert.Single(await s.Finances.QueryInvoicesAsync()).Paid);
         await File.WriteAllTextAsync(badDate, "Invoice Number,Customer,Date,Amount\nINV-3,Anne Brown,02/05/2026,5.00\n");
         Assert.Equal((1, 1, 0, 0), Counts(await s.Business.CommitAsync(await s.Business.PreviewAsync(badDate, BusinessImportType.Payments))));
         Assert.Equal(5m, Assert.Single(await s.Finances.QueryInvoicesAsync()).Outstanding);
+
+        var visits = await Source(w, "appointments.csv", "Customer,Date,Start Time,End Time", "Anne Brown,10/06/2026,09:00,10:30", "Anne Brown,11/06/2026,nine,10:30");
+        Assert.Equal((2, 1, 0, 1), Counts(await s.Business.CommitAsync(await s.Business.PreviewAsync(visits, BusinessImportType.Appointments))));
+        await using var c = await w.Database.OpenAsync();
+        await using var q = c.CreateCommand();
+        q.CommandText = "SELECT round((julianday(end_utc)-julianday(start_utc))*1440) FROM appointments";
+        Assert.Equal(90.0, await q.ExecuteScalarAsync());
     }
 
     static (int, int, int, int) Counts(BusinessImportResult r) => (r.Read, r.Imported, r.Skipped, r.NeedsReview);

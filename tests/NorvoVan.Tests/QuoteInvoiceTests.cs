@@ -186,7 +186,7 @@ public class QuoteInvoiceTests
     {
         using var w = await FinanceWorkspace.OpenWithSettingsAsync();
         var invoice = await w.IssuedInvoiceAsync(await w.CustomerAsync("Jane Smith"), 80m);
-        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xC0, 0x00, 0x11, 0x08, 0x00, 0x10, 0x00, 0x20, 0x03, 0x01, 0x22, 0x00, 0x02, 0x11, 0x01, 0x03, 0x11, 0x01, 0x4E, 0x56, 0x4C, 0x4F, 0x47, 0x4F, 0xFF, 0xD9];
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xC0, 0x00, 0x11, 0x08, 0x00, 0x64, 0x01, 0x2C, 0x03, 0x01, 0x22, 0x00, 0x02, 0x11, 0x01, 0x03, 0x11, 0x01, 0x4E, 0x56, 0x4C, 0x4F, 0x47, 0x4F, 0xFF, 0xD9];
         await Assert.ThrowsAsync<InvalidOperationException>(() => w.Finance.SetBusinessLogoAsync(new MemoryStream(jpeg), "image/gif", 32, 16));
         await Assert.ThrowsAsync<InvalidOperationException>(() => w.Finance.SetBusinessLogoAsync(new MemoryStream(jpeg), "image/jpeg", 9000, 16));
         var logo = await w.Finance.SetBusinessLogoAsync(new MemoryStream(jpeg), "image/jpeg", 32, 16);
@@ -196,10 +196,11 @@ public class QuoteInvoiceTests
         using (var loaded = new MemoryStream()) { await w.Finance.LoadBusinessLogoAsync(loaded); Assert.Equal(jpeg, loaded.ToArray()); }
 
         Assert.DoesNotContain("/Logo Do", await w.PdfTextAsync(DocumentKind.Invoice, invoice));
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
         var repaired = await w.Finance.RepairPdfLayoutAsync(DocumentKind.Invoice, invoice);
         Assert.Equal("INV-000001", repaired.Number);
         var pdf = await w.PdfTextAsync(DocumentKind.Invoice, invoice);
-        Assert.Contains("/Logo Do", pdf);
+        Assert.Contains("q 190 0 0 63.33 48 721.67 cm /Logo Do", pdf);
         Assert.Contains("NVLOGO", pdf);
         Assert.Contains("INV-000001", pdf);
 

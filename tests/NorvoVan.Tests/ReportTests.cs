@@ -60,7 +60,10 @@ public class ReportTests
         {
             var pdf = Path.Combine(folder, report + ".pdf");
             if (report == "Business Summary") await reporting.ExportBusinessSummaryPdfAsync(period, pdf); else await reporting.ExportReportPdfAsync(report, period, pdf);
-            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await File.ReadAllBytesAsync(pdf), 0, 4));
+            var text = System.Text.Encoding.Latin1.GetString(await File.ReadAllBytesAsync(pdf));
+            Assert.StartsWith("%PDF", text);
+            Assert.DoesNotContain("document number", text);
+            Assert.DoesNotContain("BILL TO", text);
         }
         var csv = Path.Combine(folder, "Money Spent.csv");
         await reporting.ExportCsvAsync("Money Spent", period, csv);

@@ -43,9 +43,10 @@ public sealed partial class BackupService
             SqliteConnection.ClearAllPools();
             var oldDb=paths.DatabasePath+".restore-safety-owned";var oldAttachments=paths.AttachmentsDirectory+".restore-safety-owned";
             if(File.Exists(oldDb))File.Delete(oldDb);if(Directory.Exists(oldAttachments))Directory.Delete(oldAttachments,true);
-            if(File.Exists(paths.DatabasePath))File.Move(paths.DatabasePath,oldDb);if(Directory.Exists(paths.AttachmentsDirectory))Directory.Move(paths.AttachmentsDirectory,oldAttachments);
+            var oldKey=await keys.GetOrCreateAsync(cancellationToken);if(File.Exists(paths.DatabasePath))File.Move(paths.DatabasePath,oldDb);if(Directory.Exists(paths.AttachmentsDirectory))try{Directory.Move(paths.AttachmentsDirectory,oldAttachments);}catch{if(File.Exists(oldDb))File.Move(oldDb,paths.DatabasePath);throw;}
             try{File.Move(stagedDb,paths.DatabasePath);Directory.Move(stagedAttachments,paths.AttachmentsDirectory);await keys.StoreAsync(restoredKey,cancellationToken);if(stagedLicence is not null){var dest=Path.Combine(paths.SecurityDirectory,"Licensing","entitlement.signed.json");Directory.CreateDirectory(Path.GetDirectoryName(dest)!);File.Copy(stagedLicence,dest,true);}if(File.Exists(oldDb))File.Delete(oldDb);if(Directory.Exists(oldAttachments))Directory.Delete(oldAttachments,true);}
-            catch{if(File.Exists(paths.DatabasePath))File.Delete(paths.DatabasePath);if(Directory.Exists(paths.AttachmentsDirectory))Directory.Delete(paths.AttachmentsDirectory,true);if(File.Exists(oldDb))File.Move(oldDb,paths.DatabasePath);if(Directory.Exists(oldAttachments))Directory.Move(oldAttachments,paths.AttachmentsDirectory);throw;}
+            catch{if(File.Exists(paths.DatabasePath))File.Delete(paths.DatabasePath);if(Directory.Exists(paths.AttachmentsDirectory))Directory.Delete(paths.AttachmentsDirectory,true);if(File.Exists(oldDb))File.Move(oldDb,paths.DatabasePath);if(Directory.Exists(oldAttachments))Directory.Move(oldAttachments,paths.AttachmentsDirectory);await keys.StoreAsync(oldKey,CancellationToken.None);throw;}
+            finally{System.Security.Cryptography.CryptographicOperations.ZeroMemory(oldKey);}
         }
         finally{if(restoredKey is not null)System.Security.Cryptography.CryptographicOperations.ZeroMemory(restoredKey);if(Directory.Exists(stagingRoot))Directory.Delete(stagingRoot,true);}
     }

@@ -74,7 +74,7 @@ public sealed class CustomerImportService
         var columns = rawHeading.Select((x,i) => { duplicates[x]=duplicates.GetValueOrDefault(x)+1; return new ImportColumn(i,x,$"{x}#{duplicates[x]}"); }).ToList();
         var rows = raw.Select((x,i)=>new ImportRow(i+1,x)).Skip(header+1).Where(x => x.Values.Any(v => !string.IsNullOrWhiteSpace(v))).Take(Math.Clamp(limit,1,1000)).ToList();
         await using var hashStream = File.OpenRead(path); var hash = Convert.ToHexString(await SHA256.HashDataAsync(hashStream, ct));
-        return new(path, Path.GetExtension(path).TrimStart('.').ToUpperInvariant(), sheet ?? "CSV", header, columns, rows, hash);
+        return new(path, Path.GetExtension(path).TrimStart('.').ToUpperInvariant(), sheet ?? (Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? "CSV" : null!), header, columns, rows, hash);
     }
 
     public IReadOnlyList<ImportMapping> SuggestMappings(ImportPreview preview) => preview.Columns.Select(c => new ImportMapping(c.Key, Aliases.GetValueOrDefault(NormalizeHeading(c.Heading)), true)).ToList();

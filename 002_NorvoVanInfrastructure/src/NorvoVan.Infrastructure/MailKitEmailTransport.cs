@@ -23,12 +23,12 @@ public sealed class MailKitEmailTransport : IEmailTransport {
   var uidValidity=imap.Inbox.UidValidity; var from=uidValidity==cursor.UidValidity?cursor.LastUid+1:1; var values=new List<IncomingEnvelope>();
   if(imap.Inbox.Count>0 && from<=uint.MaxValue)
   {
-   UniqueIdRange range=new(new UniqueId((uint)from),UniqueId.MaxValue); var ids=await imap.Inbox.SearchAsync(SearchQuery.Uids(range),ct);
+   UniqueIdRange range=new(new UniqueId((uint)from),UniqueId.MaxValue); var ids=(await imap.Inbox.SearchAsync(SearchQuery.Uids(range),ct)).Where(x=>x.Id>=from).ToList();
    if(ids.Count>0){var fetched=await imap.Inbox.FetchAsync(ids,MessageSummaryItems.Envelope|MessageSummaryItems.References|MessageSummaryItems.UniqueId,ct); foreach(var summary in fetched){
     var env=summary.Envelope; if(string.IsNullOrWhiteSpace(env?.MessageId))continue;
     values.Add(new(env.MessageId,env.InReplyTo,summary.References?.ToList()??[],env.From?.Mailboxes.FirstOrDefault()?.Address??"",env.To?.Mailboxes.FirstOrDefault()?.Address??"",env.Subject??"",env.Date??DateTimeOffset.MinValue,null,summary.UniqueId.Id));}}}
   await imap.DisconnectAsync(true,ct);
-  var lastUid=values.Count==0?cursor.LastUid:values.Max(x=>x.Uid??0); return (new((long)uidValidity,lastUid,DateTimeOffset.UtcNow),values);
+  var lastUid=values.Count==0?from-1:values.Max(x=>x.Uid??0); return (new((long)uidValidity,lastUid,DateTimeOffset.UtcNow),values);
  }
  public async Task<string> GetBodyAsync(MailboxConfiguration c,string secret,long uid,CancellationToken ct=default){using var imap=new ImapClient(); await imap.ConnectAsync(c.IncomingServer,c.IncomingPort,Security(c.IncomingSecurity),ct); await imap.AuthenticateAsync(c.Username,secret,ct); await imap.Inbox.OpenAsync(FolderAccess.ReadOnly,ct); var message=await imap.Inbox.GetMessageAsync(new UniqueId((uint)uid),ct); await imap.DisconnectAsync(true,ct); return message.TextBody??string.Empty;}
 }

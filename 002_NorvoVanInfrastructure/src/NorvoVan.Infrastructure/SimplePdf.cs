@@ -13,8 +13,7 @@ internal static class SimplePdf
         var snapshot = JsonSerializer.Serialize(new
         {
             Kind = title,
-            Number = "",
-            Supplier = string.Join("\n", lines)
+            Footer = string.Join("\n", lines)
         });
         return Render(snapshot);
     }
@@ -47,7 +46,7 @@ internal static class SimplePdf
             pageIds.Add(pageId);
             var resources = logoJpeg is null ? "" : " /XObject << /Logo 3 0 R >>";
             objects.Add(PdfBytes($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >> /F2 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >> >>{resources} >> /Contents {contentId} 0 R >>"));
-            var logo = logoJpeg is null ? "" : $"q {logoWidth:0.##} 0 0 {logoHeight:0.##} 48 {785 - logoHeight:0.##} cm /Logo Do Q ";
+            var logo = logoJpeg is null ? "" : string.Create(CultureInfo.InvariantCulture, $"q {logoWidth:0.##} 0 0 {logoHeight:0.##} 48 {785 - logoHeight:0.##} cm /Logo Do Q ");
             var text = new StringBuilder(logo + $"BT 48 {(logoJpeg is null ? 795 : 695)} Td 15 TL ");
             foreach (var line in page)
             {
@@ -116,7 +115,7 @@ internal static class SimplePdf
         }
 
         yield return new PdfLine(Get("Kind").Replace('_', ' '), Bold: true);
-        yield return new PdfLine("Credit / document number: " + Get("Number"), Bold: true);
+        if (root.TryGetProperty("Number", out _)) yield return new PdfLine("Credit / document number: " + Get("Number"), Bold: true);
         var issued = DateTimeOffset.TryParse(Get("Issued"), out var issuedAt) ? issuedAt.ToString("dd MMMM yyyy") : Get("IssueDate");
         if (!string.IsNullOrWhiteSpace(issued)) yield return new PdfLine("Issue date: " + issued);
         if (!string.IsNullOrWhiteSpace(Get("OriginalInvoiceNumber"))) yield return new PdfLine("Original invoice number: " + Get("OriginalInvoiceNumber"), Bold: true);

@@ -111,7 +111,7 @@ public sealed class SmartImportService(
     /// </summary>
     public async Task<SmartImportOutcome> CommitAsync(SmartImportDecision decision, CancellationToken ct = default)
     {
-        var name = (decision.BusinessName ?? decision.CustomerName)?.Trim();
+        var name = (string.IsNullOrWhiteSpace(decision.BusinessName) ? decision.CustomerName : decision.BusinessName)?.Trim();
         if (decision.ExistingCustomerId is null && string.IsNullOrWhiteSpace(name))
             throw new InvalidOperationException("Enter a customer name or choose an existing customer.");
         if (CustomerNormalization.Email(decision.Email).Validation == ValidationState.InvalidFormat ||
@@ -166,16 +166,29 @@ public sealed class SmartImportService(
         if (!document) return new SmartImportOutcome(customer, null, attachment);
         var date = decision.InvoiceDate ?? DateOnly.FromDateTime(clock.LocalNow.Date);
         var note = $"Imported from {Path.GetFileName(decision.SourcePath)}" + (decision.InvoiceNumber is null ? "." : $", original number {decision.InvoiceNumber}.");
-        if (decision.Kind == SmartDocumentKind.Quote)
-            return new SmartImportOutcome(customer, null, attachment, await finances.CreateQuoteAsync(new QuoteDraft(customer, null, "Imported quote " + (decision.InvoiceNumber ?? ""), date, decision.DueDate ?? date.AddDays(30), decision.Lines, note), ct));
-        var invoice = await finances.CreateInvoiceAsync(new InvoiceDraft(customer, null, null, date, date, decision.DueDate ?? date.AddDays(30), decision.Lines, decision.InvoiceNumber, note), ct);
-        await using (var c = await db.OpenAsync(ct))
-        await using (var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct))
+        Guid? invoice = null;
+        try
         {
-            await Exec(c, t, "UPDATE smart_import_documents SET invoice_id=$invoice WHERE id=$id", ct, ("$invoice", invoice), ("$id", documentId));
-            await t.CommitAsync(ct);
+            if (decision.Kind == SmartDocumentKind.Quote)
+                return new SmartImportOutcome(customer, null, attachment, await finances.CreateQuoteAsync(new QuoteDraft(customer, null, "Imported quote " + (decision.InvoiceNumber ?? ""), date, decision.DueDate ?? date.AddDays(30), decision.Lines, note), ct));
+            invoice = await finances.CreateInvoiceAsync(new InvoiceDraft(customer, null, null, date, date, decision.DueDate ?? date.AddDays(30), decision.Lines, decision.InvoiceNumber, note), ct);
+            await using (var c = await db.OpenAsync(ct))
+            await using (var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct))
+            {
+                await Exec(c, t, "UPDATE smart_import_documents SET invoice_id=$invoice WHERE id=$id", ct, ("$invoice", invoice), ("$id", documentId));
+                await t.CommitAsync(ct);
+            }
         }
-        return new SmartImportOutcome(customer, invoice, attachment);
+        catch when (invoice is null)
+        {
+            // No draft was made: forget the source so that it can be imported again.
+            await using var c = await db.OpenAsync(CancellationToken.None);
+            await Exec(c, null!, "DELETE FROM smart_import_documents WHERE id=$id", CancellationToken.None, ("$id", documentId));
+            var path = Path.Combine(paths.AttachmentsDirectory, attachment.ToString("N") + ".sloa");
+            if (File.Exists(path)) File.Delete(path);
+            throw;
+        }
+        return new SmartImportOutcome(customer, invoice.Value, attachment);
     }
 
     /// <summary>Returns a present, bounded comparison. Nothing is written or automatically merged.</summary>
