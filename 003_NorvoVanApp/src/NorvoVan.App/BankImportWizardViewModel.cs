@@ -52,10 +52,14 @@ public sealed class BankImportWizardViewModel : ViewModelBase
     {
         OpenFileDialog dialog = new() { Filter = "Bank statement CSV|*.csv", CheckFileExists = true };
         if (dialog.ShowDialog() != true) return;
-        inspection = await Task.Run(() => service.InspectBankCsvAsync(dialog.FileName));
-        FileName = inspection.FileName; detectedHeader = inspection.DetectedHeaderRow; HeaderRow = detectedHeader + 1;
-        SourceRows.Clear(); foreach (var row in inspection.Rows.Take(30)) SourceRows.Add(new { RowText = string.Join("  |  ", row) });
-        Message = $"Office thinks row {HeaderRow} contains the headings. You can choose another row.";
+        try
+        {
+            inspection = await Task.Run(() => service.InspectBankCsvAsync(dialog.FileName));
+            FileName = inspection.FileName; detectedHeader = inspection.DetectedHeaderRow; HeaderRow = detectedHeader + 1;
+            SourceRows.Clear(); foreach (var row in inspection.Rows.Take(30)) SourceRows.Add(new { RowText = string.Join("  |  ", row) });
+            Message = $"Office thinks row {HeaderRow} contains the headings. You can choose another row.";
+        }
+        catch (Exception ex) { Message = ex.Message; }
     }
     private async Task Next()
     {
@@ -64,7 +68,8 @@ public sealed class BankImportWizardViewModel : ViewModelBase
         if (Step == 3)
         {
             if (!Mappings.Any(x => x.Field == BankOfficeField.Date) || !Mappings.Any(x => x.Field == BankOfficeField.Description) || !Mappings.Any(x => x.Field is BankOfficeField.Amount or BankOfficeField.MoneyIn or BankOfficeField.MoneyOut)) { Message = "Map Date, Description and the amount columns."; return; }
-            await BuildPreview(); Step = 4; return;
+            try { await BuildPreview(); Step = 4; } catch (Exception ex) { Message = ex.Message; }
+            return;
         }
         if (Step < 6) Step++;
     }

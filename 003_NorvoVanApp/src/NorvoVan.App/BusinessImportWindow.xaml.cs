@@ -28,7 +28,7 @@ public sealed class BusinessImportViewModel : ViewModelBase
     private void Choose()
     {
         OpenFileDialog dialog = new() { Title = "Choose existing business CSV", Filter = "CSV files (*.csv)|*.csv" }; if (dialog.ShowDialog() != true) return;
-        path = dialog.FileName; FileName = Path.GetFileName(path); Status = "CSV selected. Choose Preview.";
+        path = dialog.FileName; preview = null; FileName = Path.GetFileName(path); Status = "CSV selected. Choose Preview.";
     }
     private async Task Preview()
     {

@@ -199,12 +199,14 @@ public sealed class MoneyViewModel : ViewModelBase
 
     private ReceiptConfirmation ReceiptDetails() => new(ReceiptSupplier, ReceiptDate is { } date ? DateOnly.FromDateTime(date) : throw new InvalidOperationException("Enter the receipt date."), ReceiptTotal, ReceiptVat, ReceiptCategory, ReceiptJob?.Id, Blank(ReceiptReference));
 
+    private readonly SemaphoreSlim suggestionLoad = new(1, 1);
     private async Task LoadSuggestionsAsync()
     {
+        await suggestionLoad.WaitAsync();
         Suggestions.Clear();
-        if (SelectedBankRow is null) return;
-        try { foreach (var suggestion in await money.GetBankMatchSuggestionsAsync(SelectedBankRow.Id)) Suggestions.Add(suggestion); }
+        try { if (SelectedBankRow is not null) foreach (var suggestion in await money.GetBankMatchSuggestionsAsync(SelectedBankRow.Id)) Suggestions.Add(suggestion); }
         catch (Exception ex) { Message = ex.Message; }
+        finally { suggestionLoad.Release(); }
     }
 
     private Task BankAction(Func<BankRow, Task> action, string done) => Run(async () =>

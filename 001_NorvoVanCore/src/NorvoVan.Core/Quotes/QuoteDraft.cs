@@ -26,7 +26,8 @@ namespace NorvoVan.Core
         decimal Total,
         Guid? JobId,
         int Revision,
-        bool DraftReady = false)
+        bool DraftReady = false,
+        Guid CustomerId = default)
     {
         /// <summary>
         /// User-facing status label for the quote pipeline. Distinguishes a new

@@ -169,7 +169,7 @@ public sealed partial class CustomerEditorViewModel : ViewModelBase
     async Task Suppress(bool value) { if (id is null) return; if (!value && MessageBox.Show("Clear Do Not Contact for this record?","Confirm",MessageBoxButton.YesNo)!=MessageBoxResult.Yes) return; await service.SetDoNotContactAsync(id.Value,value,value?SuppressionReason:null); DoNotContact=value; Message=value?"DO NOT CONTACT is active.":"Do Not Contact cleared."; await RefreshDetail(); }
     async Task SetArchive(bool value) { if (id is null) return; await service.ArchiveAsync(id.Value,value); Archived=value; Message=value?"Record archived.":"Record restored."; }
     async Task ReloadContacts() { if (id is null) return; Contacts.Clear(); foreach (var contact in await service.GetContactsAsync(id.Value)) Contacts.Add(contact); }
-    async Task RefreshDetail() { if (id is null) return; var detail=await service.GetAsync(id.Value); if (detail is null) return; Notes.Clear(); foreach (var note in detail.Notes) Notes.Add(note); Activity.Clear(); foreach(var item in detail.Activity) Activity.Add(item); DoNotContact=detail.DoNotContact; Pipeline=detail.Pipeline; FollowUp=detail.FollowUpOn?.ToDateTime(TimeOnly.MinValue); }
+    async Task RefreshDetail() { if (id is null) return; var detail=await service.GetAsync(id.Value); if (detail is null) return; Notes.Clear(); foreach (var note in detail.Notes) Notes.Add(note); Activity.Clear(); foreach(var item in detail.Activity) Activity.Add(item); await LoadFinancialActivity(); DoNotContact=detail.DoNotContact; Pipeline=detail.Pipeline; FollowUp=detail.FollowUpOn?.ToDateTime(TimeOnly.MinValue); }
 }
 
 public sealed class MappingRowViewModel(ImportColumn column, string? target, string sample) : ViewModelBase

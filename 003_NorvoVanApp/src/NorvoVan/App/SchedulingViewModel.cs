@@ -178,7 +178,7 @@ public sealed class SchedulingViewModel : ViewModelBase
         await RefreshAll();
     });
     public ICommand AddBlockCommand => new RelayCommand(async _ =>
-    { await schedulingService.AddScheduleBlockAsync(BlockTitle, AppointmentStart, Duration, LocalZone, "Unavailable"); await RefreshDiary(); });
+    { await schedulingService.AddScheduleBlockAsync(BlockTitle, AppointmentStart, DurationInMinutes(), LocalZone, "Unavailable"); await RefreshDiary(); });
     public ICommand SaveHoursCommand => new RelayCommand(async _ => { await schedulingService.SetBusinessHoursAsync(BusinessHours.ToList()); Message = "Business hours saved as scheduling guidance."; });
     public ICommand AddQuickContactCommand => new RelayCommand(async _ => await AddQuickContact());
 
@@ -252,7 +252,7 @@ public sealed class SchedulingViewModel : ViewModelBase
         Waiting.Clear(); foreach (var row in await schedulingService.QueryWaitingListAsync()) Waiting.Add(row);
         OpenSlots.Clear();
         foreach (var slot in await schedulingService.QueryOpenSlotsAsync()) OpenSlots.Add(slot);
-        SelectedSlot = OpenSlots.FirstOrDefault(x => x.Id == selectedId) ?? OpenSlots.FirstOrDefault();
+        Set(ref selectedSlot, OpenSlots.FirstOrDefault(x => x.Id == selectedId) ?? OpenSlots.FirstOrDefault(), nameof(SelectedSlot));
         await LoadMatches();
     }
 

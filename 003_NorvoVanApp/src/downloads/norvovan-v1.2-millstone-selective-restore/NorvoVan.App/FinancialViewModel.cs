@@ -200,7 +200,7 @@ public sealed class FinancialViewModel : ViewModelBase
             await _service.IssueQuoteAsync(SelectedQuote.Id);
             await Refresh();
         }
-        var recipient=Customers.FirstOrDefault(x=>x.Name==SelectedQuote!.Customer);
+        var recipient=Customers.FirstOrDefault(x=>x.Id==SelectedQuote!.CustomerId);
         if(string.IsNullOrWhiteSpace(recipient?.Email))throw new InvalidOperationException((recipient?.Name??"This customer")+" doesn't have an email address saved yet.");
         await _communications.PrepareAsync(new(CommunicationType.QuoteDelivery,CommunicationPurpose.AdministrativeService,CommunicationChannel.Email,recipient.Email,"Quote "+SelectedQuote!.Number,$"Hi {recipient.Name},\n\nPlease find quote {SelectedQuote.Number} attached.\n\nThanks",recipient.Id,null,null,null,SelectedQuote.Id));
         Message="Quote email prepared. Open Communications to review and send it.";
@@ -215,7 +215,7 @@ public sealed class FinancialViewModel : ViewModelBase
             await _service.IssueInvoiceAsync(SelectedInvoice.Id);
             await Refresh();
         }
-        var recipient=Customers.FirstOrDefault(x=>x.Name==SelectedInvoice!.Customer);
+        var recipient=Customers.FirstOrDefault(x=>x.Id==SelectedInvoice!.CustomerId);
         if(string.IsNullOrWhiteSpace(recipient?.Email))throw new InvalidOperationException((recipient?.Name??"This customer")+" doesn't have an email address saved yet.");
         await _communications.PrepareAsync(new(CommunicationType.InvoiceDelivery,CommunicationPurpose.AdministrativeService,CommunicationChannel.Email,recipient.Email,"Invoice "+SelectedInvoice!.Number,$"Hi {recipient.Name},\n\nPlease find invoice {SelectedInvoice.Number} attached.\n\nThanks",recipient.Id,null,null,SelectedInvoice.Id));
         Message="Invoice email prepared. Open Communications to review and send it.";
@@ -398,8 +398,10 @@ public sealed class FinancialViewModel : ViewModelBase
         owed=await _service.GetMoneyOwedAsync(DateOnly.FromDateTime(DateTime.Today));
         foreach(var name in new[]{nameof(Outstanding),nameof(DueSoon),nameof(Late1),nameof(Late8),nameof(Late31),nameof(DraftQuotes),nameof(WaitingQuotes),nameof(AcceptedQuotes),nameof(Unpaid),nameof(PartPaid),nameof(Overdue)})Changed(name);
     }
+    private readonly SemaphoreSlim invoiceMoneyLoad=new(1,1);
     private async Task LoadInvoiceMoney()
     {
+        await invoiceMoneyLoad.WaitAsync();
         try
         {
             Payments.Clear();
@@ -427,6 +429,7 @@ public sealed class FinancialViewModel : ViewModelBase
         {
             Message="Could not load invoice payment details: "+ex.Message;
         }
+        finally{invoiceMoneyLoad.Release();}
     }
     private async Task LoadCustomerMoney()
     {
