@@ -188,7 +188,7 @@ public sealed class SmartImportService(
             if (File.Exists(path)) File.Delete(path);
             throw;
         }
-        return new SmartImportOutcome(customer, invoice.Value, attachment);
+        return new SmartImportOutcome(customer, invoice, attachment);
     }
 
     /// <summary>Returns a present, bounded comparison. Nothing is written or automatically merged.</summary>
