@@ -63,10 +63,10 @@ public static class SmartImportInterpreter
                 if (possible is not null) clientName = new(possible, SuggestedFieldQuality.PleaseCheck, possible);
             }
         }
-        var email = find(EmailPattern);
-        var phone = find(PhonePattern);
+        var email = FindMatch(EmailPattern);
+        var phone = FindMatch(PhonePattern);
         var address = Find(@"(?:billing\s*address|service\s*address|address)");
-        var postcode = find(PostcodePattern);
+        var postcode = FindMatch(PostcodePattern);
 
         var items = new List<DocumentLine>();
         foreach (var line in lines)
@@ -149,7 +149,7 @@ public static class SmartImportInterpreter
             return values.Count == 1 ? new(values[0].value, SuggestedFieldQuality.PleaseCheck, values[0].line) : values.Count > 1 ? new(null, SuggestedFieldQuality.PleaseCheck, "Several possible values were found.") : Empty;
         }
 
-        SmartField find(System.Text.RegularExpressions.Regex pattern)
+        SmartField FindMatch(Regex pattern)
         {
             var values = lines.SelectMany(x => pattern.Matches(x).Select(m => new { value = m.Value.Trim(), line = x })).DistinctBy(x => x.value, StringComparer.OrdinalIgnoreCase).ToList();
             return values.Count == 1 ? new(values[0].value, SuggestedFieldQuality.PleaseCheck, values[0].line) : values.Count > 1 ? new(null, SuggestedFieldQuality.PleaseCheck, "Several possible values were found.") : Empty;
