@@ -17,33 +17,33 @@ public sealed class MainBrain(
     IAddonAttentionProvider? addons)
 {
     public MainBrain(IOfficeRepository repository, IClock clock, IPerformanceRecorder performance)
-        : this(repository, clock, performance, (ISecurityStatusProvider?)null, (ICustomerAttentionProvider?)null)
+        : this(repository, clock, performance, null, null)
     {
     }
 
     public MainBrain(IOfficeRepository repository, IClock clock, IPerformanceRecorder performance,
         ISecurityStatusProvider? security)
-        : this(repository, clock, performance, security, (ICustomerAttentionProvider?)null)
+        : this(repository, clock, performance, security, null)
     {
     }
 
     public MainBrain(IOfficeRepository repository, IClock clock, IPerformanceRecorder performance,
         ISecurityStatusProvider? security, ICustomerAttentionProvider? customers)
-        : this(repository, clock, performance, security, customers, (ISchedulingAttentionProvider?)null)
+        : this(repository, clock, performance, security, customers, null)
     {
     }
 
     public MainBrain(IOfficeRepository repository, IClock clock, IPerformanceRecorder performance,
         ISecurityStatusProvider? security, ICustomerAttentionProvider? customers,
         ISchedulingAttentionProvider? scheduling)
-        : this(repository, clock, performance, security, customers, scheduling, (IFinancialAttentionProvider?)null)
+        : this(repository, clock, performance, security, customers, scheduling, null)
     {
     }
 
     public MainBrain(IOfficeRepository repository, IClock clock, IPerformanceRecorder performance,
         ISecurityStatusProvider? security, ICustomerAttentionProvider? customers,
         ISchedulingAttentionProvider? scheduling, IFinancialAttentionProvider? financial)
-        : this(repository, clock, performance, security, customers, scheduling, financial, (IMoneyAttentionProvider?)null)
+        : this(repository, clock, performance, security, customers, scheduling, financial, null)
     {
     }
 
@@ -52,7 +52,7 @@ public sealed class MainBrain(
         ISchedulingAttentionProvider? scheduling, IFinancialAttentionProvider? financial,
         IMoneyAttentionProvider? money)
         : this(repository, clock, performance, security, customers, scheduling, financial, money,
-            (ICommunicationAttentionProvider?)null, (IMainBrainStateStore?)null)
+            null, null)
     {
     }
 
@@ -62,7 +62,7 @@ public sealed class MainBrain(
         IMoneyAttentionProvider? money, ICommunicationAttentionProvider? communications,
         IMainBrainStateStore? state = null)
         : this(repository, clock, performance, security, customers, scheduling, financial, money,
-            communications, state, (IAddonAttentionProvider?)null)
+            communications, state, null)
     {
     }
 
