@@ -109,8 +109,8 @@ public partial class App : Application
             if (e.Args.Contains("--finance-credits", StringComparer.OrdinalIgnoreCase)) await shell.ShowFinanceCreditsAsync("Jane Smith");
             if (e.Args.Contains("--finance-quotes", StringComparer.OrdinalIgnoreCase)) await shell.ShowFinanceQuotesAsync();
             if (e.Args.Contains("--reports", StringComparer.OrdinalIgnoreCase)) await shell.ShowReportsAsync();
-            if (e.Args.Contains("--addons", StringComparer.OrdinalIgnoreCase)) await shell.ShowAddonsAsync();
-            if (e.Args.Contains("--settings", StringComparer.OrdinalIgnoreCase)) await shell.ShowSettingsForAcceptanceAsync();
+            if (e.Args.Contains("--addons", StringComparer.OrdinalIgnoreCase)) await shell.ShowSettingsAsync();
+            if (e.Args.Contains("--settings", StringComparer.OrdinalIgnoreCase)) await shell.ShowSettingsAsync();
             _services.GetRequiredService<MainWindow>().Show();
             ShutdownMode = ShutdownMode.OnLastWindowClose;
             FinalizeSuccessfulUpgrade();

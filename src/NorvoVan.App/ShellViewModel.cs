@@ -61,8 +61,6 @@ public sealed class ShellViewModel(IOfficeRepository repository, MainBrain mainB
         Navigate(vm);
     }
 
-    public Task ShowSettingsForAcceptanceAsync() => ShowSettingsAsync();
-    public Task ShowAddonsAsync() => ShowSettingsAsync();
     private async Task CompleteSetupAsync() { await RefreshNavigationAsync(); await ShowHomeAsync(); Changed(nameof(NavigationVisibility)); }
 
     private async Task ShowHomeAsync()
@@ -140,20 +138,15 @@ public sealed class ShellViewModel(IOfficeRepository repository, MainBrain mainB
         }
     }
 
-    private async Task ShowSettingsAsync()
+    public async Task ShowSettingsAsync()
     {
-        var vm = await SettingsViewModel.CreateAsync(repository, RefreshAfterSettingsAsync, security, recovery, backups, brainState);
+        var vm = await SettingsViewModel.CreateAsync(repository, RefreshNavigationAsync, security, recovery, backups, brainState);
         vm.AttachBusinessImport(businessImports);
         await vm.AttachFinancialAsync(financial);
         await vm.AttachLicenceAsync(licence);
         await vm.AttachUpdatesAsync(updates);
         await vm.AttachAddonsAsync(addons, OpenAddonAsync);
         Navigate(vm);
-    }
-
-    private async Task RefreshAfterSettingsAsync()
-    {
-        await RefreshNavigationAsync();
     }
 
     private async Task RefreshNavigationAsync()
