@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
-using System.Diagnostics;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -24,7 +23,6 @@ public partial class App : Application
         DispatcherUnhandledException += (_, failure) => { MessageBox.Show(failure.Exception.Message, "NorvoVan", MessageBoxButton.OK, MessageBoxImage.Warning); failure.Handled = true; };
         try
         {
-            Stopwatch.StartNew();
             var paths = ResolvePaths(e.Args);
             _instanceGuard = WorkspaceInstanceGuard.TryAcquire(paths.Root);
             if (_instanceGuard is null)

@@ -441,8 +441,7 @@ public sealed class FinancialViewModel : ViewModelBase
             CreditSummary=null;
             if(CreditCustomer is not null)
             {
-                var summary=await _service.GetCustomerMoneySummaryAsync(CreditCustomer.Id);
-                CreditSummary=summary;
+                CreditSummary=await _service.GetCustomerMoneySummaryAsync(CreditCustomer.Id);
                 foreach(var item in await _service.GetCustomerMoneyHistoryAsync(CreditCustomer.Id))CreditHistory.Add(item);
                 foreach(var refund in await _service.QueryRefundsAsync(CreditCustomer.Id))Refunds.Add(refund);
                 foreach(var movement in await _service.GetCustomerCreditMovementsAsync(CreditCustomer.Id))CreditMovements.Add(movement);

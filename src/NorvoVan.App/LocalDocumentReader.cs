@@ -23,7 +23,7 @@ public sealed class LocalDocumentReader
         if (!info.Exists)
             throw new InvalidOperationException("The selected document could not be found.");
 
-        var headerBytes = new byte[Math.Min(16, (int)Math.Min(info.Length, 16))];
+        var headerBytes = new byte[(int)Math.Min(info.Length, 16)];
         await using (var stream = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true))
         {

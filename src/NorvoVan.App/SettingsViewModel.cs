@@ -376,8 +376,7 @@ public sealed class SettingsViewModel : ViewModelBase
 
     private async Task GenerateRecoveryKeyAsync()
     {
-        var key = await _recovery.GenerateAndRetainAsync();
-        RecoveryKey = key; RecoveryConfirmed = false; RecoveryStatus = "Confirm that you saved this key";
+        RecoveryKey = await _recovery.GenerateAndRetainAsync(); RecoveryConfirmed = false; RecoveryStatus = "Confirm that you saved this key";
         Status = "A new Recovery Key was generated. Existing backups still require their original key.";
     }
 
