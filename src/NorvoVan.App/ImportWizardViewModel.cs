@@ -5,7 +5,6 @@ using NorvoVan.Core;
 using NorvoVan.Infrastructure;
 using System.Windows;
 using System.Windows.Input;
-using IOPath=System.IO.Path;
 using ImportPreview=NorvoVan.Infrastructure.ImportPreview;
 namespace NorvoVan.App;
 public sealed class ImportWizardViewModel : ViewModelBase
@@ -22,7 +21,7 @@ public sealed class ImportWizardViewModel : ViewModelBase
     private Visibility V(int n)=>Step==n?Visibility.Visible:Visibility.Collapsed;
     public ICommand ChooseFileCommand=>new RelayCommand(async _=>await Choose()); public ICommand NextCommand=>new RelayCommand(async _=>await Next()); public ICommand BackCommand=>new RelayCommand(_=>{if(Step>1){Step--;NotifySteps();}}); public ICommand CancelCommand=>new RelayCommand(async _=>{if(Busy){_cancel?.Cancel();Message="Cancelling safely…";}else await _close();}); public ICommand ImportCommand=>new RelayCommand(async _=>await Commit()); public ICommand FinishCommand=>new RelayCommand(async _=>await _close());
     private async Task Choose(){var d=new OpenFileDialog{Filter="Customer files (*.csv;*.xlsx)|*.csv;*.xlsx",CheckFileExists=true};if(d.ShowDialog()==true)await LoadFileAsync(d.FileName);}
-    public async Task LoadFileAsync(string path){Busy=true;try{_workbook=await Task.Run(()=>_imports.InspectAsync(path));FileName=IOPath.GetFileName(path);Sheets.Clear();foreach(var s in _workbook.Sheets)Sheets.Add(s);SelectedSheet=Sheets[0].Name;var p=await Task.Run(()=>_imports.PreviewAsync(path,SelectedSheet));HeaderRow=p.HeaderRow+1;Message=$"Found {Sheets.Count} worksheet(s). Office thinks row {HeaderRow} contains the headings.";}catch(Exception x){Message=x.Message;}finally{Busy=false;}}
+    public async Task LoadFileAsync(string path){Busy=true;try{_workbook=await Task.Run(()=>_imports.InspectAsync(path));FileName=Path.GetFileName(path);Sheets.Clear();foreach(var s in _workbook.Sheets)Sheets.Add(s);SelectedSheet=Sheets[0].Name;var p=await Task.Run(()=>_imports.PreviewAsync(path,SelectedSheet));HeaderRow=p.HeaderRow+1;Message=$"Found {Sheets.Count} worksheet(s). Office thinks row {HeaderRow} contains the headings.";}catch(Exception x){Message=x.Message;}finally{Busy=false;}}
     private async Task Next(){try{if(Step==1){if(_workbook is null){Message="Choose a CSV or XLSX file first.";return;}Step=_workbook.SourceType=="CSV"?3:2;}
         else if(Step==2){if(string.IsNullOrWhiteSpace(SelectedSheet)){Message="Choose a worksheet.";return;}var p=await Task.Run(()=>_imports.PreviewAsync(_workbook!.SourcePath,SelectedSheet));HeaderRow=p.HeaderRow+1;Step=3;}
         else if(Step==3){await BuildPreview();Step=4;}
