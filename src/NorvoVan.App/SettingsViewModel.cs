@@ -97,10 +97,10 @@ public sealed class SettingsViewModel : ViewModelBase
         SecurityStatusService security, RecoveryKeyService recovery, BackupService backups, IMainBrainStateStore brainState)
     {
         var vm = new SettingsViewModel(repository, changed, security, recovery, backups, brainState);
-        var w = await repository.GetWorkspaceAsync(); var e = w.Profile ?? throw new InvalidOperationException();
-        vm._businessName = e.BusinessName; vm._tradingName = e.TradingName; vm._structure = e.Structure; vm._style = e.Style;
-        vm._vatRegistered = w.Vat.IsRegistered; vm._vatNumber = w.Vat.VatNumber;
-        vm.Departments = new ObservableCollection<DepartmentChoice>(DepartmentCatalog.All.Select(d => new DepartmentChoice(d, w.Departments.GetValueOrDefault(d.Id))));
+        var workspace = await repository.GetWorkspaceAsync(); var profile = workspace.Profile ?? throw new InvalidOperationException();
+        vm._businessName = profile.BusinessName; vm._tradingName = profile.TradingName; vm._structure = profile.Structure; vm._style = profile.Style;
+        vm._vatRegistered = workspace.Vat.IsRegistered; vm._vatNumber = workspace.Vat.VatNumber;
+        vm.Departments = new ObservableCollection<DepartmentChoice>(DepartmentCatalog.All.Select(d => new DepartmentChoice(d, workspace.Departments.GetValueOrDefault(d.Id))));
         vm.AutomationLevel = await brainState.GetAutomationLevelAsync();
         await vm.RefreshSecurityAsync(); return vm;
     }
