@@ -63,13 +63,13 @@ public partial class App : Application
                 trustedLicenceKeys = new Dictionary<string,byte[]>();
             }
             ReleaseChannel updateChannel = developmentUpdates ? ReleaseChannel.DevelopmentInternal : ReleaseChannel.Stable; IUpdateFeed updateFeed; ReleaseManifestVerifier updateVerifier;
-            var privateUpdateChannel = e.Args.FirstOrDefault(x=>x.StartsWith("--private-update-feed=", StringComparison.OrdinalIgnoreCase))?.Split('=',2)[1];
+            var privateUpdateFeedDirectory = e.Args.FirstOrDefault(x=>x.StartsWith("--private-update-feed=", StringComparison.OrdinalIgnoreCase))?.Split('=',2)[1];
             if (developmentUpdates) (updateFeed,updateVerifier)=DevelopmentUpdateFixture.Create(paths);
-            else if (!string.IsNullOrWhiteSpace(privateUpdateChannel) && paths.Root.Contains(".devdata",StringComparison.OrdinalIgnoreCase))
+            else if (!string.IsNullOrWhiteSpace(privateUpdateFeedDirectory) && paths.Root.Contains(".devdata",StringComparison.OrdinalIgnoreCase))
             {
-                updateChannel=ReleaseChannel.PrivateTest; var keyPath=Path.Combine(privateUpdateChannel,"release.spki");
+                updateChannel=ReleaseChannel.PrivateTest; var keyPath=Path.Combine(privateUpdateFeedDirectory,"release.spki");
                 if(!File.Exists(keyPath)){MessageBox.Show("The private update signing key is missing.","Update configuration",MessageBoxButton.OK,MessageBoxImage.Error); Shutdown(1); return;}
-                updateFeed=new PrivateFileUpdateFeed(privateUpdateChannel); updateVerifier=new ReleaseManifestVerifier(new Dictionary<string,byte[]>{{"private-test",File.ReadAllBytes(keyPath)}});
+                updateFeed=new PrivateFileUpdateFeed(privateUpdateFeedDirectory); updateVerifier=new ReleaseManifestVerifier(new Dictionary<string,byte[]>{{"private-test",File.ReadAllBytes(keyPath)}});
             }
             else
             {
