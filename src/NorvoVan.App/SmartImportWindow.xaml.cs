@@ -283,8 +283,8 @@ return value;
       };
       var chosen=CustomerMatch.SelectedItem as MatchChoice
         ?? throw new InvalidOperationException("Choose an existing customer or explicitly choose Create new customer.");
-      var reviewed=selectedKind is SmartDocumentKind.Quote or SmartDocumentKind.Invoice;
-      if(reviewed && review.InvoiceWarnings.Any(x=>x.Contains("same date and total",StringComparison.OrdinalIgnoreCase))
+      var quoteOrInvoice=selectedKind is SmartDocumentKind.Quote or SmartDocumentKind.Invoice;
+      if(quoteOrInvoice && review.InvoiceWarnings.Any(x=>x.Contains("same date and total",StringComparison.OrdinalIgnoreCase))
         && MessageBox.Show(this,$"A {selectedKind.ToString().ToLowerInvariant()} with the same date and total may already exist. Import this as a separate document?","Possible duplicate",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes)
       {
         return;
@@ -292,10 +292,10 @@ return value;
       var decision=new SmartImportDecision(
         source,review.SourceHash,selectedKind,chosen.Id,CustomerName.Text.Trim(),Optional(BusinessName),
         Optional(Email),Optional(Phone),Optional(Address),Optional(Postcode),
-        reviewed?Optional(InvoiceNumber):null,
-        reviewed?ReadDate(InvoiceDate):null,reviewed?ReadDate(DueDate):null,
-        reviewed?ReadMoney(Subtotal):null,reviewed?ReadMoney(Vat):null,reviewed?ReadMoney(Total):null,
-        reviewed?ReadLines(Lines.Text):Array.Empty<DocumentLine>(),proposal!);
+        quoteOrInvoice?Optional(InvoiceNumber):null,
+        quoteOrInvoice?ReadDate(InvoiceDate):null,quoteOrInvoice?ReadDate(DueDate):null,
+        quoteOrInvoice?ReadMoney(Subtotal):null,quoteOrInvoice?ReadMoney(Vat):null,quoteOrInvoice?ReadMoney(Total):null,
+        quoteOrInvoice?ReadLines(Lines.Text):Array.Empty<DocumentLine>(),proposal!);
       busy=true;
       Confirm.IsEnabled=false;
       Status.Text="Saving reviewed information locally…";
