@@ -81,7 +81,7 @@ public sealed partial class FinancialService : IFinancialService, IFinancialAtte
         if (!readiness.CanIssue) throw new InvalidOperationException($"This {kind.ToString().ToLowerInvariant()} needs a few details before it can be issued:\n\n• " + string.Join("\n• ", readiness.Requirements.Select(x => x.Message)));
         var settings = await GetSettingsAsync(ct); ValidateSettings(settings);
         byte[]? logoBytes = null;
-        if (settings.LogoAttachmentId is { } logoId) { using var logoStream = new MemoryStream(); await attachment.DecryptAsync(logoId, logoStream, ct); logoBytes = logoStream.ToArray(); }
+        if (settings.LogoAttachmentId is { } logoId) { using var logoStream = new MemoryStream(); await attachments.DecryptAsync(logoId, logoStream, ct); logoBytes = logoStream.ToArray(); }
         await using var c = await db.OpenAsync(ct); await using var t = await c.BeginTransactionAsync(SqliteTransactionMode.Immediate, ct);
         var table = kind == DocumentKind.Quote ? "quotes" : "invoices";
         await using var q = c.CreateCommand(); q.Transaction = t;
@@ -95,7 +95,7 @@ public sealed partial class FinancialService : IFinancialService, IFinancialAtte
         if (string.IsNullOrWhiteSpace(number)) throw new InvalidOperationException($"Enter a unique {kind} number before issuing.");
         var totals = DocumentCalculator.Calculate(lines, settings.VatRegistered);
         var snapshot = JsonSerializer.Serialize(new { Kind = kind.ToString().ToUpperInvariant(), Number = number, Supplier = settings.LegalName, SupplierAddress = settings.InvoiceAddress, CompanyNumber = settings.CompanyNumber, VatNumber = settings.VatNumber, Customer = customer, CustomerAddress = address, Lines = totals.Lines, Totals = new { totals.Net, totals.Vat, totals.Gross }, PaymentInstructions = settings.PaymentInstructions, Footer = settings.Footer, settings.LogoAttachmentId, Issued = clock.UtcNow });
-        var pdf = SimplePdf.Render(snapshot, logoBytes); using var ms = new MemoryStream(pdf); var att = await attachment.EncryptAsync(ms, ct); var hash = Convert.ToHexString(SHA256.HashData(pdf));
+        var pdf = SimplePdf.Render(snapshot, logoBytes); using var ms = new MemoryStream(pdf); var att = await attachments.EncryptAsync(ms, ct); var hash = Convert.ToHexString(SHA256.HashData(pdf));
         var dateField = kind == DocumentKind.Quote ? "issue_date" : "issued_utc"; var issuedAt = kind == DocumentKind.Quote ? DateOnly.FromDateTime(clock.LocalNow.Date).ToString("O") : clock.UtcNow.ToString("O");
         await Exec(c, t, $"UPDATE {table} SET number=$number,status='Issued',snapshot_json=$snapshot,pdf_attachment_id=$attachment,pdf_sha256=$hash,{dateField}=$issued,updated_utc=$utc WHERE id=$id AND status='Draft'", ct,
             ("$number", number), ("$snapshot", snapshot), ("$attachment", att), ("$hash", hash), ("$issued", issuedAt), ("$utc", clock.UtcNow.ToString("O")), ("$id", id));
