@@ -27,7 +27,7 @@ public sealed class BusinessImportService(EncryptedDatabaseEngine db, IClock clo
     public async Task<BusinessImportResult> CommitAsync(BusinessImportPreview preview,bool createMissingCustomers=true,CancellationToken ct=default,IProgress<(int Processed,int Total)>? progress=null){
         var rows=await ReadCsv(preview.Path,ct); if(rows.Count==0)throw new InvalidDataException("The CSV is empty."); var headers=rows[0].Select(NormalizeHeader).ToList(); var batch=Guid.NewGuid();
         int imported=0,skipped=0,review=0;
-        using var c=await db.OpenAsync(ct); using var t=await SqliteTransactionCompatibility.BeginTransactionAsync(c,SqliteTransactionMode.Immediate,ct);
+        using var c=await db.OpenAsync(ct); using var t=(SqliteTransaction)await c.BeginTransactionAsync(ct);
         var existing=Convert.ToInt64(await Scalar(c,t,"SELECT COUNT(*) FROM business_import_batches WHERE record_type=$type AND source_sha256=$hash AND status='Completed'",ct,("$type",preview.Type),("$hash",preview.SourceSha256))??0L);
         if(existing>0)throw new InvalidOperationException("This CSV has already been imported for this record type.");
         await Exec(c,t,"INSERT INTO business_import_batches VALUES($id,$type,$name,$hash,$utc,NULL,'Started',$read,0,0,0)",ct,("$id",batch),("$type",preview.Type),("$name",Path.GetFileName(preview.Path)),("$hash",preview.SourceSha256),("$utc",clock.UtcNow),("$read",rows.Count-1));

@@ -82,7 +82,7 @@ public sealed partial class FinancialService : IFinancialService, IFinancialAtte
         var settings = await GetSettingsAsync(ct); ValidateSettings(settings);
         byte[]? logoBytes = null;
         if (settings.LogoAttachmentId is { } logoId) { using var logoStream = new MemoryStream(); await attachments.DecryptAsync(logoId, logoStream, ct); logoBytes = logoStream.ToArray(); }
-        await using var c = await db.OpenAsync(ct); await using var t = await c.BeginTransactionAsync(SqliteTransactionMode.Immediate, ct);
+        await using var c = await db.OpenAsync(ct); await using var t = (SqliteTransaction)await c.BeginTransactionAsync(ct);
         var table = kind == DocumentKind.Quote ? "quotes" : "invoices";
         await using var q = c.CreateCommand(); q.Transaction = t;
         q.CommandText = $"SELECT d.customer_id,d.lines_json,d.gross_cents,a.display_name,COALESCE(ad.line1,'')||' '||COALESCE(ad.town,'')||' '||COALESCE(ad.postcode_display,''),d.status FROM {table} d JOIN customer_accounts a ON a.id=d.customer_id LEFT JOIN customer_addresses ad ON ad.account_id=a.id AND ad.is_primary=1 WHERE d.id=$id";

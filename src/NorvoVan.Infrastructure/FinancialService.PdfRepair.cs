@@ -10,8 +10,3 @@ public async Task<DocumentIssueResult> RepairPdfLayoutAsync(DocumentKind kind,Gu
  await tx.CommitAsync(ct);return new(id,num,fileId,hash);
 }
 }
-enum SqliteTransactionMode{Immediate}
-static class SqliteTransactionCompatibility
-{
- public static async Task<SqliteTransaction> BeginTransactionAsync(this SqliteConnection connection,SqliteTransactionMode mode,CancellationToken ct)=>(SqliteTransaction)await connection.BeginTransactionAsync(ct);
-}

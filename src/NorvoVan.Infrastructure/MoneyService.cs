@@ -115,7 +115,7 @@ UPDATE money_records SET state='Reversed' WHERE source='InvoicePayment' AND stat
     public async Task<Guid> ConfirmReceiptAsync(Guid receiptId,ReceiptConfirmation x,CancellationToken ct=default)
     {
         if(x.Total<=0||string.IsNullOrWhiteSpace(x.Supplier)||string.IsNullOrWhiteSpace(x.Category))throw new ArgumentException("Supplier, date, amount and category are required.");
-        Guid record=Guid.NewGuid();using var c=await db.OpenAsync(ct);using var t=await SqliteTransactionCompatibility.BeginTransactionAsync(c,SqliteTransactionMode.Immediate,ct);
+        Guid record=Guid.NewGuid();using var c=await db.OpenAsync(ct);using var t=(Microsoft.Data.Sqlite.SqliteTransaction)await c.BeginTransactionAsync(ct);
         if(string.Equals(Convert.ToString(await Scalar(c,t,"SELECT duplicate_state FROM receipt_documents WHERE id=$id",ct,("$id",receiptId)),System.Globalization.CultureInfo.InvariantCulture),"ExactDuplicate",StringComparison.Ordinal))
             throw new InvalidOperationException("This exact receipt or document has already been imported. Use the original receipt instead of creating the expense again.");
         object? reference=await Scalar(c,t,"SELECT receipt_reference FROM receipt_documents WHERE id=$id",ct,("$id",receiptId));
@@ -135,7 +135,7 @@ UPDATE money_records SET state='Reversed' WHERE source='InvoicePayment' AND stat
     public async Task CorrectReceiptAsync(Guid receiptId,ReceiptConfirmation x,CancellationToken ct=default)
     {
         if(x.Total<=0||string.IsNullOrWhiteSpace(x.Supplier)||string.IsNullOrWhiteSpace(x.Category))throw new ArgumentException("Supplier, date, amount and category are required.");
-        using var c=await db.OpenAsync(ct);using var t=await SqliteTransactionCompatibility.BeginTransactionAsync(c,SqliteTransactionMode.Immediate,ct);
+        using var c=await db.OpenAsync(ct);using var t=(Microsoft.Data.Sqlite.SqliteTransaction)await c.BeginTransactionAsync(ct);
         var reference=await Scalar(c,t,"SELECT receipt_reference FROM receipt_documents WHERE id=$id AND state='Confirmed'",ct,("$id",receiptId)) is string found?found:throw new InvalidOperationException("Confirm this receipt before correcting it.");
         await Exec(c,t,"INSERT INTO receipt_correction_history SELECT $history,id,supplier,receipt_date,total_cents,vat_cents,category,job_id,$utc FROM receipt_documents WHERE id=$id",ct,("$history",Guid.NewGuid()),("$utc",clock.UtcNow),("$id",receiptId));
         await Exec(c,t,"UPDATE receipt_documents SET supplier=$supplier,receipt_date=$date,total_cents=$total,vat_cents=$vat,category=$category,job_id=$job,quality='Owner corrected',updated_utc=$utc WHERE id=$id",ct,("$supplier",x.Supplier),("$date",x.Date),("$total",C(x.Total)),("$vat",C(x.VatAmount)),("$category",x.Category),("$job",x.JobId),("$utc",clock.UtcNow),("$id",receiptId));

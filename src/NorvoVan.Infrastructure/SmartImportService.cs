@@ -49,7 +49,7 @@ public sealed class SmartImportService(
             if (!string.Equals(await HashFile(sourcePath, ct), hash, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("The source file changed during review. Analyse it again.");
             await using var c = await db.OpenAsync(ct);
-            await using var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct);
+            await using var t = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             if (Convert.ToInt64(await Scalar(c, t, "SELECT COUNT(*) FROM smart_import_documents WHERE source_sha256=$hash", ct, ("$hash", hash))) != 0)
                 throw new InvalidOperationException("This source document was already imported.");
             var batch = Guid.NewGuid();
@@ -130,7 +130,7 @@ public sealed class SmartImportService(
         try
         {
             await using var c = await db.OpenAsync(ct);
-            await using var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct);
+            await using var t = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             if (Convert.ToInt64(await Scalar(c, t, "SELECT COUNT(*) FROM smart_import_documents WHERE source_sha256=$hash", ct, ("$hash", hash))) != 0)
                 throw new InvalidOperationException("This source document was already imported.");
             var now = clock.UtcNow.ToString("O");
@@ -173,7 +173,7 @@ public sealed class SmartImportService(
                 return new SmartImportOutcome(customer, null, attachment, await finances.CreateQuoteAsync(new QuoteDraft(customer, null, "Imported quote " + (decision.InvoiceNumber ?? ""), date, decision.DueDate ?? date.AddDays(30), decision.Lines, note), ct));
             invoice = await finances.CreateInvoiceAsync(new InvoiceDraft(customer, null, null, date, date, decision.DueDate ?? date.AddDays(30), decision.Lines, decision.InvoiceNumber, note), ct);
             await using (var c = await db.OpenAsync(ct))
-            await using (var t = await SqliteTransactionCompatibility.BeginTransactionAsync(c, SqliteTransactionMode.Immediate, ct))
+            await using (var t = (SqliteTransaction)await c.BeginTransactionAsync(ct))
             {
                 await Exec(c, t, "UPDATE smart_import_documents SET invoice_id=$invoice WHERE id=$id", ct, ("$invoice", invoice), ("$id", documentId));
                 await t.CommitAsync(ct);
