@@ -12,13 +12,13 @@ public sealed class MoneyService : IMoneyService, IMoneyAttentionProvider
     EncryptedDatabaseEngine db;
     IEncryptedAttachmentService attachments;
     IClock clock;
-    readonly AuditIntegrityService phase6Audit;
+    readonly AuditIntegrityService audit;
     public MoneyService(EncryptedDatabaseEngine db, IEncryptedAttachmentService attachments, IClock clock, IWorkspaceKeyProvider keys)
     {
         this.db = db;
         this.attachments = attachments;
         this.clock = clock;
-        phase6Audit = new AuditIntegrityService(keys);
+        audit = new AuditIntegrityService(keys);
     }
 
     static long C(decimal value) => (long)decimal.Round(value * 100m, 0, MidpointRounding.AwayFromZero);
@@ -403,7 +403,7 @@ UPDATE money_records SET state='Reversed' WHERE source='InvoicePayment' AND stat
         string utc=clock.UtcNow.ToString("O");
         string json=JsonSerializer.Serialize(metadata);
         string entityText=entity.ToString();
-        var integrity=await phase6Audit.CreateMacAsync(c,t,id,utc,type,entityText,json,ct);
+        var integrity=await audit.CreateMacAsync(c,t,id,utc,type,entityText,json,ct);
         await Exec(c,t,"INSERT INTO audit_events(id,occurred_utc,event_type,entity_reference,safe_metadata,sequence,integrity_version,previous_mac,event_mac) VALUES($id,$utc,$type,$entity,$json,$sequence,1,$previous,$mac)",ct,("$id",id),("$utc",utc),("$type",type),("$entity",entityText),("$json",json),("$sequence",integrity.Sequence),("$previous",integrity.Previous),("$mac",integrity.Mac));
     }
     async Task AuditStandalone(string type,Guid entity,object metadata,CancellationToken ct)
