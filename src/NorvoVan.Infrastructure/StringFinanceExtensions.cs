@@ -1,2 +1,0 @@
-namespace NorvoVan.Infrastructure;
-internal static class StringFinanceExtensions{public static bool ContainsAny(this string value,char[] chars)=>value.IndexOfAny(chars)>=0;}
