@@ -10,7 +10,7 @@ public sealed class AccountantPackService:IAccountantPackService
     private IEncryptedAttachmentService _attachments;
     private IWorkspaceKeyProvider? _keys;
     public AccountantPackService(EncryptedDatabaseEngine db,IEncryptedAttachmentService attachments,IWorkspaceKeyProvider? keys=null){_db=db;_attachments=attachments;_keys=keys;}
-    static decimal M(long cents)=>(decimal)cents/100m;
+    static decimal M(long cents)=>cents/100m;
     static string D(DateOnly d)=>d.ToString("dd/MM/yyyy");
     public async Task<AccountantPackResult> CreateAsync(AccountantPackRequest request,IProgress<string>? progress=null,CancellationToken ct=default)
     {
