@@ -4,7 +4,7 @@ using MailKit.Net.Imap; using MailKit.Net.Smtp;
 using MailKit.Search; using MimeKit; using MimeKit.Utils;
 namespace NorvoVan.Infrastructure;
 public sealed class MailKitEmailTransport : IEmailTransport {
- static MailKit.Security.SecureSocketOptions Security(TransportSecurity value)=>value==default(TransportSecurity)?MailKit.Security.SecureSocketOptions.SslOnConnect:MailKit.Security.SecureSocketOptions.StartTls;
+ static MailKit.Security.SecureSocketOptions Security(TransportSecurity value)=>value==TransportSecurity.SslTls?MailKit.Security.SecureSocketOptions.SslOnConnect:MailKit.Security.SecureSocketOptions.StartTls;
  public async Task TestAsync(MailboxConfiguration c,string secret,bool includeIncoming,CancellationToken ct=default){
   using(var smtp=new SmtpClient()){await smtp.ConnectAsync(c.OutgoingServer,c.OutgoingPort,Security(c.OutgoingSecurity),ct); await smtp.AuthenticateAsync(c.Username,secret,ct); await smtp.DisconnectAsync(true,ct);}
   if(includeIncoming){using var imap=new ImapClient(); await imap.ConnectAsync(c.IncomingServer,c.IncomingPort,Security(c.IncomingSecurity),ct); await imap.AuthenticateAsync(c.Username,secret,ct); await imap.DisconnectAsync(true,ct);}

@@ -258,7 +258,7 @@ public sealed class SmartImportService(
     }
     private static async Task<string> HashFile(string path,CancellationToken ct)
     {
-        var info=new FileInfo(path); if(!info.Exists || info.Length>25L*1024*1024 || info.Length==0) throw new InvalidOperationException("Choose a file smaller than 25 MB.");
+        var info=new FileInfo(path); if(!info.Exists || info.Length>LocalDocumentValidation.MaximumBytes || info.Length==0) throw new InvalidOperationException("Choose a file smaller than 25 MB.");
         await using var f=File.OpenRead(path); return Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(f,ct));
     }
     private static async Task<object?> Scalar(SqliteConnection c,SqliteTransaction? t,string sql,CancellationToken ct,params (string n,object? v)[] args){await using var q=c.CreateCommand();q.Transaction=t;q.CommandText=sql;Bind(q,args);return await q.ExecuteScalarAsync(ct);}
