@@ -72,7 +72,7 @@ public sealed class AuditIntegrityService
     cmd.CommandText="SELECT sequence,event_mac FROM audit_events WHERE sequence=(SELECT MAX(sequence) FROM audit_events)";
     await using var r=await cmd.ExecuteReaderAsync(ct);
     long sequence=1; string previous="GENESIS"; if(await r.ReadAsync(ct)){sequence=r.GetInt64(0)+1;previous=r.GetString(1);}
-    byte[] b=await GetMacKeyAsync(ct); try{return(sequence,previous,Compute(b,id,sequence,utc,type,entity,metadata,previous));}finally{CryptographicOperations.ZeroMemory(b);} 
+    byte[] key=await GetMacKeyAsync(ct); try{return(sequence,previous,Compute(key,id,sequence,utc,type,entity,metadata,previous));}finally{CryptographicOperations.ZeroMemory(key);} 
   }
   async Task<byte[]> GetMacKeyAsync(CancellationToken ct)
   {

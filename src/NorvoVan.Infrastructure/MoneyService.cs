@@ -42,7 +42,7 @@ UPDATE money_records SET state='Reversed' WHERE source='InvoicePayment' AND stat
 """, ct);
         var unaudited=new List<(Guid Id,string State)>();
         using(var q=c.CreateCommand()){q.Transaction=t;q.CommandText="SELECT id,state FROM money_records m WHERE (source='InvoicePayment' OR category='Refunds') AND NOT EXISTS(SELECT 1 FROM audit_events a WHERE a.entity_reference=lower(m.id) AND a.event_type IN ('MONEY_RECORD_CONFIRMED','MONEY_RECORD_REVERSED'))";using var r=await q.ExecuteReaderAsync(ct);while(await r.ReadAsync(ct))unaudited.Add((Guid.Parse(r.GetString(0)),r.GetString(1)));}
-        foreach(var items in unaudited)await Audit(c,t,items.State=="Reversed"?"MONEY_RECORD_REVERSED":"MONEY_RECORD_CONFIRMED",items.Id,new{State=items.State,Source="InvoicePaymentOrRefund"},ct);
+        foreach(var item in unaudited)await Audit(c,t,item.State=="Reversed"?"MONEY_RECORD_REVERSED":"MONEY_RECORD_CONFIRMED",item.Id,new{State=item.State,Source="InvoicePaymentOrRefund"},ct);
         await t.CommitAsync(ct);
     }
 
