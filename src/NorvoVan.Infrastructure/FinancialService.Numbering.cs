@@ -36,7 +36,7 @@ static async Task<object?>Scalar(SqliteConnection c,SqliteTransaction? t,string 
 static void Add(SqliteCommand q,params(string,object?)[]args){foreach(var (k,v)in args)q.Parameters.AddWithValue(k,v is null?DBNull.Value:v is DateOnly d?d.ToString("O"):v is Enum e?e.ToString():v is bool b?(b?1:0):v);}
 static string? N(SqliteDataReader r,int i)=>r.IsDBNull(i)?null:r.GetString(i);static Guid? G(SqliteDataReader r,int i)=>r.IsDBNull(i)?null:Guid.Parse(r.GetString(i));
 
-// `today` is a parameter, not a call to the clock: DaysOverdue must behave identically
+// `today` is a parameter, not a call to the clock: OverdueDays must behave identically
 // whichever day it is asked on, and only a caller-supplied date can be held fixed under test.
 internal static int OverdueDays(InvoiceSummary x,DateOnly today)=>today.DayNumber-x.DueDate.DayNumber;
 
