@@ -97,11 +97,7 @@ public sealed class SmartImportService(
         }
         finally
         {
-            if (!committed && attachment is { } encrypted)
-            {
-                var path = Path.Combine(paths.AttachmentsDirectory, encrypted.ToString("N") + ".sloa");
-                if (File.Exists(path)) File.Delete(path);
-            }
+            if (!committed && attachment is { } encrypted) DeleteStoredSource(encrypted);
         }
     }
 
@@ -159,8 +155,7 @@ public sealed class SmartImportService(
         }
         catch
         {
-            var path = Path.Combine(paths.AttachmentsDirectory, attachment.ToString("N") + ".sloa");
-            if (File.Exists(path)) File.Delete(path);
+            DeleteStoredSource(attachment);
             throw;
         }
         if (!document) return new SmartImportOutcome(customer, null, attachment);
@@ -184,8 +179,7 @@ public sealed class SmartImportService(
             // No draft was made: forget the source so that it can be imported again.
             await using var c = await db.OpenAsync(CancellationToken.None);
             await Exec(c, null!, "DELETE FROM smart_import_documents WHERE id=$id", CancellationToken.None, ("$id", documentId));
-            var path = Path.Combine(paths.AttachmentsDirectory, attachment.ToString("N") + ".sloa");
-            if (File.Exists(path)) File.Delete(path);
+            DeleteStoredSource(attachment);
             throw;
         }
         return new SmartImportOutcome(customer, invoice, attachment);
@@ -255,6 +249,11 @@ public sealed class SmartImportService(
         var p=Enumerable.Range(0,b.Length+1).ToArray();var n=new int[b.Length+1];
         for(int i=1;i<=a.Length;i++){n[0]=i;for(int j=1;j<=b.Length;j++)n[j]=Math.Min(Math.Min(n[j-1]+1,p[j]+1),p[j-1]+(a[i-1]==b[j-1]?0:1));var x=p;p=n;n=x;}
         return p[b.Length];
+    }
+    private void DeleteStoredSource(Guid attachment)
+    {
+        var path = Path.Combine(paths.AttachmentsDirectory, attachment.ToString("N") + ".sloa");
+        if (File.Exists(path)) File.Delete(path);
     }
     private static async Task<string> HashFile(string path,CancellationToken ct)
     {
